@@ -1,0 +1,82 @@
+using log4net.Appender;
+using log4net.Core;
+using System;
+using System.Collections;
+using System.ComponentModel;
+
+namespace NorsaVex.OPCServer.OPCUtils
+{
+    /// <summary>
+    /// log4net appender that keeps the newest events in memory and raises OnAppendedToLog for each,
+    /// optionally on the thread behind ThreadTransferChannel.
+    /// </summary>
+    public class FlightRecorder : AppenderSkeleton
+    {
+        public delegate void delegateForAppend(LoggingEvent loggingEvent);
+
+        private Queue eventBuffer;
+        public uint MaxNoOfEventsInBuffer { get; private set; }
+
+        public virtual object[] LogEvents => eventBuffer.ToArray();
+
+        public int NoOfLogEvents => eventBuffer.Count;
+
+        public ISynchronizeInvoke ThreadTransferChannel { get; set; }
+
+        public event delegateForAppend OnAppendedToLog;
+
+        public void ClearEventBuffer() => eventBuffer.Clear();
+
+        public string LoggingEventToString(LoggingEvent loggingEvent) => RenderLoggingEvent(loggingEvent);
+
+        protected override void Append(LoggingEvent loggingEvent)
+        {
+            // Re-posts the call to the channel's thread so the buffer and the event handlers run
+            // there; BeginInvoke does not wait for it.
+            if (InvokeRequired())
+            {
+                ThreadTransferChannel.BeginInvoke(new delegateForAppend(Append), new object[] { loggingEvent });
+                return;
+            }
+            try
+            {
+                // On any failure the buffer is emptied.
+                AddLogEntry(loggingEvent);
+            }
+            catch (Exception)
+            {
+                // This really should never happen
+                eventBuffer.Clear();
+            }
+        }
+
+        private bool InvokeRequired()
+        {
+            // Se if we can use the thread transfer channel
+            try
+            {
+                // A channel that throws on this query is treated as absent and the event is
+                // appended on the calling thread.
+                return (ThreadTransferChannel != null && ThreadTransferChannel.InvokeRequired);
+            }
+            catch (Exception)
+            {
+                // Ignore thread transfer
+                return false;
+            }
+        }
+
+        private void AddLogEntry(LoggingEvent loggingEvent)
+        {
+            // The oldest entries are dropped until the count is at most MaxNoOfEventsInBuffer.
+            eventBuffer.Enqueue(loggingEvent);
+            // Limit no of stored log entry
+            while (eventBuffer.Count > MaxNoOfEventsInBuffer)
+            {
+                eventBuffer.Dequeue();
+            }
+            // Raises the event without a null check, so at least one handler must be attached.
+            OnAppendedToLog(loggingEvent);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace NormeTra.UaServer
+{
+    #region HistoryUpdateEventCompleteEventHandler Delegate
+    /// <summary>
+    /// The delegate used to receive callbacks when the history update events request completes.
+    /// </summary>
+    /// <param name="operationHandle">The operation handle.</param>
+    /// <param name="callbackData">The callback data.</param>
+    /// <param name="result">The result.</param>
+    /// <param name="doNotBlockThread">Ensures that the result do not block the thread running the call back.</param>
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Naming", "CA1716:IdentifiersShouldNotMatchKeywords", MessageId = "System.String.To(System.String)", Justification = "Delegates naming convention requires postfix EventHandler")]
+    public delegate void HistoryUpdateEventCompleteEventHandler(HistoryEventOperationHandle operationHandle, object callbackData, NormeTra.UaBase.HistoryUpdateResult result, bool doNotBlockThread);
+    #endregion
+}
