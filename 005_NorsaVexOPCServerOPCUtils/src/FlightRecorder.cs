@@ -1,5 +1,7 @@
+using log4net;
 using log4net.Appender;
 using log4net.Core;
+using log4net.Repository.Hierarchy;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -23,7 +25,19 @@ namespace NorsaVex.OPCServer.OPCUtils
 
         public ISynchronizeInvoke ThreadTransferChannel { get; set; }
 
-        public event delegateForAppend OnAppendedToLog;
+        public event delegateForAppend OnAppendedToLog = loggingEvent => { };
+
+        /// <summary>
+        /// Attaches itself to the root logger, so every log event of the process is recorded.
+        /// </summary>
+        public FlightRecorder(uint maxNoOfEventsInBuffer)
+        {
+            MaxNoOfEventsInBuffer = maxNoOfEventsInBuffer;
+            eventBuffer = new Queue();
+            var hierarchy = (Hierarchy)LogManager.GetRepository();
+            hierarchy.Root.AddAppender(this);
+            hierarchy.Configured = true;
+        }
 
         public void ClearEventBuffer() => eventBuffer.Clear();
 
