@@ -20,6 +20,10 @@ namespace NorsaVex.OPCServer.Tests
             var raised = 0;
             recorder.OnAppendedToLog += e => raised++;
             var log = LogManager.GetLogger("FlightRecorderTest");
+            // A log config loaded later (as each part's Logger does) empties the root's appenders.
+            var config = new System.Xml.XmlDocument();
+            config.LoadXml("<log4net><root><level value=\"ALL\" /></root></log4net>");
+            log4net.Config.XmlConfigurator.Configure(config.DocumentElement);
 
             for (var i = 1; i <= 5; i++)
             {

@@ -12,7 +12,7 @@ namespace NorsaVex.OPCServer.OPCUtils
     /// log4net appender that keeps the newest events in memory and raises OnAppendedToLog for each,
     /// optionally on the thread behind ThreadTransferChannel.
     /// </summary>
-    public class FlightRecorder : AppenderSkeleton
+    public class FlightRecorder : AppenderSkeleton, IAppender
     {
         public delegate void delegateForAppend(LoggingEvent loggingEvent);
 
@@ -28,7 +28,8 @@ namespace NorsaVex.OPCServer.OPCUtils
         public event delegateForAppend OnAppendedToLog = loggingEvent => { };
 
         /// <summary>
-        /// Attaches itself to the root logger, so every log event of the process is recorded.
+        /// Attaches itself to the root logger, again after each reconfiguration (which empties the
+        /// root's appenders), so every log event of the process is recorded.
         /// </summary>
         public FlightRecorder(uint maxNoOfEventsInBuffer)
         {
@@ -37,7 +38,13 @@ namespace NorsaVex.OPCServer.OPCUtils
             var hierarchy = (Hierarchy)LogManager.GetRepository();
             hierarchy.Root.AddAppender(this);
             hierarchy.Configured = true;
+            hierarchy.ConfigurationChanged += (sender, e) => hierarchy.Root.AddAppender(this);
         }
+
+        /// <summary>
+        /// Stays open when a reconfiguration removes it from the root, so it can be attached again.
+        /// </summary>
+        void IAppender.Close() { }
 
         public void ClearEventBuffer() => eventBuffer.Clear();
 
