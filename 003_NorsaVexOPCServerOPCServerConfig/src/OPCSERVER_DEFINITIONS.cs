@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using NorsaVex.CVM.NetworkService;
 using NormeTra.UaBase;
 using NormeTra.UaSchema;
 using System.Diagnostics.Eventing.Reader;

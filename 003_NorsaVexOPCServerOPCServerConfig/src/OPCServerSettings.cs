@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using NormeTra.UaBase;
 using NormeTra.UaSchema;
-using NorsaVex.CVM.NetworkService;
 using Microsoft.Win32;
 
 namespace NorsaVex.OPCServer.OPCServerConfiguration
