@@ -150,7 +150,11 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
         {
             USER_SETTINGS = 1,
             NON_USER_SETTINGS = 16,
-            ALL = 17
+            ALL = 17,
+            // The configurator's names: the edited settings, the ones written once and kept, both.
+            CURRENT_SETTINGS = USER_SETTINGS,
+            PERSISTED_SETTINGS = NON_USER_SETTINGS,
+            CURRENT_AND_PERSISTED_SETTINGS = ALL
         };
 
         /// <summary>
