@@ -2,7 +2,7 @@ using NorsaVex.OPCServer.OPCBackendCommunicationLib;
 using NorsaVex.OPCServer.OPCServerConfiguration;
 using NorsaVex.OPCServer.TCPLib;
 using NorsaVex.OPCServer.UAInterface;
-using NorsaVex.OPCServer.UAInterface.Logger;
+using static NorsaVex.OPCServer.UAInterface.Logger;
 using log4net.Repository.Hierarchy;
 using System;
 using System.Collections.Generic;
@@ -322,7 +322,7 @@ namespace NorsaVex.OPCServer.OPCServer
 
                     if (ClientInterface != null)
                     {
-                        protocolHandler.ackAdressSpaceReceived(ClientInterface.parseAddressSpace(addressSpace, protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint) ? OPCCodec.ACKFLAG.ACK_POSITIVE : OPCCodec.ACKFLAG.ACK_NEGATIVE);
+                        protocolHandler.ackAdressSpaceReceived(ClientInterface.parseAddressSpace(addressSpace, protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint) ? OPCCodec.ACKFLAG.ACK_NEGATIVE : OPCCodec.ACKFLAG.ACK_POSITIVE);
                     }
 
                     // The elapsed time includes the wait for the lock, so a long run elsewhere can
@@ -366,7 +366,7 @@ namespace NorsaVex.OPCServer.OPCServer
                     if (ClientInterface != null)
                     {                        
                         // Only failures are acked (negative). A successful update sends no ack.
-                        if ( ! ClientInterface.updateValueCache(values))
+                        if (ClientInterface.updateValueCache(values))
                         {
                             protocolHandler.ackData(OPCCodec.ACKFLAG.ACK_NEGATIVE);
                         }

@@ -1,6 +1,6 @@
 using NorsaVex.OPCServer.OPCServer;
 using NorsaVex.OPCServer.TrayCommunicationLib;
-using NorsaVex.OPCServer.UAInterface.Logger;
+using static NorsaVex.OPCServer.UAInterface.Logger;
 using log4net.Core;
 using System;
 using System.Collections.Generic;
@@ -10,6 +10,8 @@ using System.Threading;
 
 namespace NorsaVex.OPCServer.OPCServer
 {
+    public enum eBroadcastThreadEventPos { Data, Exit, Count }
+
     /// <summary>
     /// Hosts the WCF tray channel on one thread and forwards log events to connected tray clients
     /// on a second thread; start and stop are serialized by startLock.
@@ -150,6 +152,13 @@ namespace NorsaVex.OPCServer.OPCServer
 
         public void broadcastLoggingEvent(LoggingEvent loggingEvent)
         {
+            // Hands the event to the broadcast thread once it has sent the previous one.
+            if (broadcastEnabledEvent.WaitOne(BROADCASTTHREAD_PROCESS_TIME))
+            {
+                broadcastEnabledEvent.Reset();
+                this.loggingEvent = loggingEvent;
+                broadcastThreadEvents[(int)eBroadcastThreadEventPos.Data].Set();
+            }
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using NorsaVex.OPCServer.OPCServer;
 using NorsaVex.OPCServer.OPCUtils;
 using NorsaVex.OPCServer.TrayCommunicationLib;
-using NorsaVex.OPCServer.UAInterface.Logger;
+using static NorsaVex.OPCServer.UAInterface.Logger;
 using log4net.Core;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using NorsaVex.OPCServer.OPCServerConfiguration;
 using NorsaVex.OPCServer.OPCServerGUI;
 using NorsaVex.OPCServer.OPCUtils;
-using NorsaVex.OPCServer.UAInterface.Logger;
+using static NorsaVex.OPCServer.UAInterface.Logger;
 using log4net.Core;
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-using NorsaVex.OPCServer.UAInterface.Logger;
+using static NorsaVex.OPCServer.UAInterface.Logger;
 using System;
 using System.Diagnostics;
 using System.Drawing;

@@ -191,6 +191,7 @@ namespace NorsaVex.OPCServer.UAInterface
     [GeneratedCodeAttribute("UaModeler", "1.5.2")]
     public static class VariableTypeIds
     {
+        public static readonly NodeId PropertyType = NormeTra.UaBase.VariableTypeIds.PropertyType, BaseVariableType = NormeTra.UaBase.VariableTypeIds.BaseVariableType; // the SDK's ids this class hides
         /// <summary> 
         /// The identifier for the OPCExportAlarmNodeType VariableType in the model.
         /// </summary>
@@ -213,6 +214,7 @@ namespace NorsaVex.OPCServer.UAInterface
     [GeneratedCodeAttribute("UaModeler", "1.5.2")]
     public static class ObjectTypeIds
     {
+        public static readonly NodeId FolderType = NormeTra.UaBase.ObjectTypeIds.FolderType; // the SDK's id this class hides
         /// <summary> 
         /// The identifier for the OPCExportChannelNodeType ObjectType in the model.
         /// </summary>

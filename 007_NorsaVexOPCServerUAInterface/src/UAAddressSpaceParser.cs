@@ -508,7 +508,7 @@ namespace NorsaVex.OPCServer.UAInterface
             if (extendedAddressSpace)
             {
                 Node systemAlarmRootNode = findNode(nodeId.Identifier + ".SystemAlarm");
-                createVariable(nodeId.Identifier + ".SystemAlarm.SystemAlarmId", "SystemAIarmId",
+                createVariable(nodeId.Identifier + ".SystemAlarm.SystemAlarmId", "SystemAlarmId",
                 systemAlarmRootNode.NodeId, DataTypeIds.UInt32, VariableTypeIds.PropertyType, 0,
                 "unique identifier of the node (for debugging only)", new Variant(treeNode.SystemAlarmNode.Id));
             }

@@ -8,7 +8,6 @@ using System.Net;
 using NormeTra.UaBase;
 using NormeTra.UaServer;
 using System.Diagnostics;
-using NorsaVex.OPCServer.Utilities;
 
 namespace NorsaVex.OPCServer.UAInterface
 {
@@ -137,7 +136,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 // the plant.
                 if (PlantCache.ContainsKey(structureId))  // indexed search in Cache for existing Plants
                 {
-                    if (plantCacheContainsPlant(plantName))
+                    if (PlantCache[structureId].PlantName == plantName)
                     {
                         if (plantNode.Children.Count > 0)
                         {
@@ -224,7 +223,7 @@ namespace NorsaVex.OPCServer.UAInterface
         /// <param name="plantName">plant name</param>
         public void testrecursion(string plantName)
         {
-            NodeAttributeHandle plantCacheEntry = new();
+            NodeAttributeHandle plantCacheEntry;
 
             try
             {
@@ -243,7 +242,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 };
 
                 // browse all nodes in the service result.
-                ReferenceDescriptionCollection references = client.Browse(context, null, browseDescription);
+                List<ReferenceDescription> references = client.Browse(context, null, browseDescription);
                 foreach (ReferenceDescription reference in references)
                 {
                     if (reference.NodeClass == NodeClass.Variable)
@@ -665,7 +664,7 @@ namespace NorsaVex.OPCServer.UAInterface
             {
                 foreach (var sampleValue in valueCache)
                 {
-                    _ = sampleValue.Value;  //current value
+                    if (sampleValue.Value.Value == null) continue;  // no current value (bad status): nothing to change
                     // Doubles rise by 0.1, bools flip and strings take one of two states at
                     // random. Every write drops any bad status the entry had.
                     if (sampleValue.Value.Value.GetType() == typeof(double))

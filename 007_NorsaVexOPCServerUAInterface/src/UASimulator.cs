@@ -13,6 +13,7 @@ namespace NorsaVex.OPCServer.UAInterface
     public class UASimulator
     {
         private const int SIMULATIONTHREAD_STOP_TIME = 2000;
+        private const int SIMULATIONTHREAD_CYCLE_TIME = 1000;
 
         private UAClientInterface clientInterface;
         private Thread simulationThread;
@@ -62,9 +63,10 @@ namespace NorsaVex.OPCServer.UAInterface
         private void simulationThreadWorker(UAClientInterface clientInterface)
         {
             Thread.CurrentThread.Name = String.Format("simulation thread: id {0} ({1})", Thread.CurrentThread.ManagedThreadId, AppDomain.GetCurrentThreadId());
-            // The loop has no delay and no exit condition; it ends only through Abort.
+            // One update per cycle time; the loop has no exit condition, it ends only through Abort.
             while (true) {
                 clientInterface.simulateCacheUpdate();
+                Thread.Sleep(SIMULATIONTHREAD_CYCLE_TIME);
             }
         }
     }

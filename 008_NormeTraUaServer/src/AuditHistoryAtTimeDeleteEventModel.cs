@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using NormeTra.UaBase;
+using TypeInfo = NormeTra.UaBase.TypeInfo;
 
 namespace NormeTra.UaServer
 {

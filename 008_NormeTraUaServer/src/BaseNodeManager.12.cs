@@ -471,7 +471,7 @@ namespace NormeTra.UaServer
             // The node reached through the browse handle takes priority. The handle's own UserData
             // is used only when there is no browse handle.
             Node target = (nodeHandle.BrowseHandle != null) ? nodeHandle.BrowseHandle.UserData as Node : nodeHandle.UserData as Node;
-            return HasAccess(context, target, accessMasks);
+            return HasAccess(context, target, (PermissionType)accessMasks);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace NormeTra.UaServer
         public virtual bool HasAccess(RequestContext context, HistoryDataHandle nodeHandle, UserAccessMask accessMasks)
         {
             Node target = nodeHandle.UserData as Node;
-            return HasAccess(context, target, accessMasks);
+            return HasAccess(context, target, (PermissionType)accessMasks);
         }
 
         /// <summary>
@@ -501,7 +501,7 @@ namespace NormeTra.UaServer
         public virtual bool HasAccess(RequestContext context, HistoryEventHandle nodeHandle, UserAccessMask accessMasks)
         {
             Node target = nodeHandle.UserData as Node;
-            return HasAccess(context, target, accessMasks);
+            return HasAccess(context, target, (PermissionType)accessMasks);
         }
 
         /// <summary>
@@ -676,7 +676,7 @@ namespace NormeTra.UaServer
         /// </summary>
         /// <param name="context">The context.</param>
         /// <param name="nodes">The nodes.</param>
-        private void AddReverseReferences(RequestContext context, List<Node> nodes)
+        private void AddReverseReferences(RequestContext context, IList<Node> nodes)
         {
             foreach (Node source in nodes)
             {

@@ -362,7 +362,7 @@ namespace NormeTra.UaServer
             }
 
             // check if variable allows history access
-            byte accessLevel = Server.InternalClient.ReadAttribute<byte>(context, variableId, Attributes.UserAccessLevel, NumericRange.Empty);
+            byte accessLevel = Server.InternalClient.ReadAttribute<byte>(context, variableId, Attributes.UserAccessLevel, (byte)0);
 
             // UserAccessLevel is read, so the rights are those of the requesting user. Each bit
             // enables its side separately: read set and write clear gives a handle with no update
@@ -430,7 +430,7 @@ namespace NormeTra.UaServer
             }
 
             // check if variable allows history access
-            byte eventNotifier = Server.InternalClient.ReadAttribute<byte>(context, notifierId, Attributes.EventNotifier, NumericRange.Empty);
+            byte eventNotifier = Server.InternalClient.ReadAttribute<byte>(context, notifierId, Attributes.EventNotifier, (byte)0);
 
             // The EventNotifier bits enable read and update separately, in the same way as the
             // access level bits for data history.

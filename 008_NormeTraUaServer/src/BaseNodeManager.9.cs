@@ -680,7 +680,7 @@ namespace NormeTra.UaServer
             NodeId referenceTypeId,
             bool isInverse,
             ExpandedNodeId targetNodeId,
-            bool addBiDirectional)
+            bool addBiDirectional = true)
         {
             if (TraceBase<TraceServerInternalModuleInfo>.IncludeProgramFlow)
             {

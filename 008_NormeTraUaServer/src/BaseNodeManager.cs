@@ -613,6 +613,13 @@ namespace NormeTra.UaServer
             return Write(context, nodeHandle, (string)null, new DataValue() { WrappedValue = valueToWrite });
         }
 
+        // SupportedMethods does not claim the four members below, so the internal client resolves the
+        // browse path itself; they do the same for callers holding a node handle.
+        public virtual T ReadValue<T>(RequestContext context, NodeAttributeHandle nodeHandle, QualifiedName componentName, T defaultValue) => Server.InternalClient.ReadValue<T>(context, nodeHandle.NodeId, componentName, defaultValue);
+        public virtual T ReadValue<T>(RequestContext context, NodeAttributeHandle nodeHandle, QualifiedName[] browsePath, T defaultValue) => Server.InternalClient.ReadValue<T>(context, nodeHandle.NodeId, browsePath, defaultValue);
+        public virtual StatusCode WriteValue(RequestContext context, NodeAttributeHandle nodeHandle, QualifiedName componentName, Variant valueToWrite) => Server.InternalClient.WriteValue(context, nodeHandle.NodeId, componentName, valueToWrite);
+        public virtual StatusCode WriteValue(RequestContext context, NodeAttributeHandle nodeHandle, QualifiedName[] browsePath, Variant valueToWrite) => Server.InternalClient.WriteValue(context, nodeHandle.NodeId, browsePath, valueToWrite);
+
         #endregion
 
         #region Protected Methods

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using NormeTra.UaBase;
+using Trace = NormeTra.UaBase.Trace;
 
 #endregion
 

@@ -263,15 +263,15 @@ namespace NormeTra.UaServer
                 var traceLevel = 0;
                 switch (settings.DefaultTraceLevel)
                 {
-                    case TraceLevel.Off: traceLevel = 0; break;
-                    case TraceLevel.Critical: traceLevel = 1; break;
+                    case TraceLevel.None: traceLevel = 0; break;
+                    case TraceLevel.Error: traceLevel = 1; break;
                     case TraceLevel.Warning: traceLevel = 2; break;
-                    case TraceLevel.Always: traceLevel = 3; break;
-                    case TraceLevel.Error: traceLevel = 4; break;
-                    case TraceLevel.Information: traceLevel = 5; break;
-                    case TraceLevel.Debug: traceLevel = 6; break;
-                    case TraceLevel.StatusCodeValue: traceLevel = 7; break;
-                    case TraceLevel.More: traceLevel = 8; break;
+                    case TraceLevel.System: traceLevel = 3; break;
+                    case TraceLevel.Info: traceLevel = 4; break;
+                    case TraceLevel.InterfaceCall: traceLevel = 5; break;
+                    case TraceLevel.Constructor: traceLevel = 6; break;
+                    case TraceLevel.ProgramFlow: traceLevel = 7; break;
+                    case TraceLevel.Data: traceLevel = 8; break;
                 }
 
                 UpdateVariable(context, new NodeId("Server.Trace.DefaultTraceLevel", ServerNamespaceIndex), traceLevel);
@@ -365,7 +365,7 @@ namespace NormeTra.UaServer
             }
 
             return node.Permissions.HasAccess(
-                accessMasks,
+                (PermissionType)accessMasks,
                 new List<uint>() { context.Session.SessionScopeId },
                 context.SecurityMode);
         }

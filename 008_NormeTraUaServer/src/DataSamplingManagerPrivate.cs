@@ -166,7 +166,7 @@ namespace NormeTra.UaServer
 
             TransactionHandle transaction = null;
 
-            StatusCode error = group.Id.IOManager.BeginDataTransaction(context, numberOfItems, 0, TimestampsToReturn.Both, TransactionType.Read, OnReadCompleteEventHandler, group, out transaction);
+            StatusCode error = group.Id.IOManager.BeginDataTransaction(context, numberOfItems, 0, TimestampsToReturn.Both, TransactionType.Read, (ReadCompleteEventHandler)OnReadCompleteEventHandler, group, out transaction);
 
             // When the transaction cannot start, every enabled item receives a DataValue carrying
             // the error status.

@@ -838,7 +838,7 @@ namespace NormeTra.UaServer
         /// <summary>
         /// Links a model to a node.
         /// </summary>
-        public ModelHandle LinkModelToNode(NodeId rootId, object instance, object syncLock, IModelMapper mapper, double minimumSamplingInterval)
+        public ModelHandle LinkModelToNode(NodeId rootId, object instance, object syncLock = null, IModelMapper mapper = null, double minimumSamplingInterval = 0)
 		{
 			if (TraceBase<TraceServerInternalModuleInfo>.IncludeProgramFlow) TraceBase<TraceServerInternalModuleInfo>.ProgramFlow("=> RootNodeManager.RegisterObject(NodeId={0})", rootId);
 
@@ -1051,6 +1051,21 @@ namespace NormeTra.UaServer
 		#region IEventManager Members
 
 		#region Public Methods
+
+		// The root owns no notifiers: the operations routed below are queued in this transaction by
+		// the node manager that owns them (one manager per transaction), which also finishes it.
+		public StatusCode BeginEventTransaction(RequestContext context, uint totalItemCountHint, TransactionType transactionType, Delegate callback, object callbackData, out TransactionHandle handle)
+		{
+			handle = new EventTransactionHandle(context, transactionType, callback, callbackData);
+			return StatusCodes.Good;
+		}
+
+		public void FinishEventTransaction(TransactionHandle transaction)
+		{
+			EventTransactionHandle handle = transaction as EventTransactionHandle;
+			IEventManager owner = (handle == null || !handle.HasItems) ? null : (handle.NotifierHandles.Count > 0) ? handle.NotifierHandles[0].EventManager : handle.ItemHandles[0].EventManager;
+			if (owner != null && owner != this) owner.FinishEventTransaction(transaction);
+		}
 
 		/// <summary>
 		/// Starts the event monitoring.

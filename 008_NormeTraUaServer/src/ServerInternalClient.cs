@@ -508,7 +508,7 @@ namespace NormeTra.UaServer
             RequestContext context,
             NodeId nodeId,
             uint attributeId,
-            T defaultValue)
+            T defaultValue = default(T))
         {
             NodeAttributeHandle nodeHandle = null;
 
@@ -562,7 +562,7 @@ namespace NormeTra.UaServer
             RequestContext context,
             NodeId nodeId,
             QualifiedName componentName,
-            T defaultValue)
+            T defaultValue = default(T))
         {
             if (NodeId.IsNull(nodeId) || componentName == null)
             {
@@ -1041,7 +1041,7 @@ namespace NormeTra.UaServer
                     operationHandle,
                     cp,
                     false,
-                    OnBrowseComplete,
+                    (BrowseCompletedEventHandler)OnBrowseComplete,
                     requestData);
 
                 if (StatusCode.IsBad(error))
@@ -1215,7 +1215,7 @@ namespace NormeTra.UaServer
                     operationHandle,
                     continuationPoint,
                     releaseContinuationPoint,
-                    OnBrowseNextComplete,
+                    (BrowseCompletedEventHandler)OnBrowseNextComplete,
                     requestData);
 
                 if (StatusCode.IsBad(error))
@@ -1377,7 +1377,7 @@ namespace NormeTra.UaServer
                     operationHandle,
                     relativePath,
                     index,
-                    OnTranslateComplete,
+                    (TranslateCompletedEventHandler)OnTranslateComplete,
                     requestData);
 
                 if (StatusCode.IsBad(error))
@@ -1548,7 +1548,7 @@ namespace NormeTra.UaServer
                             0,
                             timestampsToReturn,
                             TransactionType.Read,
-                            OnReadComplete,
+                            (ReadCompleteEventHandler)OnReadComplete,
                             requestData,
                             out transaction);
 
@@ -1730,7 +1730,7 @@ namespace NormeTra.UaServer
                             0,
                             TimestampsToReturn.Both,
                             TransactionType.Write,
-                            OnWriteComplete,
+                            (WriteCompleteEventHandler)OnWriteComplete,
                             requestData,
                             out transaction);
 
@@ -2148,7 +2148,7 @@ namespace NormeTra.UaServer
                             0,
                             TimestampsToReturn.Both,
                             TransactionType.CreateMonitoredItems,
-                            OnCreateDataMonitoredItemsComplete,
+                            (StartDataMonitoringCompleteEventHandler)OnCreateDataMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -2508,7 +2508,7 @@ namespace NormeTra.UaServer
                             0,
                             TimestampsToReturn.Both,
                             TransactionType.ModifyMonitoredItems,
-                            OnModifyDataMonitoredItemsComplete,
+                            (ModifyDataMonitoringCompleteEventHandler)OnModifyDataMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -2708,7 +2708,7 @@ namespace NormeTra.UaServer
                             0,
                             TimestampsToReturn.Neither,
                             TransactionType.DeleteMonitoredItems,
-                            OnDeleteDataMonitoredItemsComplete,
+                            (StopMonitoringCompleteEventHandler)OnDeleteDataMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -2961,7 +2961,7 @@ namespace NormeTra.UaServer
                             context,
                             (uint)itemsToCreate.Count,
                             TransactionType.CreateMonitoredItems,
-                            OnCreateEventMonitoredItemsComplete,
+                            (StartEventMonitoringCompleteEventHandler)OnCreateEventMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -3279,7 +3279,7 @@ namespace NormeTra.UaServer
                             context,
                             (uint)itemsToModify.Count,
                             TransactionType.ModifyMonitoredItems,
-                            OnModifyEventMonitoredItemsComplete,
+                            (ModifyEventMonitoringCompleteEventHandler)OnModifyEventMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -3465,7 +3465,7 @@ namespace NormeTra.UaServer
                             context,
                             (uint)itemsToDelete.Count,
                             TransactionType.DeleteMonitoredItems,
-                            OnDeleteEventMonitoredItemsComplete,
+                            (StopMonitoringCompleteEventHandler)OnDeleteEventMonitoredItemsComplete,
                             requestData,
                             out transaction);
 
@@ -3653,7 +3653,7 @@ namespace NormeTra.UaServer
                             0,
                             TimestampsToReturn.Neither,
                             TransactionType.SetMonitoringMode,
-                            OnSetMonitoringModeComplete,
+                            (SetMonitoringModeCompleteEventHandler)OnSetMonitoringModeComplete,
                             requestData,
                             out transaction);
 

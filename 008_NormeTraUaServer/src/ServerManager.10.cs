@@ -133,7 +133,7 @@ namespace NormeTra.UaServer
                                 0,
                                 TimestampsToReturn.Neither,
                                 TransactionType.SetMonitoringMode,
-                                OnSetMonitoringModeComplete,
+                                (SetMonitoringModeCompleteEventHandler)OnSetMonitoringModeComplete,
                                 data,
                                 out transaction);
 
@@ -174,7 +174,7 @@ namespace NormeTra.UaServer
                                 context,
                                 (uint)request.MonitoredItemIds.Count,
                                 TransactionType.SetMonitoringMode,
-                                OnSetMonitoringModeComplete,
+                                (SetMonitoringModeCompleteEventHandler)OnSetMonitoringModeComplete,
                                 data,
                                 out transaction);
 
@@ -531,7 +531,7 @@ namespace NormeTra.UaServer
                                 0,
                                 TimestampsToReturn.Neither,
                                 TransactionType.DeleteMonitoredItems,
-                                OnDeleteMonitoredItemsComplete,
+                                (StopMonitoringCompleteEventHandler)OnDeleteMonitoredItemsComplete,
                                 data,
                                 out transaction);
 
@@ -571,7 +571,7 @@ namespace NormeTra.UaServer
                                 context,
                                 (uint)request.MonitoredItemIds.Count,
                                 TransactionType.DeleteMonitoredItems,
-                                OnDeleteMonitoredItemsComplete,
+                                (StopMonitoringCompleteEventHandler)OnDeleteMonitoredItemsComplete,
                                 data,
                                 out transaction);
 

@@ -7,6 +7,7 @@ using System.Threading;
 using NormeTra.UaBase;
 using NormeTra.UaServer;
 using NormeTra.UaServer.Model;
+using ObjectIds = NormeTra.UaBase.ObjectIds;
 
 #endregion
 

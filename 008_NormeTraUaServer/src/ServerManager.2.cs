@@ -5,6 +5,7 @@ using System.Collections.Generic;
 
 using NormeTra.UaBase;
 using NormeTra.UaServer.Model;
+using ObjectIds = NormeTra.UaBase.ObjectIds; using DataTypeIds = NormeTra.UaBase.DataTypeIds; using DataTypes = NormeTra.UaBase.DataTypes;
 
 #endregion
 

@@ -14,43 +14,6 @@ namespace NormeTra.UaServer
 	/// </summary>
 	public partial class ServerManager : SessionServerBase, IServerMethods, IServerConfigurationMethods, ITraceObjectMethods
 	{
-		#region Public Properties
-		/// <summary>
-		/// Gets the subscriptions manager for the server.
-		/// </summary>
-		/// <remarks>
-		/// Invokes user-implemented methods on the associated <see cref="NormeTra.UaServer.SubscriptionManager"/>.
-		///<br/>An instance of the <see cref="NormeTra.UaServer.SubscriptionManager"/> class.
-		///</remarks>
-		public SubscriptionManager SubscriptionManager { get; }
-
-		/// <summary>
-		/// Gets the session manager for the server.
-		/// </summary>
-		/// <remarks>
-		/// Invokes user-implemented methods on the associated <see cref="NormeTra.UaServer.SessionManager"/>.
-		///<br/>An instance of the <see cref="NormeTra.UaServer.SessionManager"/> class.
-		///</remarks>
-		public SessionManager SessionManager { get; }
-
-		/// <summary>
-		/// Gets the resource manager for the server.
-		/// </summary>
-		/// <remarks>
-		/// Invokes user-implemented methods on the associated <see cref="NormeTra.UaServer.ResourceManager"/>.
-		///<br/>An instance of the <see cref="NormeTra.UaServer.ResourceManager"/> class.
-		///</remarks>
-		public ResourceManager ResourceManager { get; }
-
-		/// <summary>
-		/// Gets the root node manager for the server.
-		/// </summary>
-		/// <remarks>
-		/// Invokes user-implemented methods on the associated <see cref="NormeTra.UaServer.RootNodeManager"/>.
-		///<br/>An instance of the <see cref="NormeTra.UaServer.RootNodeManager"/> class.
-		///</remarks>
-		public RootNodeManager RootNodeManager { get; }
-		#endregion
 
         #region Service Methods	
         /// <summary>
@@ -1062,7 +1025,7 @@ namespace NormeTra.UaServer
 					    continuationPoint.MaxReferencesPerNode = request.RequestedMaxReferencesPerNode;
 
 					    // dispatch to node the manager
-					    result = continuationPoint.NodeManager.BeginBrowse(context, operation, continuationPoint, false, OnBrowseComplete, entry);
+					    result = continuationPoint.NodeManager.BeginBrowse(context, operation, continuationPoint, false, (BrowseCompletedEventHandler)OnBrowseComplete, entry);
 
 					    // check for error.
 					    if (StatusCode.IsBad(result))

@@ -197,7 +197,7 @@ namespace NormeTra.UaServer
                             operationHandle,
                             continuationPoint,
                             request.ReleaseContinuationPoints,
-                            OnBrowseNextComplete,
+                            (BrowseCompletedEventHandler)OnBrowseNextComplete,
                             data);
 
                         if (StatusCode.IsBad(error))
@@ -507,7 +507,7 @@ namespace NormeTra.UaServer
                             handle,
                             request.BrowsePaths[handle.Index].RelativePath,
                             0,
-                            OnTranslateComplete,
+                            (TranslateCompletedEventHandler)OnTranslateComplete,
                             data);
 
                         if (StatusCode.IsBad(error))

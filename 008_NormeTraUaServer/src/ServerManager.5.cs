@@ -268,7 +268,7 @@ namespace NormeTra.UaServer
             {
                 // Every pending request in this session with the matching handle is taken out and
                 // handled below.
-                RequestContext[] cancelledRequests = context.Session.CancelRequests(requestHandle);
+                RequestContext[] cancelledRequests = context.Session.CancelRequests(requestHandle).ToArray();
 
                 for (int ii = 0; ii < cancelledRequests.Length; ii++)
                 {
@@ -397,7 +397,7 @@ namespace NormeTra.UaServer
 
                     if (!transactions.TryGetValue(nodeHandle.IOManager, out transaction))
                     {
-                        error = nodeHandle.IOManager.BeginDataTransaction(context, (uint)request.NodesToRead.Count, request.MaxAge, request.TimestampsToReturn, TransactionType.Read, OnReadComplete, data, out transaction);
+                        error = nodeHandle.IOManager.BeginDataTransaction(context, (uint)request.NodesToRead.Count, request.MaxAge, request.TimestampsToReturn, TransactionType.Read, (ReadCompleteEventHandler)OnReadComplete, data, out transaction);
 
                         if (StatusCode.IsBad(error))
                         {

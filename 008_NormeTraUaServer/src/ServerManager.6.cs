@@ -625,7 +625,7 @@ namespace NormeTra.UaServer
                 }
 
                 // prepare the diagnostics which were requested.
-                if (hasError && (data.Context.DiagnosticsMasks & (uint)DiagnosticsMasks.OperationAll) != 0)
+                if (hasError && (data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0)
                 {
                     // setup a default set of diagnostic infos.
                     data.DiagnosticInfos = new DiagnosticInfoCollection();

@@ -85,7 +85,7 @@ namespace NormeTra.UaServer
                             context,
                             (uint)request.HistoryUpdateDetails.Count,
                             transactionType,
-                            OnHistoryUpdateDataComplete,
+                            (HistoryUpdateDataCompleteEventHandler)OnHistoryUpdateDataComplete,
                             requestData,
                             out transactionHandle);
 
@@ -243,7 +243,7 @@ namespace NormeTra.UaServer
                             context,
                             (uint)request.HistoryUpdateDetails.Count,
                             transactionType,
-                            OnHistoryUpdateEventComplete,
+                            (HistoryUpdateEventCompleteEventHandler)OnHistoryUpdateEventComplete,
                             requestData,
                             out transactionHandle);
 

@@ -380,7 +380,7 @@ namespace NormeTra.UaServer
 								0,
 								request.TimestampsToReturn,
 								TransactionType.CreateMonitoredItems,
-								OnCreateDataMonitoredItemComplete,
+								(StartDataMonitoringCompleteEventHandler)OnCreateDataMonitoredItemComplete,
 								data,
 								out transaction);
 
@@ -441,7 +441,7 @@ namespace NormeTra.UaServer
 								context,
 								(uint)request.ItemsToCreate.Count,
 								TransactionType.CreateMonitoredItems,
-								OnCreateEventMonitoredItemComplete,
+								(StartEventMonitoringCompleteEventHandler)OnCreateEventMonitoredItemComplete,
 								data,
 								out transaction);
 

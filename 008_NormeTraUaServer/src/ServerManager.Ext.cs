@@ -109,7 +109,7 @@ namespace NormeTra.UaServer
                     {
                         // The cast is sound because Count was checked above to be at least 1 and
                         // no more than MaxNodesPerWrite.
-                        error = handle.IOManager.BeginDataTransaction(context, (uint)request.NodesToWrite.Count, 0, TimestampsToReturn.Neither, TransactionType.Write, OnWriteComplete, data, out transaction);
+                        error = handle.IOManager.BeginDataTransaction(context, (uint)request.NodesToWrite.Count, 0, TimestampsToReturn.Neither, TransactionType.Write, (WriteCompleteEventHandler)OnWriteComplete, data, out transaction);
 
                         if (StatusCode.IsBad(error))
                         {

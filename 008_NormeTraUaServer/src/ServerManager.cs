@@ -5,6 +5,7 @@ using System.Threading;
 using NormeTra.UaBase;
 using NormeTra.UaSchema;
 using NormeTra.UaServer.Model;
+using ObjectIds = NormeTra.UaBase.ObjectIds; using VariableIds = NormeTra.UaBase.VariableIds; using NodeAccessInfo = NormeTra.UaBase.NodeAccessInfo;
 #line 1 "ServerManager.common.cs"
 namespace NormeTra.UaServer
 {

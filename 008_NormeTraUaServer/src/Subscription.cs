@@ -373,7 +373,7 @@ namespace NormeTra.UaServer
                         continue;
                     }
 
-                    if (handle.ItemType == MonitoredItemType.DataChange)
+                    if (handle.ItemType == MonitoredItemType.Data)
                     {
                         TransactionHandle transaction = null;
 
@@ -385,7 +385,7 @@ namespace NormeTra.UaServer
                                 0,
                                 TimestampsToReturn.Neither,
                                 TransactionType.DeleteMonitoredItems,
-                                OnDeleteMonitoredItemsComplete,
+                                (StopMonitoringCompleteEventHandler)OnDeleteMonitoredItemsComplete,
                                 null,
                                 out transaction)))
                             {
@@ -411,7 +411,7 @@ namespace NormeTra.UaServer
                                 context,
                                 (uint)monitoredItems.Count,
                                 TransactionType.DeleteMonitoredItems,
-                                OnDeleteMonitoredItemsComplete,
+                                (StopMonitoringCompleteEventHandler)OnDeleteMonitoredItemsComplete,
                                 null,
                                 out transaction)))
                             {
@@ -1849,7 +1849,7 @@ namespace NormeTra.UaServer
                 itemHandle.UserData = current.Value.SetMonitoringMode(monitoringMode);
 
                 StatusCode error;
-                if (itemHandle.ItemType == MonitoredItemType.DataChange)
+                if (itemHandle.ItemType == MonitoredItemType.Data)
                 {
                     MonitoringParameters parameters = current.Value.GetMonitoringParameters();
                     error = itemHandle.IOManager.BeginSetDataMonitoringMode(itemHandle, monitoringMode, parameters);
