@@ -205,6 +205,8 @@ namespace NormeTra.UaBase
         /// </summary>
         public void ScheduleIncomingRequest(IEndpointIncomingRequest request)
         {
+            // The pool thread serves the request for the secure channel it came through.
+            SecureChannelContext channel = SecureChannelContext.Current;
             RunInThreadPool(delegate(object state, StatusCode error)
             {
                 if (StatusCode.IsBad(error))
@@ -213,6 +215,7 @@ namespace NormeTra.UaBase
                     return;
                 }
 
+                SecureChannelContext.Current = channel;
                 DispatchRequest(request);
             }, request);
         }

@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using NormeTra.UaBase;
+using NormeTra.UaSchema;
+using NormeTra.UaServer;
+using Xunit;
+
+namespace NorsaVex.OPCServer.Tests
+{
+    /// <summary>
+    /// One 008 ServerManager, started by an ApplicationInstance of the stand-in as 007 starts it, shared by the class.
+    /// </summary>
+    public sealed class UaServerFixture : IDisposable
+    {
+        private readonly string directory;
+        private readonly Thread serverThread;
+
+        public UaServerFixture()
+        {
+            directory = Path.Combine(Path.GetTempPath(), "UaServerTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            var traceFile = Path.Combine(directory, "trace.log");
+
+            var settings = new SecuredApplication
+            {
+                ApplicationName = "UaServerTests",
+                ApplicationUri = "urn:localhost:UaServerTests",
+                ApplicationType = ApplicationType.Server,
+                ProductName = "UaServerTests",
+                BaseAddresses = new ListOfBaseAddresses { "opc.tcp://127.0.0.1:48401" }
+            };
+            settings.Set(new TraceSettings { MasterTraceEnabled = true, DefaultTraceLevel = TraceLevel.Warning, TraceFile = traceFile });
+            // The smallest session timeout the server allows, so a session can time out within the test.
+            settings.Set(new SessionSettings { MinSessionTimeout = 1000 });
+
+            Application = new ApplicationInstance();
+            Application.SetApplicationSettings(settings);
+            Server = new ServerManager();
+
+            // Start blocks until the server stops when the process is not interactive (always under Mono).
+            var started = new ManualResetEvent(false);
+            serverThread = new Thread(() => Application.Start(Server, state => started.Set(), null)) { IsBackground = true };
+            serverThread.Start();
+            Assert.True(started.WaitOne(30000), "server did not start");
+
+            using (var reader = new StreamReader(new FileStream(traceFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                StartTrace = reader.ReadToEnd();
+            }
+
+            WrittenValueId = new NodeId("UaServerTests.Written", 1);
+            Server.CoreNodeManager.CreateVariable(Server.DefaultRequestContext, new CreateVariableSettings
+            {
+                ParentNodeId = ObjectIds.ObjectsFolder,
+                ReferenceTypeId = ReferenceTypeIds.Organizes,
+                RequestedNodeId = WrittenValueId,
+                BrowseName = new QualifiedName("Written", 1),
+                AccessLevel = AccessLevels.CurrentRead | AccessLevels.CurrentWrite,
+                DataType = DataTypeIds.Double,
+                ValueRank = ValueRanks.Scalar,
+                TypeDefinitionId = VariableTypeIds.BaseDataVariableType,
+                Value = 1.0
+            });
+        }
+
+        public ApplicationInstance Application { get; }
+        public ServerManager Server { get; }
+
+        /// <summary>
+        /// A writable Double variable the tests monitor.
+        /// </summary>
+        public NodeId WrittenValueId { get; }
+
+        /// <summary>
+        /// The trace written by the start sequence.
+        /// </summary>
+        public string StartTrace { get; }
+
+        /// <summary>
+        /// Requests of this thread come through the server's first endpoint.
+        /// </summary>
+        public void UseEndpoint()
+        {
+            SecureChannelContext.Current = new SecureChannelContext("1", Application.Endpoints[0], MessageEncoding.Binary);
+        }
+
+        public NodeId CreateSession(string sessionName, double requestedTimeout, out NodeId authenticationToken)
+        {
+            UseEndpoint();
+            NodeId sessionId;
+            double revisedTimeout;
+            byte[] serverNonce, serverCertificate;
+            EndpointDescriptionCollection endpoints;
+            SignedSoftwareCertificateCollection softwareCertificates;
+            SignatureData signature;
+            uint maxRequestSize;
+            var header = Server.CreateSession(new RequestHeader(), new ApplicationDescription { ApplicationUri = "urn:localhost:UaServerTests:Client" }, null,
+                Application.Endpoints[0].EndpointUrl, sessionName, new byte[32], null, requestedTimeout, 0,
+                out sessionId, out authenticationToken, out revisedTimeout, out serverNonce, out serverCertificate, out endpoints, out softwareCertificates, out signature, out maxRequestSize);
+            Assert.True(StatusCode.IsGood(header.ServiceResult));
+            return sessionId;
+        }
+
+        public StatusCode ActivateSession(NodeId authenticationToken)
+        {
+            byte[] serverNonce;
+            StatusCodeCollection results;
+            DiagnosticInfoCollection diagnosticInfos;
+            return Server.ActivateSession(new RequestHeader { AuthenticationToken = authenticationToken }, new SignatureData(), new SignedSoftwareCertificateCollection(),
+                new StringCollection { "en" }, null, null, out serverNonce, out results, out diagnosticInfos).ServiceResult;
+        }
+
+        /// <summary>
+        /// Schedules the request (through the endpoint, as a transport would) and waits for its response.
+        /// </summary>
+        public T Send<T>(IServiceRequest request) where T : class, IServiceResponse
+        {
+            UseEndpoint();
+            var incoming = new IncomingRequest(request);
+            Server.ScheduleIncomingRequest(incoming);
+            Assert.True(incoming.Done.WaitOne(10000), "request not completed");
+            Assert.True(StatusCode.IsGood(incoming.Error), "request failed: " + incoming.Error);
+            return (T)incoming.Response;
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            serverThread.Join(10000);
+            // The trace is process-wide: close its file before removing it.
+            TraceBase.ApplyGlobalSettings(new TraceSettings(), false);
+            Directory.Delete(directory, true);
+        }
+
+        private sealed class IncomingRequest : IEndpointIncomingRequest
+        {
+            public IncomingRequest(IServiceRequest request)
+            {
+                Request = request;
+            }
+
+            public IServiceRequest Request { get; }
+            public IServiceResponse Response { get; set; }
+            public StatusCode Error { get; private set; }
+            public ManualResetEvent Done { get; } = new ManualResetEvent(false);
+
+            public void CallSynchronously()
+            {
+                Error = StatusCodes.BadNotSupported;
+                Done.Set();
+            }
+
+            public void OperationCompleted(IServiceResponse response, StatusCode error)
+            {
+                Response = response;
+                Error = error;
+                Done.Set();
+            }
+        }
+    }
+
+    public class UaServerTests : IClassFixture<UaServerFixture>
+    {
+        private readonly UaServerFixture fixture;
+        private readonly ServerManager server;
+
+        public UaServerTests(UaServerFixture fixture)
+        {
+            this.fixture = fixture;
+            server = fixture.Server;
+        }
+
+        [Fact]
+        public void ServerStartsRunningAsEvaluation()
+        {
+            var context = server.DefaultRequestContext;
+
+            Assert.True(server.IsRunning);
+            Assert.Contains(" started.", fixture.StartTrace);
+            Assert.DoesNotContain("] Error ", fixture.StartTrace);
+            // i=2259: Server/ServerStatus/State.
+            var state = server.InternalClient.ReadAttribute<object>(context, new NodeId(2259u, 0), Attributes.Value, null);
+            Assert.Equal(ServerState.Running, (ServerState)Convert.ToInt32(state));
+            Assert.Equal("None", server.InternalClient.ReadValue<string>(context, ObjectIds.Server_VendorServerInfo, new QualifiedName("SdkLicenseOwner", 1), null));
+            Assert.Equal("Evaluation - Expires After 1 Hour", server.InternalClient.ReadValue<string>(context, ObjectIds.Server_VendorServerInfo, new QualifiedName("SdkLicenseStatus", 1), null));
+        }
+
+        [Fact]
+        public void ServerObjectIsBrowsedAndRead()
+        {
+            var context = server.DefaultRequestContext;
+
+            var references = server.InternalClient.Browse(context, null, new BrowseDescription
+            {
+                NodeId = ObjectIds.Server,
+                BrowseDirection = BrowseDirection.Forward,
+                ReferenceTypeId = ReferenceTypeIds.HierarchicalReferences,
+                IncludeSubtypes = true,
+                // every field of the references.
+                ResultMask = 63
+            });
+            var values = server.InternalClient.Read(context, TimestampsToReturn.Neither, new List<ReadValueId>
+            {
+                new ReadValueId { NodeId = ObjectIds.Server, AttributeId = Attributes.BrowseName },
+                new ReadValueId { NodeId = ObjectIds.Server, AttributeId = Attributes.NodeClass },
+                // i=2255: Server/NamespaceArray.
+                new ReadValueId { NodeId = new NodeId(2255u, 0), AttributeId = Attributes.Value }
+            });
+
+            var names = references.Select(r => r.BrowseName.Name).ToList();
+            Assert.Contains("ServerStatus", names);
+            Assert.Contains("VendorServerInfo", names);
+            Assert.Contains("Trace", names);
+            Assert.Equal(new QualifiedName("Server"), values[0].Value);
+            Assert.Equal((int)NodeClass.Object, Convert.ToInt32(values[1].Value));
+            Assert.Contains("urn:localhost:UaServerTests", (string[])values[2].Value);
+        }
+
+        [Fact]
+        public void SessionIsCreatedActivatedAndClosedWithItsEvents()
+        {
+            var events = new List<string>();
+            var closing = new ManualResetEvent(false);
+            SessionEventHandler handler = (session, reason) =>
+            {
+                // Sessions of other tests may close meanwhile.
+                if (session.SessionName != "Events") return;
+                lock (events) events.Add(reason + " " + session.Id);
+                if (reason == SessionEventReason.Closing) closing.Set();
+            };
+            server.SessionManager.SessionCreated += handler;
+            server.SessionManager.SessionActivated += handler;
+            server.SessionManager.SessionClosing += handler;
+            try
+            {
+                NodeId token;
+                var sessionId = fixture.CreateSession("Events", 60000, out token);
+                var activated = fixture.ActivateSession(token);
+                var closed = server.CloseSession(new RequestHeader { AuthenticationToken = token }, true).ServiceResult;
+
+                Assert.True(StatusCode.IsGood(activated));
+                Assert.True(StatusCode.IsGood(closed));
+                // The session closes on a thread of the server's pool after the response.
+                Assert.True(closing.WaitOne(5000));
+                Assert.Equal(new[] { "Created " + sessionId, "Activated " + sessionId, "Closing " + sessionId }, events);
+                var refused = Assert.Throws<StatusException>(() => fixture.ActivateSession(new NodeId(Guid.NewGuid(), 0)));
+                Assert.Equal(StatusCodes.BadSessionIdInvalid, refused.StatusCode.Code);
+            }
+            finally
+            {
+                server.SessionManager.SessionCreated -= handler;
+                server.SessionManager.SessionActivated -= handler;
+                server.SessionManager.SessionClosing -= handler;
+            }
+        }
+
+        [Fact]
+        public void SubscriptionIsCreatedAndAMonitoredItemDeliversAWrittenValue()
+        {
+            var context = server.DefaultRequestContext;
+            NodeId token;
+            fixture.CreateSession("Subscription", 60000, out token);
+            fixture.ActivateSession(token);
+            var changes = new List<object>();
+            var delivered = new ManualResetEvent(false);
+            uint subscriptionId, revisedLifetimeCount, revisedMaxKeepAliveCount;
+            double revisedPublishingInterval;
+
+            var created = server.CreateSubscription(new RequestHeader { AuthenticationToken = token }, 100, 100, 10, 0, true, 0,
+                out subscriptionId, out revisedPublishingInterval, out revisedLifetimeCount, out revisedMaxKeepAliveCount).ServiceResult;
+            var results = server.InternalClient.CreateDataMonitoredItems(context, new List<InternalClientFullDataMonitoredItem>
+            {
+                new InternalClientFullDataMonitoredItem
+                {
+                    NodeId = fixture.WrittenValueId,
+                    AttributeId = Attributes.Value,
+                    QueueSize = 10,
+                    Callback = (ctx, handle, change, data) =>
+                    {
+                        lock (changes) changes.Add(change.Value.Value);
+                        if (Equals(change.Value.Value, 42.5)) delivered.Set();
+                    }
+                }
+            });
+            var written = server.InternalClient.WriteAttribute(context, fixture.WrittenValueId, Attributes.Value, 42.5);
+
+            Assert.True(StatusCode.IsGood(created));
+            Assert.NotEqual(0u, subscriptionId);
+            Assert.Equal(100, revisedPublishingInterval);
+            Assert.True(StatusCode.IsGood(results[0].StatusCode));
+            Assert.True(StatusCode.IsGood(written));
+            Assert.True(delivered.WaitOne(5000), "no change delivered: " + string.Join(",", changes));
+            server.InternalClient.DeleteDataMonitoredItems(context, new List<uint> { results[0].MonitoredItemId });
+            server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+        }
+
+        [Fact]
+        public void SessionThatTimesOutIsClosedAndItsTokenRefused()
+        {
+            var closing = new ManualResetEvent(false);
+            SessionEventHandler handler = (session, reason) =>
+            {
+                if (session.SessionName == "Timeout") closing.Set();
+            };
+            server.SessionManager.SessionClosing += handler;
+            try
+            {
+                NodeId token;
+                fixture.CreateSession("Timeout", 1000, out token);
+                fixture.ActivateSession(token);
+
+                // The timeouts are checked every second.
+                Assert.True(closing.WaitOne(5000), "timed-out session not closed");
+                uint subscriptionId, revisedLifetimeCount, revisedMaxKeepAliveCount;
+                double revisedPublishingInterval;
+                var refused = Assert.Throws<StatusException>(() => server.CreateSubscription(new RequestHeader { AuthenticationToken = token }, 100, 100, 10, 0, true, 0,
+                    out subscriptionId, out revisedPublishingInterval, out revisedLifetimeCount, out revisedMaxKeepAliveCount));
+                Assert.Equal(StatusCodes.BadSessionIdInvalid, refused.StatusCode.Code);
+            }
+            finally
+            {
+                server.SessionManager.SessionClosing -= handler;
+            }
+        }
+
+        [Fact]
+        public void PublishedMessagesAreRepublishedUntilAcknowledged()
+        {
+            NodeId token;
+            fixture.CreateSession("Publish", 60000, out token);
+            fixture.ActivateSession(token);
+            uint subscriptionId, revisedLifetimeCount, revisedMaxKeepAliveCount;
+            double revisedPublishingInterval;
+            server.CreateSubscription(new RequestHeader { AuthenticationToken = token }, 100, 100, 10, 0, true, 0,
+                out subscriptionId, out revisedPublishingInterval, out revisedLifetimeCount, out revisedMaxKeepAliveCount);
+            var items = fixture.Send<CreateMonitoredItemsResponse>(new CreateMonitoredItemsRequest
+            {
+                RequestHeader = new RequestHeader { AuthenticationToken = token },
+                SubscriptionId = subscriptionId,
+                TimestampsToReturn = TimestampsToReturn.Both,
+                ItemsToCreate = new List<MonitoredItemCreateRequest>
+                {
+                    new MonitoredItemCreateRequest
+                    {
+                        ItemToMonitor = new ReadValueId { NodeId = fixture.WrittenValueId, AttributeId = Attributes.Value },
+                        MonitoringMode = MonitoringMode.Reporting,
+                        RequestedParameters = new MonitoringParameters { ClientHandle = 7, SamplingInterval = 100, QueueSize = 5, DiscardOldest = true }
+                    }
+                }
+            });
+            Assert.True(StatusCode.IsGood(items.Results[0].StatusCode));
+
+            var first = Publish(token);
+            NotificationMessage republished, notAvailable;
+            server.Republish(new RequestHeader { AuthenticationToken = token }, subscriptionId, first.NotificationMessage.SequenceNumber, out republished);
+            server.InternalClient.WriteAttribute(server.DefaultRequestContext, fixture.WrittenValueId, Attributes.Value, -3.25);
+            var second = Publish(token, new SubscriptionAcknowledgement { SubscriptionId = subscriptionId, SequenceNumber = first.NotificationMessage.SequenceNumber });
+            var afterAcknowledge = server.Republish(new RequestHeader { AuthenticationToken = token }, subscriptionId, first.NotificationMessage.SequenceNumber, out notAvailable).ServiceResult;
+
+            Assert.Equal(subscriptionId, first.SubscriptionId);
+            Assert.Contains(first.NotificationMessage.SequenceNumber, first.AvailableSequenceNumbers);
+            Assert.Same(first.NotificationMessage, republished);
+            Assert.True(StatusCode.IsGood(second.Results[0]));
+            Assert.Equal(first.NotificationMessage.SequenceNumber + 1, second.NotificationMessage.SequenceNumber);
+            var change = ((DataChangeNotification)second.NotificationMessage.NotificationData[0].Body).MonitoredItems.Single();
+            Assert.Equal(7u, change.ClientHandle);
+            Assert.Equal(-3.25, change.Value.Value);
+            Assert.DoesNotContain(first.NotificationMessage.SequenceNumber, second.AvailableSequenceNumbers);
+            Assert.Equal(StatusCodes.BadMessageNotAvailable, afterAcknowledge.Code);
+            server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+        }
+
+        private PublishResponse Publish(NodeId token, params SubscriptionAcknowledgement[] acknowledgements)
+        {
+            return fixture.Send<PublishResponse>(new PublishRequest
+            {
+                RequestHeader = new RequestHeader { AuthenticationToken = token },
+                SubscriptionAcknowledgements = acknowledgements.ToList()
+            });
+        }
+    }
+}
