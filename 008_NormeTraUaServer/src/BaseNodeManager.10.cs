@@ -287,7 +287,7 @@ namespace NormeTra.UaServer
                 source.ValueRank = attributes.ValueRank;
 
                 // check whether array dimensions are correct for the new value rank
-                if (UaBase.TypeUtils.ValidateArrayDimensions(source.ValueRank, source.ArrayDimensions))
+                if (!UaBase.TypeUtils.ValidateArrayDimensions(source.ValueRank, source.ArrayDimensions))
                 {
                     // no: ignore the array dimensions of the type node
                     source.ArrayDimensions = null;
