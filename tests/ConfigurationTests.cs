@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using NorsaVex.OPCServer.OPCServerConfiguration;
@@ -11,31 +10,14 @@ using Xunit;
 namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
-    /// The settings of 003 in the registry (emulated in files by Mono). The fixture points
-    /// MONO_REGISTRY_PATH at a fresh temporary folder before the class touches the registry;
-    /// Mono reads that variable once per process, so each test also starts from deleted settings.
+    /// The settings of 003 in the registry (emulated in files by Mono, in the folder the test command gives in
+    /// MONO_REGISTRY_PATH): each test starts from deleted settings.
     /// </summary>
-    public class ConfigurationTests : IClassFixture<ConfigurationTests.RegistryFolder>
+    public class ConfigurationTests
     {
-        public sealed class RegistryFolder : IDisposable
-        {
-            private readonly string path = Path.Combine(Path.GetTempPath(), "ConfigurationTests-" + Guid.NewGuid().ToString("N"));
-
-            public RegistryFolder()
-            {
-                Directory.CreateDirectory(path);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", path);
-            }
-
-            public void Dispose()
-            {
-                try { Directory.Delete(path, true); } catch (IOException) { }
-            }
-        }
-
         private readonly OPCServerConfigurationManager manager = new OPCServerConfigurationManager();
 
-        public ConfigurationTests(RegistryFolder registryFolder)
+        public ConfigurationTests()
         {
             manager.deleteAllConfigurationSettings();
         }

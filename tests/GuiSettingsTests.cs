@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using NorsaVex.OPCServer.OPCServerConfiguration;
 using NorsaVex.OPCServer.OPCServerGUI;
 using Xunit;
@@ -18,11 +16,6 @@ namespace NorsaVex.OPCServer.Tests
 
         public GuiSettingsTests()
         {
-            // Mono reads the registry path once per process: whichever test touches the registry first fixes it.
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "registry-" + Process.GetCurrentProcess().Id));
-            }
             manager = new OPCServerConfigurationManager();
             manager.deleteAllConfigurationSettings();
         }
