@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using NorsaVex.OPCServer.OPCServerConfiguration;
 using NorsaVex.OPCServer.OPCServerGUI;
 using Xunit;
