@@ -44,9 +44,20 @@ namespace NormeTra.UaBase
     }
 
     /// <summary>
+    /// The value attributes a Variable shares with a VariableType.
+    /// </summary>
+    internal interface IValueAttributes
+    {
+        Variant Value { get; set; }
+        NodeId DataType { get; set; }
+        int ValueRank { get; set; }
+        UInt32Collection ArrayDimensions { get; set; }
+    }
+
+    /// <summary>
     /// A Variable node. Besides its attributes it holds the status and source time of its value.
     /// </summary>
-    public class VariableNode : InstanceNode
+    public class VariableNode : InstanceNode, IValueAttributes
     {
         public VariableNode()
         {
@@ -82,12 +93,13 @@ namespace NormeTra.UaBase
         /// <see cref="Node.Read"/>
         public override StatusCode Read(IList<string> preferredLocales, uint attributeId, out Variant value)
         {
+            if (ReadValueAttribute(this, attributeId, out value))
+            {
+                return StatusCodes.Good;
+            }
+
             switch (attributeId)
             {
-                case Attributes.Value: value = Value; break;
-                case Attributes.DataType: value = Wrap(DataType); break;
-                case Attributes.ValueRank: value = new Variant(ValueRank); break;
-                case Attributes.ArrayDimensions: value = (ArrayDimensions != null) ? new Variant(ArrayDimensions.ToArray()) : Variant.Null; break;
                 case Attributes.AccessLevel: value = new Variant(AccessLevel); break;
                 case Attributes.UserAccessLevel: value = new Variant(UserAccessLevel); break;
                 case Attributes.MinimumSamplingInterval: value = new Variant(MinimumSamplingInterval); break;
@@ -101,38 +113,17 @@ namespace NormeTra.UaBase
         /// <see cref="Node.Write"/>
         public override StatusCode Write(uint attributeId, object value)
         {
+            StatusCode? result = WriteValueAttribute(this, attributeId, value);
+
+            if (result.HasValue)
+            {
+                return result.Value;
+            }
+
             object raw = Unwrap(value);
 
             switch (attributeId)
             {
-                case Attributes.Value:
-                    {
-                        Value = (value is Variant) ? (Variant)value : new Variant(raw);
-                        break;
-                    }
-
-                case Attributes.DataType:
-                    {
-                        if (!(raw is NodeId)) return StatusCodes.BadTypeMismatch;
-                        DataType = (NodeId)raw;
-                        break;
-                    }
-
-                case Attributes.ValueRank:
-                    {
-                        if (!(raw is int)) return StatusCodes.BadTypeMismatch;
-                        ValueRank = (int)raw;
-                        break;
-                    }
-
-                case Attributes.ArrayDimensions:
-                    {
-                        UInt32Collection dimensions;
-                        if (!TryGetDimensions(raw, out dimensions)) return StatusCodes.BadTypeMismatch;
-                        ArrayDimensions = dimensions;
-                        break;
-                    }
-
                 case Attributes.AccessLevel:
                     {
                         if (!(raw is byte)) return StatusCodes.BadTypeMismatch;
@@ -163,6 +154,65 @@ namespace NormeTra.UaBase
 
                 default:
                     return base.Write(attributeId, value);
+            }
+
+            return StatusCodes.Good;
+        }
+
+        /// <summary>
+        /// Reads one of the value attributes a Variable shares with a VariableType; false for any other attribute.
+        /// </summary>
+        internal static bool ReadValueAttribute(IValueAttributes node, uint attributeId, out Variant value)
+        {
+            switch (attributeId)
+            {
+                case Attributes.Value: value = node.Value; return true;
+                case Attributes.DataType: value = Wrap(node.DataType); return true;
+                case Attributes.ValueRank: value = new Variant(node.ValueRank); return true;
+                case Attributes.ArrayDimensions: value = (node.ArrayDimensions != null) ? new Variant(node.ArrayDimensions.ToArray()) : Variant.Null; return true;
+                default: value = Variant.Null; return false;
+            }
+        }
+
+        /// <summary>
+        /// Writes one of the value attributes a Variable shares with a VariableType; null for any other attribute.
+        /// </summary>
+        internal static StatusCode? WriteValueAttribute(IValueAttributes node, uint attributeId, object value)
+        {
+            object raw = Unwrap(value);
+
+            switch (attributeId)
+            {
+                case Attributes.Value:
+                    {
+                        node.Value = (value is Variant) ? (Variant)value : new Variant(raw);
+                        break;
+                    }
+
+                case Attributes.DataType:
+                    {
+                        if (!(raw is NodeId)) return StatusCodes.BadTypeMismatch;
+                        node.DataType = (NodeId)raw;
+                        break;
+                    }
+
+                case Attributes.ValueRank:
+                    {
+                        if (!(raw is int)) return StatusCodes.BadTypeMismatch;
+                        node.ValueRank = (int)raw;
+                        break;
+                    }
+
+                case Attributes.ArrayDimensions:
+                    {
+                        UInt32Collection dimensions;
+                        if (!TryGetDimensions(raw, out dimensions)) return StatusCodes.BadTypeMismatch;
+                        node.ArrayDimensions = dimensions;
+                        break;
+                    }
+
+                default:
+                    return null;
             }
 
             return StatusCodes.Good;

@@ -18,7 +18,7 @@ namespace NormeTra.UaBase
     /// <summary>
     /// A VariableType node.
     /// </summary>
-    public class VariableTypeNode : TypeNode
+    public class VariableTypeNode : TypeNode, IValueAttributes
     {
         public VariableTypeNode()
         {
@@ -36,58 +36,13 @@ namespace NormeTra.UaBase
         /// <see cref="Node.Read"/>
         public override StatusCode Read(IList<string> preferredLocales, uint attributeId, out Variant value)
         {
-            switch (attributeId)
-            {
-                case Attributes.Value: value = Value; break;
-                case Attributes.DataType: value = Wrap(DataType); break;
-                case Attributes.ValueRank: value = new Variant(ValueRank); break;
-                case Attributes.ArrayDimensions: value = (ArrayDimensions != null) ? new Variant(ArrayDimensions.ToArray()) : Variant.Null; break;
-                default: return base.Read(preferredLocales, attributeId, out value);
-            }
-
-            return StatusCodes.Good;
+            return VariableNode.ReadValueAttribute(this, attributeId, out value) ? StatusCodes.Good : base.Read(preferredLocales, attributeId, out value);
         }
 
         /// <see cref="Node.Write"/>
         public override StatusCode Write(uint attributeId, object value)
         {
-            object raw = Unwrap(value);
-
-            switch (attributeId)
-            {
-                case Attributes.Value:
-                    {
-                        Value = (value is Variant) ? (Variant)value : new Variant(raw);
-                        break;
-                    }
-
-                case Attributes.DataType:
-                    {
-                        if (!(raw is NodeId)) return StatusCodes.BadTypeMismatch;
-                        DataType = (NodeId)raw;
-                        break;
-                    }
-
-                case Attributes.ValueRank:
-                    {
-                        if (!(raw is int)) return StatusCodes.BadTypeMismatch;
-                        ValueRank = (int)raw;
-                        break;
-                    }
-
-                case Attributes.ArrayDimensions:
-                    {
-                        UInt32Collection dimensions;
-                        if (!VariableNode.TryGetDimensions(raw, out dimensions)) return StatusCodes.BadTypeMismatch;
-                        ArrayDimensions = dimensions;
-                        break;
-                    }
-
-                default:
-                    return base.Write(attributeId, value);
-            }
-
-            return StatusCodes.Good;
+            return VariableNode.WriteValueAttribute(this, attributeId, value) ?? base.Write(attributeId, value);
         }
     }
 
