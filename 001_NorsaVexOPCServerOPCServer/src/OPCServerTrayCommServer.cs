@@ -31,8 +31,8 @@ namespace NorsaVex.OPCServer.OPCServer
         /// </summary>
         ManualResetEvent[] broadcastThreadEvents = new ManualResetEvent[(int)eBroadcastThreadEventPos.Count];
         /// <summary>
-        /// Read by the broadcast thread when the Data event fires; nothing in this class assigns
-        /// it, so it stays null unless set elsewhere.
+        /// Read by the broadcast thread when the Data event fires; broadcastLoggingEvent assigns
+        /// it just before it sets that event.
         /// </summary>
         LoggingEvent loggingEvent = null;
 

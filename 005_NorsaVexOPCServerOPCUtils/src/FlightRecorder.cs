@@ -96,7 +96,7 @@ namespace NorsaVex.OPCServer.OPCUtils
             {
                 eventBuffer.Dequeue();
             }
-            // Raises the event without a null check, so at least one handler must be attached.
+            // No null check is needed: the event starts with an empty handler.
             OnAppendedToLog(loggingEvent);
         }
     }

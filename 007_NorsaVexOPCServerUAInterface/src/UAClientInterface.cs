@@ -260,7 +260,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 plant.Initialize();
 
                 // Returns true without processing when the node manager is missing, the same as a
-                // successful parse.
+                // failed parse.
                 if (this.serverManager.NodeMng != null)
                 {
                     bOk = this.serverManager.NodeMng.processPlant(plant, remoteEndPoint, localEndPoint);
@@ -280,7 +280,7 @@ namespace NorsaVex.OPCServer.UAInterface
 
         /// <summary>
         /// Returns false once the values were handed to the node manager and true when nothing was
-        /// done, the reverse of parseAddressSpace.
+        /// done; as with parseAddressSpace, true means failure.
         /// </summary>
         public bool updateValueCache(byte[] values)
         {

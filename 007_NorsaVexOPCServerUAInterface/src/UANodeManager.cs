@@ -666,7 +666,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 {
                     if (sampleValue.Value.Value == null) continue;  // no current value (bad status): nothing to change
                     // Doubles rise by 0.1, bools flip and strings take one of two states at
-                    // random. Every write drops any bad status the entry had.
+                    // random.
                     if (sampleValue.Value.Value.GetType() == typeof(double))
                     {
                         double value = Convert.ToDouble(sampleValue.Value.Value);
@@ -931,7 +931,8 @@ namespace NorsaVex.OPCServer.UAInterface
         #endregion
         #region plant cache helper methods
         /// <summary>
-        /// Linear scan over all plant names, run on every processPlant call.
+        /// Linear scan over all plant names; processPlant runs it only for a structure id it does
+        /// not know yet.
         /// </summary>
         private bool plantCacheContainsPlant(string plantName)
         {
