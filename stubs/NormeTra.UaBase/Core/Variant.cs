@@ -74,7 +74,8 @@ namespace NormeTra.UaBase
         }
 
         /// <summary>
-        /// The value as T, the number of an enumeration as that enumeration, or the default.
+        /// The value as T, the number of an enumeration as that enumeration, the structure of an extension object
+        /// (or an array of them) as T, or the default.
         /// </summary>
         public T GetValue<T>(T defaultValue)
         {
@@ -86,6 +87,32 @@ namespace NormeTra.UaBase
             if (m_value != null && typeof(T).IsEnum && (m_value is int || m_value.GetType().IsEnum))
             {
                 return (T)Enum.ToObject(typeof(T), Convert.ToInt32(m_value, CultureInfo.InvariantCulture));
+            }
+
+            if (m_value is ExtensionObject && ((ExtensionObject)m_value).Body is T)
+            {
+                return (T)((ExtensionObject)m_value).Body;
+            }
+
+            ExtensionObject[] extensions = m_value as ExtensionObject[];
+
+            if (extensions != null && typeof(T).IsArray)
+            {
+                Array structures = Array.CreateInstance(typeof(T).GetElementType(), extensions.Length);
+
+                for (int ii = 0; ii < extensions.Length; ii++)
+                {
+                    object body = (extensions[ii] != null) ? extensions[ii].Body : null;
+
+                    if (body != null && !structures.GetType().GetElementType().IsInstanceOfType(body))
+                    {
+                        return defaultValue;
+                    }
+
+                    structures.SetValue(body, ii);
+                }
+
+                return (T)(object)structures;
             }
 
             return defaultValue;

@@ -259,9 +259,9 @@ namespace NormeTra.UaBase
         public bool UserExecutable { get; set; }
 
         /// <summary>
-        /// The method of the type that this method is an instance of.
+        /// The method of the type that this method is an instance of, held as the method's type definition.
         /// </summary>
-        public NodeId MethodDeclarationId { get; set; }
+        public NodeId MethodDeclarationId { get { return TypeDefinitionId; } set { TypeDefinitionId = value; } }
 
         /// <see cref="Node.Read"/>
         public override StatusCode Read(IList<string> preferredLocales, uint attributeId, out Variant value)
