@@ -51,7 +51,7 @@ namespace NormeTra.UaServer
             m_endTime = (endTime < startTime) ? startTime : endTime;
             m_processingInterval = processingInterval;
             m_stepped = stepped;
-            m_configuration = configuration ?? new AggregateConfiguration() { TreatUncertainAsBad = true, PercentDataBad = 100, PercentDataGood = 100 };
+            m_configuration = (configuration != null && !configuration.UseServerCapabilitiesDefaults) ? configuration : new AggregateConfiguration() { TreatUncertainAsBad = true, PercentDataBad = 100, PercentDataGood = 100 };
             m_intervalStart = m_startTime;
             m_values = new List<DataValue>();
         }
@@ -69,10 +69,10 @@ namespace NormeTra.UaServer
 
             DateTime timestamp = GetTimestamp(value);
 
-            // values must come in time order.
-            if (m_values.Count > 0 && timestamp < GetTimestamp(m_values[m_values.Count - 1]))
+            // values must come in time order; a value sampled again (the timestamp of the last one) is queued already.
+            if (m_values.Count > 0 && timestamp <= GetTimestamp(m_values[m_values.Count - 1]))
             {
-                return false;
+                return timestamp == GetTimestamp(m_values[m_values.Count - 1]);
             }
 
             m_values.Add(value);

@@ -663,8 +663,9 @@ namespace NormeTra.UaServer
                         processedValue = m_calculator.GetProcessedValue(false);
                     }
 
-                    // the DataChange filter is not used for Historical Data
-                    return false;
+                    // the DataChange filter is not used for Historical Data; the subscription checks the
+                    // item, which is ready to publish once the calculator's interval has ended.
+                    return true;
                 }
 
                 // apply filter (simply discard if it returns false).

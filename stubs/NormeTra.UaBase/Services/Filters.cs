@@ -88,6 +88,14 @@ namespace NormeTra.UaBase
     /// </summary>
     public class AggregateConfiguration : EncodeableObject
     {
+        /// <summary>
+        /// A new configuration asks for the server's defaults.
+        /// </summary>
+        public AggregateConfiguration()
+        {
+            UseServerCapabilitiesDefaults = true;
+        }
+
         public override ExpandedNodeId TypeId { get { return DataTypeId(948); } }
 
         public bool UseServerCapabilitiesDefaults { get; set; }
