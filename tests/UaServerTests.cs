@@ -330,28 +330,9 @@ namespace NorsaVex.OPCServer.Tests
         public void PublishedMessagesAreRepublishedUntilAcknowledged()
         {
             NodeId token;
-            fixture.CreateSession("Publish", 60000, out token);
-            fixture.ActivateSession(token);
-            uint subscriptionId, revisedLifetimeCount, revisedMaxKeepAliveCount;
-            double revisedPublishingInterval;
-            server.CreateSubscription(new RequestHeader { AuthenticationToken = token }, 100, 100, 10, 0, true, 0,
-                out subscriptionId, out revisedPublishingInterval, out revisedLifetimeCount, out revisedMaxKeepAliveCount);
-            var items = fixture.Send<CreateMonitoredItemsResponse>(new CreateMonitoredItemsRequest
-            {
-                RequestHeader = new RequestHeader { AuthenticationToken = token },
-                SubscriptionId = subscriptionId,
-                TimestampsToReturn = TimestampsToReturn.Both,
-                ItemsToCreate = new List<MonitoredItemCreateRequest>
-                {
-                    new MonitoredItemCreateRequest
-                    {
-                        ItemToMonitor = new ReadValueId { NodeId = fixture.WrittenValueId, AttributeId = Attributes.Value },
-                        MonitoringMode = MonitoringMode.Reporting,
-                        RequestedParameters = new MonitoringParameters { ClientHandle = 7, SamplingInterval = 100, QueueSize = 5, DiscardOldest = true }
-                    }
-                }
-            });
-            Assert.True(StatusCode.IsGood(items.Results[0].StatusCode));
+            uint subscriptionId;
+            var item = MonitorWrittenValue("Publish", new MonitoringParameters { ClientHandle = 7, SamplingInterval = 100, QueueSize = 5, DiscardOldest = true }, out token, out subscriptionId);
+            Assert.True(StatusCode.IsGood(item.StatusCode));
 
             var first = Publish(token);
             NotificationMessage republished, notAvailable;
@@ -371,6 +352,98 @@ namespace NorsaVex.OPCServer.Tests
             Assert.DoesNotContain(first.NotificationMessage.SequenceNumber, second.AvailableSequenceNumbers);
             Assert.Equal(StatusCodes.BadMessageNotAvailable, afterAcknowledge.Code);
             server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+        }
+
+        [Fact]
+        public void AggregateItemReportsTheAverageOfItsInterval()
+        {
+            NodeId token;
+            uint subscriptionId;
+            var item = MonitorWrittenValue("Aggregate", new MonitoringParameters
+            {
+                ClientHandle = 9, SamplingInterval = 100, QueueSize = 10,
+                // i=2342: the Average aggregate function.
+                Filter = new ExtensionObject(new AggregateFilter { AggregateType = new NodeId(2342u, 0), ProcessingInterval = 1000, StartTime = DateTime.UtcNow })
+            }, out token, out subscriptionId);
+            Assert.True(StatusCode.IsGood(item.StatusCode));
+
+            var acknowledgements = new List<SubscriptionAcknowledgement>();
+            var results = new List<DataValue>();
+            Func<double?, bool> reported = average => OPCServerProgramTests.waitFor(() =>
+            {
+                var response = Publish(token, acknowledgements.ToArray());
+                acknowledgements = new List<SubscriptionAcknowledgement> { new SubscriptionAcknowledgement { SubscriptionId = response.SubscriptionId, SequenceNumber = response.NotificationMessage.SequenceNumber } };
+                results.AddRange(response.NotificationMessage.NotificationData.Select(x => x.Body).OfType<DataChangeNotification>().SelectMany(x => x.MonitoredItems).Select(x => x.Value));
+                return results.Any(x => average == null || Equals(x.Value, average));
+            });
+
+            // The value at the start comes raw; the result of the interval of 1.5 comes when that interval has ended, and both
+            // values are written early in the next one.
+            Assert.True(reported(null), "no initial value");
+            server.InternalClient.WriteAttribute(server.DefaultRequestContext, fixture.WrittenValueId, Attributes.Value, 1.5);
+            Assert.True(reported(1.5), "no interval result: " + string.Join(",", results));
+            server.InternalClient.WriteAttribute(server.DefaultRequestContext, fixture.WrittenValueId, Attributes.Value, 2.0);
+            Thread.Sleep(300);
+            server.InternalClient.WriteAttribute(server.DefaultRequestContext, fixture.WrittenValueId, Attributes.Value, 4.0);
+
+            Assert.True(reported(3.0), "no average: " + string.Join(",", results));
+            // The server's default configuration: an interval held by Good values only is Good.
+            Assert.True(StatusCode.IsGood(results.First(x => Equals(x.Value, 3.0)).StatusCode));
+            server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+        }
+
+        [Fact]
+        public void MethodCallsTakeTheirDeclaredInputArguments()
+        {
+            NodeId token;
+            uint subscriptionId;
+            MonitorWrittenValue("Methods", new MonitoringParameters { ClientHandle = 31, SamplingInterval = 100, QueueSize = 1 }, out token, out subscriptionId);
+
+            // i=2253: Server, i=11492: its GetMonitoredItems method.
+            var monitoredItems = Call(token, ObjectIds.Server, new NodeId(11492u, 0), new Variant(subscriptionId));
+            var noArguments = Call(token, new NodeId("Server.Trace", 1), new NodeId("Server.Trace.SetTraceLevel", 1));
+
+            Assert.True(StatusCode.IsGood(monitoredItems.StatusCode), monitoredItems.StatusCode.ToString());
+            Assert.Equal(new uint[] { 31 }, monitoredItems.OutputArguments[1].Value);
+            Assert.Equal(StatusCodes.BadArgumentsMissing, noArguments.StatusCode.Code);
+            server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+        }
+
+        /// <summary>
+        /// A new session's subscription (publishing interval 100 ms) with one item on the written value.
+        /// </summary>
+        private MonitoredItemCreateResult MonitorWrittenValue(string sessionName, MonitoringParameters parameters, out NodeId token, out uint subscriptionId)
+        {
+            fixture.CreateSession(sessionName, 60000, out token);
+            fixture.ActivateSession(token);
+            uint revisedLifetimeCount, revisedMaxKeepAliveCount;
+            double revisedPublishingInterval;
+            server.CreateSubscription(new RequestHeader { AuthenticationToken = token }, 100, 100, 10, 0, true, 0,
+                out subscriptionId, out revisedPublishingInterval, out revisedLifetimeCount, out revisedMaxKeepAliveCount);
+            return fixture.Send<CreateMonitoredItemsResponse>(new CreateMonitoredItemsRequest
+            {
+                RequestHeader = new RequestHeader { AuthenticationToken = token },
+                SubscriptionId = subscriptionId,
+                TimestampsToReturn = TimestampsToReturn.Both,
+                ItemsToCreate = new List<MonitoredItemCreateRequest>
+                {
+                    new MonitoredItemCreateRequest
+                    {
+                        ItemToMonitor = new ReadValueId { NodeId = fixture.WrittenValueId, AttributeId = Attributes.Value },
+                        MonitoringMode = MonitoringMode.Reporting,
+                        RequestedParameters = parameters
+                    }
+                }
+            }).Results[0];
+        }
+
+        private CallMethodResult Call(NodeId token, NodeId objectId, NodeId methodId, params Variant[] inputArguments)
+        {
+            return fixture.Send<CallResponse>(new CallRequest
+            {
+                RequestHeader = new RequestHeader { AuthenticationToken = token },
+                MethodsToCall = new List<CallMethodRequest> { new CallMethodRequest { ObjectId = objectId, MethodId = methodId, InputArguments = new VariantCollection(inputArguments) } }
+            }).Results[0];
         }
 
         private PublishResponse Publish(NodeId token, params SubscriptionAcknowledgement[] acknowledgements)
