@@ -104,6 +104,8 @@ namespace NorsaVex.OPCServer.OPCServer
             // arrive once the listeners are up are not missed.
             if (!hasStarted)
             {
+                TCPServersManager.Instance.OnClientConnected -= new EventHandler<TCPBaseProtocolHandler>(OnClientConnected);
+                TCPServersManager.Instance.OnClientDisconnected -= new EventHandler<TCPBaseProtocolHandler>(OnClientDisconnected);
                 TCPServersManager.Instance.OnClientConnected += new EventHandler<TCPBaseProtocolHandler>(OnClientConnected);
                 TCPServersManager.Instance.OnClientDisconnected += new EventHandler<TCPBaseProtocolHandler>(OnClientDisconnected);
                 
@@ -115,8 +117,8 @@ namespace NorsaVex.OPCServer.OPCServer
                     hasStarted = ! ClientInterface.start();
 
                     // On failure the interface and simulator are dropped so the next start()
-                    // builds fresh ones. The TCP event subscriptions stay in place, so a later
-                    // successful start adds them a second time.
+                    // builds fresh ones. The TCP event subscriptions stay in place; a later
+                    // start removes them before adding them again.
                     if (! hasStarted)
                     {
                         NorsaVex.OPCServer.UAInterface.Logger.Log.Error("errors during start of UA client interface");
