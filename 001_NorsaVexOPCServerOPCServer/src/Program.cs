@@ -136,7 +136,7 @@ namespace NorsaVex.OPCServer.OPCServer
 
         static private void OnAppendedToLog(LoggingEvent loggingEvent)
         {
-            trayCommServer.broadcastLoggingEvent(loggingEvent);
+            trayCommServer?.broadcastLoggingEvent(loggingEvent);
         }
 
         private static void initLoggers(bool showMessages)
