@@ -184,6 +184,7 @@ namespace NorsaVex.OPCServer.OPCServerControl
                 // stays usable after the resource stream is disposed.
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.EndInit();
+                stream.Position = 0;
                 return new Icons { Icon = new System.Drawing.Icon(stream), IconImage = image };
             }
         }
