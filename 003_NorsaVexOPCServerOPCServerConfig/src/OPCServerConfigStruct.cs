@@ -102,7 +102,17 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (this.AdapterId == null ? 0 : this.AdapterId.GetHashCode());
+                hash = hash * 31 + (this.InterfaceName == null ? 0 : this.InterfaceName.GetHashCode());
+                hash = hash * 31 + (this.IPAddress == null ? 0 : this.IPAddress.ToString().GetHashCode());
+                hash = hash * 31 + this.Port.GetHashCode();
+                hash = hash * 31 + this.IsUsed.GetHashCode();
+                hash = hash * 31 + (this.Status == null ? 0 : this.Status.GetHashCode());
+                return hash;
+            }
         }
     }
 
