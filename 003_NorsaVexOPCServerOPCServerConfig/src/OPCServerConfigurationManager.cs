@@ -868,10 +868,13 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
                         UAEndPointSettings uaEndPointSetting = defaultUAEndPointSettings.Find(x => x.AdapterId == networkAdapterId);
                         if (uaEndPointSetting != null)
                         {
-                            // For a present adapter, only Port and Used are read. The security and
-                            // encoding flags keep the defaults set by
-                            // initDefaultUAEndPointSettings, even though they were stored.
+                            // For a present adapter, Port, Used and the security and encoding
+                            // flags are read; the live name, IP address and status are kept.
                             uaEndPointSetting.Port = Convert.ToInt32(keyValues.Find(x => x[0] == "Port")[1]);
+                            uaEndPointSetting.EnableNoSecurity = Convert.ToBoolean(keyValues.Find(x => x[0] == "EnableNoSecurity")[1]);
+                            uaEndPointSetting.EnableSignOnly = Convert.ToBoolean(keyValues.Find(x => x[0] == "EnableSignOnly")[1]);
+                            uaEndPointSetting.EnableSignAndEncrypt = Convert.ToBoolean(keyValues.Find(x => x[0] == "EnableSignAndEncrypt")[1]);
+                            uaEndPointSetting.EnableXmlEncoding = Convert.ToBoolean(keyValues.Find(x => x[0] == "EnableXmlEncoding")[1]);
                             uaEndPointSetting.IsUsed = Convert.ToBoolean(keyValues.Find(x => x[0] == "Used")[1]);
                             uaEndPointSettingsList.Add(uaEndPointSetting);
                         }
@@ -924,9 +927,8 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
         }
 
         /// <summary>
-        /// Same merge rules as RefreshCVMEndPointSettings. For a matched adapter, only Port, IsUsed
-        /// and Status are taken from the current list, so the security and encoding flags return to
-        /// the defaults.
+        /// Same merge rules as RefreshCVMEndPointSettings. For a matched adapter, Port, IsUsed,
+        /// Status and the security and encoding flags are taken from the current list.
         /// </summary>
         private List<UAEndPointSettings> RefreshUAEndPointSettings(List<UAEndPointSettings> currentUAEndPointSettings)
         {
@@ -943,6 +945,10 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
                         if (uaEndPointSetting != null)
                         {
                             uaEndPointSetting.Port = endPointSetting.Port;
+                            uaEndPointSetting.EnableNoSecurity = endPointSetting.EnableNoSecurity;
+                            uaEndPointSetting.EnableSignOnly = endPointSetting.EnableSignOnly;
+                            uaEndPointSetting.EnableSignAndEncrypt = endPointSetting.EnableSignAndEncrypt;
+                            uaEndPointSetting.EnableXmlEncoding = endPointSetting.EnableXmlEncoding;
                             uaEndPointSetting.IsUsed = endPointSetting.IsUsed;
                             uaEndPointSetting.Status = endPointSetting.Status;
                             newUAEndPointSettingsList.Add(uaEndPointSetting);
