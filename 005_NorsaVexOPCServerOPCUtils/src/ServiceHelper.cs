@@ -234,6 +234,7 @@ namespace NorsaVex.OPCServer.OPCUtils
                             }
                             catch
                             {
+                                stoppedOk = !IsRunning(serviceName);
                             }
                             finally
                             {
