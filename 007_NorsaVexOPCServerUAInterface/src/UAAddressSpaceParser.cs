@@ -145,7 +145,7 @@ namespace NorsaVex.OPCServer.UAInterface
             // name.
             foreach (NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode childNode in treeNode.Children)
             {
-                addNodes(childNode, node, fullName, structureId);
+                addNodes(childNode, findNode(newNodeId), fullName, structureId);
             }
         }
 
