@@ -17,6 +17,7 @@ namespace NorsaVex.OPCServer.UAInterface
     public class UANodeManager : BaseNodeManager
     {
         private UAAddressSpaceParser parser;
+        private readonly object valueCachesLock = new();
         private const string NAMESPACE_URI = "http://www.norsavex.com/Compass6000OPCUAServer";
 
         #region Properties
@@ -194,7 +195,7 @@ namespace NorsaVex.OPCServer.UAInterface
             foreach (var plant_entry in PlantCache)
             {
                 deleteNodeTree(plant_entry.Value.PlantName);
-                ValueCaches.Remove(plant_entry.Key);
+                lock (valueCachesLock) ValueCaches.Remove(plant_entry.Key);
                 PlantCache.TryRemove(plant_entry.Key, out plant);
             }
         }
@@ -284,7 +285,8 @@ namespace NorsaVex.OPCServer.UAInterface
                     PlantCache[structureId].Connected = connectionState;
                     parser.setEndPointInfo(PlantCache[structureId].PlantName, remoteEndPoint, connectionState);
 
-                    var valueCache = ValueCaches[structureId];
+                    ConcurrentDictionary<uint, DataValue> valueCache;
+                    lock (valueCachesLock) valueCache = ValueCaches[structureId];
 
                     if (connectionState == false)  // this will set all values to bad
                     {
@@ -409,7 +411,8 @@ namespace NorsaVex.OPCServer.UAInterface
 
             var structureId = container.StructureId;
 
-            var valueCache = ValueCaches[structureId];  // value cache of cvm
+            ConcurrentDictionary<uint, DataValue> valueCache;
+            lock (valueCachesLock) valueCache = ValueCaches[structureId];  // value cache of cvm
 
             try
             {
@@ -660,7 +663,9 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         public void simulateCacheUpdate()
         {
-            foreach (ConcurrentDictionary<uint, DataValue> valueCache in ValueCaches.Values)
+            List<ConcurrentDictionary<uint, DataValue>> caches;
+            lock (valueCachesLock) caches = new(ValueCaches.Values);
+            foreach (ConcurrentDictionary<uint, DataValue> valueCache in caches)
             {
                 foreach (var sampleValue in valueCache)
                 {
@@ -719,7 +724,9 @@ namespace NorsaVex.OPCServer.UAInterface
                         // A missing structure id or value id throws KeyNotFoundException, which is
                         // caught below, and the read then answers BadNodeIdUnknown. Nodes without
                         // a UACacheAddress get the same status.
-                        result = ValueCaches[uAValueCacheAddr.StructureId][uAValueCacheAddr.ValueId];
+                        ConcurrentDictionary<uint, DataValue> valueCache;
+                        lock (valueCachesLock) valueCache = ValueCaches[uAValueCacheAddr.StructureId];
+                        result = valueCache[uAValueCacheAddr.ValueId];
                         if (result != null)
                         {
                             // This sets the timestamp on the cached DataValue instance itself,
@@ -795,7 +802,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 // Dictionary.Add throws if the structure id already has a cache, which ends in the
                 // catch with error true. PlantCache must hold the entry before
                 // addSystemAlarmIdsToPlantCache indexes it by structure id.
-                ValueCaches.Add(plantNode.StructureId, new ConcurrentDictionary<uint, DataValue>());
+                lock (valueCachesLock) ValueCaches.Add(plantNode.StructureId, new ConcurrentDictionary<uint, DataValue>());
 
                 PlantCache.TryAdd(plantNode.StructureId, new UAPlantDescriptor()
                 {
@@ -871,7 +878,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 // TryRemove do nothing for an unknown id.
                 deleteNodeTree(plantNode.Caption);
 
-                ValueCaches.Remove(plantNode.StructureId);
+                lock (valueCachesLock) ValueCaches.Remove(plantNode.StructureId);
                 PlantCache.TryRemove(plantNode.StructureId, out plant);
 
                 error = false;
