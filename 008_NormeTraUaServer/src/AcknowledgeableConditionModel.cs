@@ -320,10 +320,10 @@ namespace NormeTra.UaServer
             List<StatusCode> inputArgumentResults,
             List<Variant> outputArguments)
         {
-            // A ConditionMethods object takes precedence; the model itself is used only when none
-            // is set, and if neither implements the interface every call is rejected as access
-            // denied.
-            var handler = (IAcknowledgeableConditionMethods)ConditionMethods;
+            // A ConditionMethods object takes precedence; the model itself is used when none is
+            // set or it does not implement the interface, and if neither implements it every call
+            // is rejected as access denied.
+            var handler = ConditionMethods as IAcknowledgeableConditionMethods;
             
             if (handler == null)
             {
