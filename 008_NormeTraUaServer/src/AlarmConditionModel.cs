@@ -142,7 +142,7 @@ namespace NormeTra.UaServer
 
 			ShelvingState.LastTransition.TransitionTime = Time;
 			
-			SuppressedOrShelved = true;
+			SuppressedOrShelved = SuppressedState != null && SuppressedState.Id;
 
 			UpdateEnabledEffectiveDisplayName();
 
