@@ -57,6 +57,20 @@ namespace NormeTra.UaServer
             // Shares the template's handle cache rather than copying it. Handles set later on
             // either object are seen by both, which assumes both use the same filter manager.
             m_FieldHandles = (template != null) ? template.m_FieldHandles : null;
+
+            if (template != null)
+            {
+                NodeId = template.NodeId;
+                EventId = template.EventId;
+                EventType = template.EventType;
+                SourceNode = template.SourceNode;
+                SourceName = template.SourceName;
+                Time = template.Time;
+                ReceiveTime = template.ReceiveTime;
+                LocalTime = template.LocalTime;
+                Message = template.Message;
+                Severity = template.Severity;
+            }
         }
         
         #region Public Properties
