@@ -96,10 +96,10 @@ namespace NormeTra.UaServer
                     for (int ii = 0; ii < names.Length; ii++)
                     {
                         // A zero FirstComponentDelimiter means none is configured, so
-                        // ComponentDelimiter is used instead. Both branches run for every path
-                        // segment, not only the first one. For example, with root "Pump" and '.',
+                        // ComponentDelimiter is used instead. FirstComponentDelimiter applies only
+                        // to the first path segment. For example, with root "Pump" and '.',
                         // path "/Motor/Speed" gives "Pump.Motor.Speed".
-                        if (settings.FirstComponentDelimiter != '\0')
+                        if (ii == 0 && settings.FirstComponentDelimiter != '\0')
                         {
                             identifier.Append(settings.FirstComponentDelimiter);
                         }
