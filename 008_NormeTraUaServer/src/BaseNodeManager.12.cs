@@ -423,7 +423,7 @@ namespace NormeTra.UaServer
                 return HasAccess(context, target, PermissionType.Read);
             }
 
-            return HasAccess(context, target, PermissionType.Write);
+            return HasAccess(context, target, PermissionType.Browse);
         }
 
         /// <summary>
