@@ -592,10 +592,15 @@ namespace NormeTra.UaServer
                         // fetch next value.
                         value2 = processedContinuationPoint.Calculator.GetProcessedValue(false);
                     }
+
+                    if (continuationPoint != null)
+                    {
+                        break;
+                    }
                 }
 
                 // complete the aggregate calculation.
-                value2 = processedContinuationPoint.Calculator.GetProcessedValue(true);
+                value2 = (continuationPoint == null) ? processedContinuationPoint.Calculator.GetProcessedValue(true) : null;
 
                 while (value2 != null)
                 {
