@@ -329,6 +329,15 @@ namespace NormeTra.UaServer
                         accessLevel |= 32;
                     }
                 }
+                else
+                {
+                    accessLevel |= AccessLevels.CurrentRead;
+                    accessLevel |= AccessLevels.CurrentWrite;
+                    // timestamp write.
+                    accessLevel |= 64;
+                    // status write.
+                    accessLevel |= 32;
+                }
             }
 
             // check if the node is archived.
