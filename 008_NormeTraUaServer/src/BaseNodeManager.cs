@@ -564,6 +564,14 @@ namespace NormeTra.UaServer
                 return null;
             }
 
+            if (browseHandle.UserAccessManager != null && !context.IsDefaultServerContext)
+            {
+                if (!browseHandle.UserAccessManager.HasAccess(context, browseHandle))
+                {
+                    return null;
+                }
+            }
+
             // this implementation uses the BrowseHandle.UserData property to point directory to 
             // the node in the cache.
             Node node = browseHandle.UserData as Node;
