@@ -177,6 +177,7 @@ namespace NormeTra.UaServer
                 if (newList.Count > 0)
                 {
                     m_incoming[sourceId] = newList;
+                    lastReference = false;
                 }
                 else
                 {
@@ -188,7 +189,7 @@ namespace NormeTra.UaServer
             // AddIncomingReferences.
             if (lastReference)
             {
-                m_server.RootNodeManager.RemoveCrossReference(targetId, m_nodeManager);
+                m_server.RootNodeManager.RemoveCrossReference(sourceId, m_nodeManager);
             }
         }
 
@@ -223,7 +224,7 @@ namespace NormeTra.UaServer
 
                     if (m_incoming.TryGetValue(sourceNodeId, out references))
                     {
-                        return references;
+                        return new List<ReferenceNode>(references);
                     }
                 }
 
