@@ -115,6 +115,10 @@ namespace NormeTra.UaServer
                             // groups or the loop.
                             ReadGroup(groupsToPoll.Pop());
                         }
+                        catch (ThreadInterruptedException)
+                        {
+                            throw;
+                        }
                         catch (Exception e)
                         {
                             TraceServerInternalModuleInfo.Error(e, "Unexpected reading group."); 
@@ -194,11 +198,12 @@ namespace NormeTra.UaServer
                     item.NodeToRead);
         
                 // The first failing BeginRead reports that item and returns. The transaction is
-                // not finished and the group schedule is not advanced, so the group stays due on
-                // the next pass.
+                // finished with the reads already begun, but the group schedule is not advanced,
+                // so the group stays due on the next pass.
                 if (StatusCode.IsBad(error))
                 {
                     ReportItem(item, new DataValue(error));
+                    group.Id.IOManager.FinishDataTransaction(transaction);
                     return;
                 }
             }
