@@ -65,13 +65,29 @@ namespace NormeTra.UaServer
 			{
 				if (state == ObjectIds.ExclusiveLimitStateMachineType_LowLow)
 				{
-					LimitState.LastTransition.Value = "LowToLowLow";
-					LimitState.LastTransition.Id = ObjectIds.ExclusiveLimitStateMachineType_LowToLowLow;
+					if (LimitState.CurrentState.Id == ObjectIds.ExclusiveLimitStateMachineType_Low)
+					{
+						LimitState.LastTransition.Value = "LowToLowLow";
+						LimitState.LastTransition.Id = ObjectIds.ExclusiveLimitStateMachineType_LowToLowLow;
+					}
+					else
+					{
+						LimitState.LastTransition.Value     = null;
+						LimitState.LastTransition.Id = null;
+					}
 				}
 				else if (state == ObjectIds.ExclusiveLimitStateMachineType_HighHigh)
 				{
-					LimitState.LastTransition.Value = "HighToHighHigh";
-					LimitState.LastTransition.Id = ObjectIds.ExclusiveLimitStateMachineType_HighToHighHigh;
+					if (LimitState.CurrentState.Id == ObjectIds.ExclusiveLimitStateMachineType_High)
+					{
+						LimitState.LastTransition.Value = "HighToHighHigh";
+						LimitState.LastTransition.Id = ObjectIds.ExclusiveLimitStateMachineType_HighToHighHigh;
+					}
+					else
+					{
+						LimitState.LastTransition.Value     = null;
+						LimitState.LastTransition.Id = null;
+					}
 				}    
 				else if (state == ObjectIds.ExclusiveLimitStateMachineType_High)
 				{
