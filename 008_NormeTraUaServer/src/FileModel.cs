@@ -458,7 +458,7 @@ namespace NormeTra.UaServer
 			
 			foreach (OpenFileHandle handle in m_handles.Values)
 			{
-				if (handle.Session.CheckIfExpired(0) || handle.Session.IsClosed)
+				if (handle.Session != null && (handle.Session.CheckIfExpired(0) || handle.Session.IsClosed))
 				{
 					if (expiredHandles == null)
 					{
@@ -520,7 +520,8 @@ namespace NormeTra.UaServer
 					case (FileAccessModes.Append | FileAccessModes.Write):
 					case (FileAccessModes.Append | FileAccessModes.Write | FileAccessModes.Read):
 					{
-						handle.Stream = FileOnDisk.Open(FileMode.Append, FileAccess.ReadWrite, FileShare.None);
+						handle.Stream = FileOnDisk.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+						handle.Stream.Seek(0, SeekOrigin.End);
 						break;
 					}
 
@@ -613,7 +614,10 @@ namespace NormeTra.UaServer
 				m_activeWriteHandle = null;
 			}
 
-            handle.Stream.Close();
+            if (handle.Stream != null)
+            {
+                handle.Stream.Close();
+            }
             
             if (FileOnDisk != null)
             {
