@@ -838,9 +838,9 @@ namespace NormeTra.UaServer
                 @"[^",
                 RegexOptions.Compiled);
 
-            // The expression is not anchored, so a match anywhere in the target succeeds. For
-            // example, pattern "Tank_" becomes "Tank." and matches "MyTank12".
-            return Regex.IsMatch(target, expression);
+            // The expression is anchored, so the whole target must match. For example, pattern
+            // "Tank_" becomes "Tank." and matches "Tank1" but not "MyTank12".
+            return Regex.IsMatch(target, "^" + expression + "$");
         }
 
         /// <summary>
@@ -1622,7 +1622,7 @@ namespace NormeTra.UaServer
 
             if (operand1 == null)
             {
-                if (operand2 != null)
+                if (operand2 == false)
                 {
                     return false;
                 }
@@ -1632,7 +1632,7 @@ namespace NormeTra.UaServer
 
             if (operand2 == null)
             {
-                if (operand1 != null)
+                if (operand1 == false)
                 {
                     return false;
                 }
@@ -1661,6 +1661,11 @@ namespace NormeTra.UaServer
             }
 
             bool? operand2 = GetValue(context, operands[1], filter, target) as bool?;
+
+            if (operand2 == true)
+            {
+                return true;
+            }
 
             // If either side is unknown and no true was found, the result is unknown. For example,
             // false or null gives null.
