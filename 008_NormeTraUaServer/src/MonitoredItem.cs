@@ -1171,7 +1171,12 @@ namespace NormeTra.UaServer
 				createResult.MonitoredItemId = itemHandle.MonitoredItemId;
 				createResult.RevisedSamplingInterval = m_samplingInterval;
 				createResult.RevisedQueueSize = m_queueSize;
-				createResult.FilterResult = new ExtensionObject(result.FilterResult);
+
+				// keep the aggregate filter result computed by SetFilter.
+				if (m_calculator == null)
+				{
+					createResult.FilterResult = new ExtensionObject(result.FilterResult);
+				}
 
 				// save the thread local storage.
 				m_callback = callback;
@@ -1292,18 +1297,25 @@ namespace NormeTra.UaServer
                 {
                     MonitoredItemCreateResult createResult = SetFilter(result.Filter, result.FilterData);
                     modifyResult.StatusCode = createResult.StatusCode;
+                    modifyResult.FilterResult = createResult.FilterResult;
                 }
                 else
                 {
                     m_dataChangeFilter = null;
                     m_aggregateFilter = null;
+                    m_calculator = null;
                     modifyResult = new MonitoredItemModifyResult();
                 }
 
 				// update result.
 				modifyResult.RevisedSamplingInterval = m_samplingInterval;
 				modifyResult.RevisedQueueSize = m_queueSize;
-				modifyResult.FilterResult = new ExtensionObject(result.FilterResult);
+
+				// keep the aggregate filter result computed by SetFilter.
+				if (m_calculator == null)
+				{
+					modifyResult.FilterResult = new ExtensionObject(result.FilterResult);
+				}
 			}
 
 			return modifyResult;
@@ -1364,6 +1376,7 @@ namespace NormeTra.UaServer
 
         private MonitoredItemCreateResult SetFilter(MonitoringFilter filter, Object filterData)
         {
+            m_calculator = null;
             m_dataChangeFilter = filter as DataChangeFilter;
 
             if (m_dataChangeFilter != null)
@@ -1407,16 +1420,13 @@ namespace NormeTra.UaServer
                     m_aggregateFilter.ProcessingInterval = m_samplingInterval;
                 }
 
-                // advance start time past the current time.
-                while (m_aggregateFilter.StartTime < System.DateTime.UtcNow)
+                // move start by whole intervals until an interval contains current time.
+                if (m_aggregateFilter.ProcessingInterval > 0)
                 {
-                    m_aggregateFilter.StartTime = m_aggregateFilter.StartTime.AddMilliseconds(m_aggregateFilter.ProcessingInterval);
-                }
-
-                // back up start until an interval contains current time.
-                while (m_aggregateFilter.StartTime > System.DateTime.UtcNow)
-                {
-                    m_aggregateFilter.StartTime = m_aggregateFilter.StartTime.AddMilliseconds(-m_aggregateFilter.ProcessingInterval);
+                    DateTime now = System.DateTime.UtcNow;
+                    double intervalTicks = m_aggregateFilter.ProcessingInterval * TimeSpan.TicksPerMillisecond;
+                    double steps = System.Math.Floor((now - m_aggregateFilter.StartTime).Ticks / intervalTicks);
+                    m_aggregateFilter.StartTime = m_aggregateFilter.StartTime.AddTicks((long)(steps * intervalTicks));
                 }
 
                 // create a new calculator.
