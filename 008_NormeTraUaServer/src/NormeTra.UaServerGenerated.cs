@@ -483,9 +483,9 @@ namespace NormeTra.UaServer
                 methods = this as IAddressSpaceFileMethods;
             }
 
-            // With no implementation available, every method call, including the inherited file
-            // methods handled by the base class, is rejected as access denied.
-            if (methods == null)
+            // With no implementation available, an ExportNamespace call is rejected as access
+            // denied, while the inherited file methods are still passed to the base class.
+            if (methods == null && methodHandle.MethodDeclarationId.Equals(new ExpandedNodeId(11615, "http://opcfoundation.org/UA/").ToNodeId(context.NamespaceUris)))
             {
                 return StatusCodes.BadUserAccessDenied;
             }
