@@ -111,6 +111,8 @@ namespace NormeTra.UaServer
                     return;
                 }
 
+                m_notifiers.Remove(notifierId);
+
                 // remove from children.
                 if (notifier.Children != null)
                 {
