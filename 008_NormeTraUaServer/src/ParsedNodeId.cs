@@ -94,7 +94,7 @@ namespace NormeTra.UaServer
                 var ch = input[index++];
 
                 // check for an escape character.
-                if (ch == '&')
+                if (!escaped && ch == '&')
                 {
                     // '&' escapes the character that follows it, so "&?" stands for a literal '?'
                     // and "&&" stands for '&'.
