@@ -48,8 +48,19 @@ namespace NormeTra.UaServer
 
 				if (nodeManagers != null)
 				{
-					// Disposes every node manager still in the list. Because Shutdown clears the
-					// list, calling Dispose after Shutdown disposes nothing.
+					// include the node managers that Shutdown removed from the list.
+					foreach (INodeManager shutdownManager in m_shutdownNodeManagers)
+					{
+						if (!nodeManagers.Contains(shutdownManager))
+						{
+							nodeManagers.Add(shutdownManager);
+						}
+					}
+
+					m_shutdownNodeManagers.Clear();
+
+					// Disposes every node manager still in the list, together with those that
+					// Shutdown removed from it.
 					foreach (INodeManager nodeManager in nodeManagers)
 					{
 						// Managers that do not implement IDisposable are skipped.
@@ -114,6 +125,7 @@ namespace NormeTra.UaServer
 				lock (m_lock)
 				{
 					nodeManagers = new List<INodeManager>(m_nodeManagers);
+					m_shutdownNodeManagers.AddRange(nodeManagers);
 					m_nodeManagers.Clear();
 					m_namespaceIndexMap = new INodeManager[0];
 				}
@@ -1624,6 +1636,7 @@ namespace NormeTra.UaServer
 		private object               m_lock = new object();
 		private INodeManager[]       m_namespaceIndexMap;
 		private List<INodeManager>   m_nodeManagers;
+		private List<INodeManager>   m_shutdownNodeManagers = new List<INodeManager>();
 		#endregion
 	}
 	#endregion
