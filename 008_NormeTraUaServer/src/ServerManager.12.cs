@@ -851,6 +851,11 @@ namespace NormeTra.UaServer
                     if (endpointDescription == null)
                     {
                         TraceBase<TraceStackModuleInfo>.Warning("Cannot register with LDS because no suitable endpoint is available. Url={0}, UseSecurity={1}", url, Application.ApplicationCertificate != null);
+                        m_registrationTimer = new Timer(
+                            OnRegisterServer,
+                            null,
+                            m_settings.RegistrationInterval*1000,
+                            Timeout.Infinite);
                         return;
                     }
                 }
