@@ -589,12 +589,15 @@ namespace NormeTra.UaServer
             
             try
             {                
-                TraceBase<TraceServerModuleInfo>.Error("HistoryReadResults={0}", new Variant(new List<StatusCode>(data.Results.Select<HistoryReadResult, StatusCode>(i => { return i.StatusCode; }))));
+                if (TraceBase<TraceServerModuleInfo>.IncludeProgramFlow)
+                {
+                    TraceBase<TraceServerModuleInfo>.ProgramFlow("HistoryReadResults={0}", new Variant(new List<StatusCode>(data.Results.Select<HistoryReadResult, StatusCode>(i => { return (i != null) ? i.StatusCode : (StatusCode)StatusCodes.BadTimeout; }))));
+                }
                 
                 #region Trace
                 if (TraceBase<TraceServerModuleInfo>.IncludeInterfaceCall)
                 {
-                    TraceBase<TraceServerModuleInfo>.InterfaceCall("HistoryReadResults={0}", new Variant(new List<StatusCode>(data.Results.Select<HistoryReadResult, StatusCode>(i => { return i.StatusCode; }))));
+                    TraceBase<TraceServerModuleInfo>.InterfaceCall("HistoryReadResults={0}", new Variant(new List<StatusCode>(data.Results.Select<HistoryReadResult, StatusCode>(i => { return (i != null) ? i.StatusCode : (StatusCode)StatusCodes.BadTimeout; }))));
                 }
                 #endregion
 
