@@ -140,6 +140,10 @@ namespace NormeTra.UaServer
                 }
             }
 
+            ManufacturerName = (String.IsNullOrEmpty(configurationSettings.ManufacturerName))
+                ? ManufacturerName
+                : configurationSettings.ManufacturerName;
+
             // The ProductUri sources are tried in order: the application, then the configuration,
             // then the ApplicationUri with the host name replaced by the manufacturer.
             ProductUri = application.ProductUri;
@@ -209,10 +213,6 @@ namespace NormeTra.UaServer
             ProductName = (String.IsNullOrEmpty(configurationSettings.ProductName))
                 ? ProductName
                 : configurationSettings.ProductName;
-
-            ManufacturerName = (String.IsNullOrEmpty(configurationSettings.ManufacturerName))
-                ? ManufacturerName
-                : configurationSettings.ManufacturerName;
 
             SoftwareVersion = (String.IsNullOrEmpty(configurationSettings.SoftwareVersion))
                 ? SoftwareVersion
