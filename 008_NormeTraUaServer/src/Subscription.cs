@@ -2421,6 +2421,7 @@ namespace NormeTra.UaServer
         /// </summary>
         public void ConditionRefresh2(RequestContext context, uint monitoredItemId)
         {
+            LinkedListNode<MonitoredItem> monitoredNode = null;
             MonitoredItem monitoredItem = null; 
 
             // create a refresh start event.
@@ -2455,6 +2456,7 @@ namespace NormeTra.UaServer
                     // queue the refresh start
                     item.QueueEvent(m_server.DefaultRequestContext, refreshStart, true);
                     monitoredItem = item;
+                    monitoredNode = current;
 
                     break;
                 }
@@ -2501,7 +2503,7 @@ namespace NormeTra.UaServer
             // queue the refresh end
             monitoredItem.QueueEvent(m_server.DefaultRequestContext, refreshStart, true);
 
-            OnReadyToPublish(new LinkedListNode<MonitoredItem>(monitoredItem));
+            OnReadyToPublish(monitoredNode);
         }
         #endregion
 
