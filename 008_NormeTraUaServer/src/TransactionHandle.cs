@@ -54,7 +54,7 @@ namespace NormeTra.UaServer
         /// <summary>
         /// Set to true by the caller when the transaction is complete.
         /// </summary>
-        public bool Done { get; private set; }
+        public bool Done { get; set; }
 
         /// <summary>
         /// The number of items expected to be processed while the transaction is executing.
