@@ -361,10 +361,6 @@ namespace NormeTra.UaServer
                         {
                             dataValue = m_enumerator.GetValue();
                         }
-
-                        // Unlike Next, this steps forward again after reading the earlier bound,
-                        // so the enumerator is back on the first value inside the range.
-                        m_enumerator.MoveNext();
                     }
 
                     if (dataValue == null)
@@ -377,6 +373,12 @@ namespace NormeTra.UaServer
 
                     SaveDataValue(dataValue);
                     return true;
+                }
+                else if (!m_timeFlowsBackward)
+                {
+                    // Going forward, the MoveNext below would skip the value the enumerator
+                    // points at; stepping back first makes that value the first one returned.
+                    m_enumerator.MoveBack();
                 }
             }
 
@@ -806,11 +808,9 @@ namespace NormeTra.UaServer
 
                     if (m_index == int.MaxValue)
                     {
-                        // From past the end, the decrement below lands on the last row (Count - 2
-                        // here, then minus one, so Count - 1 after the decrement is index Count -
-                        // 2). The value at Count - 1 is skipped only if the caller relied on the
-                        // past-the-end state.
-                        m_index = m_view.Count - 1;
+                        // From past the end, the decrement below lands on the last row (index
+                        // Count - 1).
+                        m_index = m_view.Count;
                     }
 
                     // check for invalid position.
