@@ -263,7 +263,10 @@ namespace NormeTra.UaServer
 
             if (TokenType == UserTokenType.IssuedToken && WindowsIdentity != null)
             {
-                hashCode += WindowsIdentity.GetHashCode();
+                if (WindowsIdentity.User != null)
+                {
+                    hashCode += WindowsIdentity.User.ToString().GetHashCode();
+                }
             }
 
             return hashCode;
