@@ -114,9 +114,8 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
 
         public override int GetHashCode()
         {
-            // Equal objects can get different hash codes here, so instances must not be used as
-            // keys in hashed collections.
-            return base.GetHashCode();
+            // Built from the same properties as Equals, so equal objects get equal hash codes.
+            return (AdapterId + "|" + InterfaceName + "|" + IPAddress + "|" + Port + "|" + EnableNoSecurity + "|" + EnableSignOnly + "|" + EnableSignAndEncrypt + "|" + EnableXmlEncoding + "|" + IsUsed + "|" + Status).GetHashCode();
         }
         #endregion comparing
     }
