@@ -101,9 +101,8 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
 
         public override int GetHashCode()
         {
-            // The hash is reference-based while Equals compares values, so hashed collections must
-            // not rely on it.
-            return base.GetHashCode();
+            // Equal settings have endpoint lists of equal size, whatever their order.
+            return (CVMEndPointSettings?.Count ?? 0) * 31 + (UAEndPointSettings?.Count ?? 0);
         }
 
         private bool compareLists<T>(List<T> obj1, List<T> obj2)
