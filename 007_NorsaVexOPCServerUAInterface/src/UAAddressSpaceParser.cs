@@ -210,7 +210,8 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         private void setMachineNodeDynamics(ObjectNode node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineNode machineNode, ulong structureId)
         {
-            ConcurrentDictionary<uint, DataValue> valueCache = nodeMng.ValueCaches[structureId];
+            ConcurrentDictionary<uint, DataValue> valueCache;
+            lock (nodeMng.valueCachesLock) valueCache = nodeMng.ValueCaches[structureId];
 
             if (extendedAddressSpace)
             {
@@ -291,7 +292,8 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         private void setMeasuremenNodeDynamics(Node node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode measurementNode, ulong structureId)
         {
-            ConcurrentDictionary<uint, DataValue> valueCache = nodeMng.ValueCaches[structureId];
+            ConcurrentDictionary<uint, DataValue> valueCache;
+            lock (nodeMng.valueCachesLock) valueCache = nodeMng.ValueCaches[structureId];
 
             setVariableConfiguration(node.NodeId,
                 new UACacheAddress
@@ -407,7 +409,8 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         private void setConsolidatedAlarmsDynamics(ObjectNode node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode treeNode, ulong structureId)
         {
-            ConcurrentDictionary<uint, DataValue> valueCache = nodeMng.ValueCaches[structureId];
+            ConcurrentDictionary<uint, DataValue> valueCache;
+            lock (nodeMng.valueCachesLock) valueCache = nodeMng.ValueCaches[structureId];
 
             if (extendedAddressSpace)
             {
@@ -503,7 +506,8 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         private void setSystemAlarmsDynamics(NodeId nodeId, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode treeNode, ulong structureId)
         {
-            ConcurrentDictionary<uint, DataValue> valueCache = nodeMng.ValueCaches[structureId];
+            ConcurrentDictionary<uint, DataValue> valueCache;
+            lock (nodeMng.valueCachesLock) valueCache = nodeMng.ValueCaches[structureId];
 
             if (extendedAddressSpace)
             {

@@ -17,7 +17,7 @@ namespace NorsaVex.OPCServer.UAInterface
     public class UANodeManager : BaseNodeManager
     {
         private UAAddressSpaceParser parser;
-        private readonly object valueCachesLock = new();
+        internal readonly object valueCachesLock = new();
         private const string NAMESPACE_URI = "http://www.norsavex.com/Compass6000OPCUAServer";
 
         #region Properties
