@@ -31,7 +31,7 @@ namespace NormeTra.UaServer
         {
             // A separate FileMethods implementation takes precedence; the model itself is the
             // fallback.
-            ITrustListMethods methods = (ITrustListMethods)FileMethods;
+            ITrustListMethods methods = FileMethods as ITrustListMethods;
 
             if (methods == null)
             {
