@@ -26,6 +26,8 @@ namespace NorsaVex.OPCServer.Tests
         public void DefaultsStoredAndRestoredComeBackTheSame()
         {
             OPCServerSettings defaults = manager.initDefaultConfigurationSettings(true);
+            // A user's choice of endpoint security and encoding.
+            defaults.UAEndPointSettings.ForEach(x => { x.EnableNoSecurity = false; x.EnableXmlEncoding = true; });
             Assert.True(manager.storeConfigurationSettings(defaults, OPCServerConfigurationManager.SETTINGS_GROUP.ALL));
             manager.storeInstallationSettings(manager.initDefaultInstallationSettings());
 
@@ -39,6 +41,7 @@ namespace NorsaVex.OPCServer.Tests
             // Equals covers endpoints, security profiles, certificate stores, trace and control settings.
             restored.InstallationSettings = null;
             Assert.True(defaults == restored);
+            Assert.All(manager.RefreshConfigurationSettings(restored).UAEndPointSettings, x => Assert.False(x.EnableNoSecurity || !x.EnableXmlEncoding));
         }
 
         [Fact]

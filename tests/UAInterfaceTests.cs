@@ -141,7 +141,11 @@ namespace NorsaVex.OPCServer.Tests
         public void AddressSpaceBecomesNodesUnderThePlantsFolder()
         {
             IPEndPoint cvm = new IPEndPoint(IPAddress.Loopback, 50101);
-            Assert.False(client.parseAddressSpace(plant("Refinery", 101).ToBytes(), cvm, new IPEndPoint(IPAddress.Loopback, 50050)));
+            OPCExportPlantNode refinery = plant("Refinery", 101);
+            // A measurement's own children are added under it.
+            refinery.Children[0].Children[0].Children[0].Children[0].Children[0].Children.Add(new OPCExportMeasurementNode
+                { Id = 8, Caption = "Band", AlarmNode = new OPCAlarmNode { Id = 8 }, SystemAlarmNode = new OPCSystemAlarmNode { Id = 3 } });
+            Assert.False(client.parseAddressSpace(refinery.ToBytes(), cvm, new IPEndPoint(IPAddress.Loopback, 50050)));
 
             UAPlantDescriptor descriptor = Assert.Single(client.getPlantDescriptors(), p => p.PlantName == "Refinery");
             Assert.Same(cvm, descriptor.RemoteEndPoint);
@@ -157,6 +161,7 @@ namespace NorsaVex.OPCServer.Tests
                 node = (NodeId)child.NodeId;
             }
             Assert.Equal("Refinery.Hall.Pump.Running.Bearing.Velocity", node.Identifier);
+            Assert.Single(browse(node), r => r.BrowseName.Name == "Band");
 
             const string channel = "Refinery.Hall.Pump.Running.Bearing";
             const string measurement = channel + ".Velocity";

@@ -390,6 +390,18 @@ namespace NorsaVex.OPCServer.Tests
             // The server's default configuration: an interval held by Good values only is Good.
             Assert.True(StatusCode.IsGood(results.First(x => Equals(x.Value, 3.0)).StatusCode));
             server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
+
+            // Without a start time the filter starts at DateTime.MinValue: the item starts in the current interval and
+            // tells so.
+            var fromMinValue = MonitorWrittenValue("AggregateFromMinValue", new MonitoringParameters
+            {
+                ClientHandle = 10, SamplingInterval = 100, QueueSize = 10,
+                Filter = new ExtensionObject(new AggregateFilter { AggregateType = new NodeId(2342u, 0), ProcessingInterval = 1000 })
+            }, out token, out subscriptionId);
+            var revised = (AggregateFilterResult)fromMinValue.FilterResult.Body;
+            Assert.Equal(1000, revised.RevisedProcessingInterval);
+            Assert.InRange(DateTime.UtcNow - revised.RevisedStartTime, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+            server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
         }
 
         [Fact]
