@@ -10,7 +10,7 @@ using Xunit;
 namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
-    /// The settings of 003 in the registry (emulated in files by Mono, in the folder the test command gives in
+    /// The settings of OPCServerConfiguration in the registry (emulated in files by Mono, in the folder the test command gives in
     /// MONO_REGISTRY_PATH): each test starts from deleted settings.
     /// </summary>
     public class ConfigurationTests

@@ -8,7 +8,7 @@ using SETTINGS_GROUP = NorsaVex.OPCServer.OPCServerConfiguration.OPCServerConfig
 namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
-    /// The settings groups as the configurator (004) and the tray program (002) store and restore them, and the
+    /// The settings groups as the configurator (OPCServerGUI) and the tray program (OPCServerControl) store and restore them, and the
     /// about text their windows and the server program show.
     /// </summary>
     public class GuiSettingsTests : IDisposable

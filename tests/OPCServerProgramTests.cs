@@ -27,7 +27,7 @@ namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
     /// The program's parts joined as Program.Main joins them in service mode (the only mode under Mono): settings
-    /// from 003, the flight recorder, the tray channel, then OPCServer.start, which blocks until the UA server stops.
+    /// from OPCServerConfiguration, the flight recorder, the tray channel, then OPCServer.start, which blocks until the UA server stops.
     /// </summary>
     public sealed class OPCServerProgramFixture : IDisposable
     {

@@ -18,8 +18,8 @@ using SETTINGS_GROUP = NorsaVex.OPCServer.OPCServerConfiguration.OPCServerConfig
 namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
-    /// The UA side of the program (007) as 001 joins it: one UAClientInterface started from settings stored through
-    /// 003, fed with address spaces and values as the CVM sends them (bytes of the 011 library).
+    /// The UA side of the program (UAInterface) as the program joins it: one UAClientInterface started from settings stored through
+    /// OPCServerConfiguration, fed with address spaces and values as the CVM sends them (bytes of the DataTransfer library).
     /// </summary>
     public class UAInterfaceTests : IClassFixture<UAInterfaceTests.StartedClientInterface>
     {
@@ -27,7 +27,7 @@ namespace NorsaVex.OPCServer.Tests
         private const int TIMEOUT = 30000;
 
         /// <summary>
-        /// The client interface of the class, started as 001 starts it: on its own thread, since start() blocks
+        /// The client interface of the class, started as the program starts it: on its own thread, since start() blocks
         /// in service mode (always under Mono) until the server stops.
         /// </summary>
         public sealed class StartedClientInterface : IDisposable

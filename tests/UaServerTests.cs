@@ -11,7 +11,7 @@ using Xunit;
 namespace NorsaVex.OPCServer.Tests
 {
     /// <summary>
-    /// One 008 ServerManager, started by an ApplicationInstance of the stand-in as 007 starts it, shared by the class.
+    /// One UaServer ServerManager, started by an ApplicationInstance of the stand-in as UAInterface starts it, shared by the class.
     /// </summary>
     public sealed class UaServerFixture : IDisposable
     {
