@@ -52,7 +52,7 @@ namespace NorsaVex.OPCServer.Tests
                     Assert.Equal("values", second.Item1);
                     Assert.Equal(values, second.Item3);
 
-                    handler.ackAdressSpaceReceived(OPCCodec.ACKFLAG.ACK_POSITIVE);
+                    handler.ackAddressSpaceReceived(OPCCodec.ACKFLAG.ACK_POSITIVE);
                     handler.ackData(OPCCodec.ACKFLAG.ACK_NEGATIVE);
                     OPCCodec.MESSAGETYPE messageType;
                     Assert.Equal(new[] { (byte)OPCCodec.ACKFLAG.ACK_POSITIVE }, OPCCodec.decode(stream, out messageType));

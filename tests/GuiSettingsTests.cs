@@ -53,8 +53,8 @@ namespace NorsaVex.OPCServer.Tests
             edited.IsUsed = false;
             Assert.True(manager.storeConfigurationSettings(current, SETTINGS_GROUP.CURRENT_SETTINGS));
 
-            // The tray program reads group 17.
-            OPCServerSettings all = manager.restoreConfigurationSettings((SETTINGS_GROUP)17, true);
+            // The tray program reads SETTINGS_GROUP.ALL.
+            OPCServerSettings all = manager.restoreConfigurationSettings(SETTINGS_GROUP.ALL, true);
             Assert.False(all.CVMEndPointSettings.Find(x => x.AdapterId == edited.AdapterId).IsUsed);
             Assert.Equal("net.tcp://localhost:50015", all.OPCServerControlSettings.BindingUrl);
         }

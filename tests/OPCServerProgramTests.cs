@@ -38,7 +38,7 @@ namespace NorsaVex.OPCServer.Tests
             IPEndPoint cvmEndPoint;
             OPCServerSettings settings = OPCServerProgramTests.storeSettings(out cvmEndPoint);
             CvmEndPoint = cvmEndPoint;
-            Program.recorder = new FlightRecorder(2000u);
+            Program.recorder = new FlightRecorder(OPCSERVER_DEFINITIONS.BLACKBOX_NUM_QUEUED_LOGENTRIES);
             TrayCommServer = new TrayCommServer(settings.OPCServerControlSettings.BindingUrl);
             BindingUrl = settings.OPCServerControlSettings.BindingUrl;
             Program.OpcServer = new Server(settings, false, false);

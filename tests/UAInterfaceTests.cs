@@ -14,6 +14,7 @@ using NorsaVex.OPCServer.OPCServerConfiguration;
 using NorsaVex.OPCServer.UAInterface;
 using Xunit;
 using SETTINGS_GROUP = NorsaVex.OPCServer.OPCServerConfiguration.OPCServerConfigurationManager.SETTINGS_GROUP;
+using ObjectTypes = NorsaVex.OPCServer.UAInterface.ObjectTypes;
 
 namespace NorsaVex.OPCServer.Tests
 {
@@ -94,7 +95,7 @@ namespace NorsaVex.OPCServer.Tests
             Assert.Equal(new[] { true }, fixture.Started.ToArray());
             Assert.True(server.IsRunning);
             // The node manager was made when the root node manager started: the Plants folder is in Objects.
-            ReferenceDescription plants = Assert.Single(browse(new NodeId(85u, 0)), r => r.BrowseName.Name == "Plants");
+            ReferenceDescription plants = Assert.Single(browse(ObjectIds.ObjectsFolder), r => r.BrowseName.Name == "Plants");
             Assert.Equal(new NodeId("Plants", server.NodeMng.InstanceNamespaceIndex), (NodeId)plants.NodeId);
             Assert.NotNull(client.getPlantDescriptors());
         }
@@ -153,8 +154,8 @@ namespace NorsaVex.OPCServer.Tests
 
             // Plant, group, machine, machine state, channel and measurement, each of its type, by caption.
             NodeId node = new NodeId("Plants", server.NodeMng.InstanceNamespaceIndex);
-            foreach (Tuple<string, uint> step in new[] { Tuple.Create("Refinery", 1003u), Tuple.Create("Hall", 1011u), Tuple.Create("Pump", 1005u),
-                Tuple.Create("Running", 1010u), Tuple.Create("Bearing", 1007u), Tuple.Create("Velocity", 2004u) })
+            foreach (Tuple<string, uint> step in new[] { Tuple.Create("Refinery", ObjectTypes.OPCExportPlantNodeType), Tuple.Create("Hall", ObjectTypes.OPCExportMachineGroupNodeType), Tuple.Create("Pump", ObjectTypes.OPCExportMachineNodeType),
+                Tuple.Create("Running", ObjectTypes.OPCExportMachineStateNodeType), Tuple.Create("Bearing", ObjectTypes.OPCExportChannelNodeType), Tuple.Create("Velocity", VariableTypes.OPCExportMeasurementNodeType) })
             {
                 ReferenceDescription child = Assert.Single(browse(node), r => r.BrowseName.Name == step.Item1);
                 Assert.Equal(new NodeId(step.Item2, server.NodeMng.TypeNamespaceIndex), (NodeId)child.TypeDefinition);
@@ -266,8 +267,8 @@ namespace NorsaVex.OPCServer.Tests
 
         /// <summary>
         /// processPlant: a known structure id keeps its own caption, and a caption belongs to one structure id
-        /// (the plant's nodes are named by it). Before the mend of this issue a known id sent under another plant's
-        /// caption was taken as an update of that other plant.
+        /// (the plant's nodes are named by it). A known id sent under another plant's caption is refused; it is not
+        /// taken as an update of that other plant.
         /// </summary>
         [Fact]
         public void PlantCaptionsStayBoundToTheirStructureIds()

@@ -362,8 +362,7 @@ namespace NorsaVex.OPCServer.Tests
             var item = MonitorWrittenValue("Aggregate", new MonitoringParameters
             {
                 ClientHandle = 9, SamplingInterval = 100, QueueSize = 10,
-                // i=2342: the Average aggregate function.
-                Filter = new ExtensionObject(new AggregateFilter { AggregateType = new NodeId(2342u, 0), ProcessingInterval = 1000, StartTime = DateTime.UtcNow })
+                Filter = new ExtensionObject(new AggregateFilter { AggregateType = ObjectIds.AggregateFunction_Average, ProcessingInterval = 1000, StartTime = DateTime.UtcNow })
             }, out token, out subscriptionId);
             Assert.True(StatusCode.IsGood(item.StatusCode));
 
@@ -396,7 +395,7 @@ namespace NorsaVex.OPCServer.Tests
             var fromMinValue = MonitorWrittenValue("AggregateFromMinValue", new MonitoringParameters
             {
                 ClientHandle = 10, SamplingInterval = 100, QueueSize = 10,
-                Filter = new ExtensionObject(new AggregateFilter { AggregateType = new NodeId(2342u, 0), ProcessingInterval = 1000 })
+                Filter = new ExtensionObject(new AggregateFilter { AggregateType = ObjectIds.AggregateFunction_Average, ProcessingInterval = 1000 })
             }, out token, out subscriptionId);
             var revised = (AggregateFilterResult)fromMinValue.FilterResult.Body;
             Assert.Equal(1000, revised.RevisedProcessingInterval);
