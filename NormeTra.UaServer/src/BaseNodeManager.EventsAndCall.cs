@@ -196,7 +196,7 @@ namespace NormeTra.UaServer
         }
         #endregion
 
-        #region IConditionMethods Membersv
+        #region IConditionMethods Members
         /// <summary>
         /// Called when a Condition.Enable method is called.
         /// </summary>

@@ -871,7 +871,7 @@ namespace NormeTra.UaServer
             // same results in the same call.
             int stage = continuationPoint.Stage;
 
-            if (stage == 0)
+            if (stage == BuiltInBrowseStage.Internal)
             {
                 ContinuationPoint internalPoint = BrowseInternal(context, continuationPoint, results);
 
@@ -887,7 +887,7 @@ namespace NormeTra.UaServer
                 stage++;
             }
 
-            if (stage == 1)
+            if (stage == BuiltInBrowseStage.External)
             {
                 ContinuationPoint externalPoint = BrowseExternal(context, continuationPoint, results);
 

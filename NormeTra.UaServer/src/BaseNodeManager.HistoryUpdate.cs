@@ -923,7 +923,7 @@ namespace NormeTra.UaServer
             handle = new BrowseHandle(this, this, node.NodeId);
             // The browse handle keeps the node itself in UserData and the node's own UserData in
             // NodeData, so later browse calls need no second lookup.
-            handle.Type = 0;
+            handle.Type = BrowseHandleType.Node;
             handle.UserData = node;
             handle.NodeData = node.UserData;
 

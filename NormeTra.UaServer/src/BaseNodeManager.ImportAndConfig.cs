@@ -219,7 +219,7 @@ namespace NormeTra.UaServer
                         {
                             NodeAttributeConfiguration configuration = new NodeAttributeConfiguration() 
                             {
-                                HandleType = 1,
+                                HandleType = NodeHandleType.InternalPolled,
                                 HandleData = node,
                             };
                             

@@ -42,13 +42,13 @@ namespace NormeTra.UaServer
          }
 
          // save in memory item.
-         if (nodeHandle.Type == 0)
+         if (nodeHandle.Type == NodeHandleType.Internal)
          {
             return StartDataMonitoringInMemoryNode(context, itemHandle, settings, callback, result);
          }
 
          // handle sampling items.
-         if (nodeHandle.Type == 1 || nodeHandle.Type == 2)
+         if (nodeHandle.Type == NodeHandleType.InternalPolled || nodeHandle.Type == NodeHandleType.ExternalPolled)
          {
             return StartDataMonitoringSampledNode(context, itemHandle, settings, callback, result);
          }
@@ -229,7 +229,7 @@ namespace NormeTra.UaServer
          }
 
          // modify in memory item.
-         if (itemHandle.NodeHandle.Type == 0)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.Internal)
          {
             // Only Type 0 is handled in memory; 1 and 2 use the sampling manager. Keep these
             // dispatch branches in step with StartDataMonitoring and StopDataMonitoring.
@@ -237,7 +237,7 @@ namespace NormeTra.UaServer
          }
 
          // handle sampling items.
-         if (itemHandle.NodeHandle.Type == 1 || itemHandle.NodeHandle.Type == 2)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.InternalPolled || itemHandle.NodeHandle.Type == NodeHandleType.ExternalPolled)
          {
             // The sampled branch creates the sampling manager if it does not exist yet, so a
             // modify that arrives before any start still works.
@@ -353,7 +353,7 @@ namespace NormeTra.UaServer
       protected virtual StatusCode? StopDataMonitoring(RequestContext context, MonitoredItemHandle itemHandle)
       {
          // save in memory item.
-         if (itemHandle.NodeHandle.Type == 0)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.Internal)
          {
             // For an in-memory item this always reports Good, even when the item id was not
             // registered.
@@ -361,7 +361,7 @@ namespace NormeTra.UaServer
          }
 
          // handle sampling items.
-         if (itemHandle.NodeHandle.Type == 1 || itemHandle.NodeHandle.Type == 2)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.InternalPolled || itemHandle.NodeHandle.Type == NodeHandleType.ExternalPolled)
          {
             // The sampled path also reports Good unconditionally once StopMonitoring returns.
             return StopDataMonitoringSampledNode(context, itemHandle);
@@ -467,14 +467,14 @@ namespace NormeTra.UaServer
       protected virtual StatusCode? SetDataMonitoringMode(RequestContext context, MonitoredItemHandle itemHandle, MonitoringMode monitoringMode, MonitoringParameters parameters)
       {
          // save in memory item.
-         if (itemHandle.NodeHandle.Type == 0)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.Internal)
          {
             // The parameters argument is passed along but not used by the in-memory handler.
             return SetDataMonitoringModeInMemoryNode(context, itemHandle, monitoringMode, parameters);
          }
 
          // handle sampling items.
-         if (itemHandle.NodeHandle.Type == 1 || itemHandle.NodeHandle.Type == 2)
+         if (itemHandle.NodeHandle.Type == NodeHandleType.InternalPolled || itemHandle.NodeHandle.Type == NodeHandleType.ExternalPolled)
          {
             // The sampled path changes only the monitoring mode; the parameters are ignored here
             // too.

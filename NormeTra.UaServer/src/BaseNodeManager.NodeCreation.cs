@@ -1083,7 +1083,7 @@ namespace NormeTra.UaServer
             // A null nodeId is replaced by one generated from the browse name and node class in
             // the default namespace.
             node.NodeId = (NodeId.IsNull(nodeId))
-                ? CreateNodeId(null, browseName, NodeClassFromAttributes(attributes), (ushort)this.DefaultNamespaceIndex)
+                ? CreateNodeId(null, browseName, NodeClassFromAttributes(attributes), this.DefaultNamespaceIndex)
                 : nodeId;
 
             node.BrowseName = browseName;

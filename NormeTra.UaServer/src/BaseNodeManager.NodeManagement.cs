@@ -735,7 +735,7 @@ namespace NormeTra.UaServer
                             return StatusCodes.Good;
                         }
 
-                        // update Notifiers hierachy
+                        // update Notifiers hierarchy
                         if (!isInverse && Server.TypeManager.IsTypeOf(referenceTypeId, ReferenceTypeIds.HasNotifier)) {
                             AddNotifier((NodeId)targetNodeId, new[] {sourceNodeId} );
                         }

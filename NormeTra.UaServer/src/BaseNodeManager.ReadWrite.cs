@@ -25,12 +25,12 @@ namespace NormeTra.UaServer
 
             try
             {
-                if (nodeHandle.Type == 0)
+                if (nodeHandle.Type == NodeHandleType.Internal)
                 {
                     return ReadInMemoryNode(context, nodeHandle, indexRange, dataEncoding);
                 }
 
-                if (nodeHandle.Type == 1)
+                if (nodeHandle.Type == NodeHandleType.InternalPolled)
                 {
                     return ReadMappedNode(context, nodeHandle, indexRange, dataEncoding);
                 }
@@ -541,8 +541,8 @@ namespace NormeTra.UaServer
                 if (nodeHandle.AttributeId == Attributes.Value)
                 {
                     // check if value is writeable.
-                    var value2 = Server.InternalClient.ReadAttribute<byte>(Server.DefaultRequestContext, nodeHandle.NodeId, Attributes.AccessLevel, 0);
-                    if ((value2 & AccessLevels.CurrentWrite) == 0)
+                    var accessLevel = Server.InternalClient.ReadAttribute<byte>(Server.DefaultRequestContext, nodeHandle.NodeId, Attributes.AccessLevel, 0);
+                    if ((accessLevel & AccessLevels.CurrentWrite) == 0)
                     {
                         return StatusCodes.BadNotWritable;
                     }
@@ -557,7 +557,7 @@ namespace NormeTra.UaServer
                     if (value.SourceTimestamp != DateTime.MinValue || value.ServerTimestamp != DateTime.MinValue)
                     {
                         // must support timestamp writing.
-                        if ((value2 & 64) == 0)
+                        if ((accessLevel & 64) == 0)
                         {
                             return StatusCodes.BadWriteNotSupported;
                         }
@@ -567,7 +567,7 @@ namespace NormeTra.UaServer
                     if (value.StatusCode != StatusCodes.Good)
                     {
                         // must support status writing.
-                        if ((value2 & 32) == 0)
+                        if ((accessLevel & 32) == 0)
                         {
                             return StatusCodes.BadWriteNotSupported;
                         }
@@ -576,11 +576,11 @@ namespace NormeTra.UaServer
                 else
                 {
                     // check if attribute is writable.
-                    var value2 = Server.InternalClient.ReadAttribute<UInt32>(Server.DefaultRequestContext, nodeHandle.NodeId, Attributes.WriteMask, 0);
+                    var writeMask = Server.InternalClient.ReadAttribute<UInt32>(Server.DefaultRequestContext, nodeHandle.NodeId, Attributes.WriteMask, 0);
 
                     // Each attribute has its own WriteMask bit. The write is refused unless that
                     // bit is set on the node.
-                    if ((value2 & (UInt32)Attributes.GetMask(nodeHandle.AttributeId)) == 0)
+                    if ((writeMask & Attributes.GetMask(nodeHandle.AttributeId)) == 0)
                     {
                         return StatusCodes.BadNotWritable;
                     }
@@ -594,12 +594,12 @@ namespace NormeTra.UaServer
             }
 
             // perform internal writes.
-            if (nodeHandle.Type == 0)
+            if (nodeHandle.Type == NodeHandleType.Internal)
             {
                 return WriteInMemoryNode(context, nodeHandle, indexRange, value);
             }
 
-            if (nodeHandle.Type == 1)
+            if (nodeHandle.Type == NodeHandleType.InternalPolled)
             {
                 return WriteMappedNode(context, nodeHandle, indexRange, value);
             }

@@ -498,7 +498,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException(nameof(settings));
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("NodeAttributeOperationHandle passed to wrong IOManager", "nodeHandle");
                 }
@@ -588,7 +588,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException(nameof(settings));
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("NodeAttributeOperationHandle passed to wrong IOManager", "nodeHandle");
                 }
@@ -662,7 +662,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException(nameof(settings));
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("NodeAttributeOperationHandle passed to wrong IOManager", "nodeHandle");
                 }
@@ -802,7 +802,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException("settings");
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("MonitoredItemOperationHandle passed to wrong IOManager", "itemHandle");
                 }
@@ -859,7 +859,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException("itemHandle");
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("NodeAttributeOperationHandle passed to wrong IOManager", "itemHandle");
                 }
@@ -927,7 +927,7 @@ namespace NormeTra.UaServer
                     throw new ArgumentNullException("monitoringMode");
                 }
 
-                if (operationHandle.IOManager != (IIOManager)this)
+                if (operationHandle.IOManager != this)
                 {
                     throw new ArgumentException("MonitoredItemOperationHandle passed to wrong IOManager", "itemHandle");
                 }

@@ -127,7 +127,7 @@ namespace NormeTra.UaServer
                     ReferenceTypeId = ReferenceTypeIds.HasComponent,
                     RequestedNodeId = new NodeId(settings.BinaryDictionaryNodeId.IdType, settings.BinaryDictionaryNodeId.Identifier, (ushort)index),
                     BrowseName = settings.BrowseName,
-                    AccessLevel = 1,
+                    AccessLevel = AccessLevels.CurrentRead,
                     DataType = NormeTra.UaBase.DataTypeIds.ByteString,
                     ValueRank = ValueRanks.Scalar,
                     MinimumSamplingInterval = 0,
@@ -140,7 +140,7 @@ namespace NormeTra.UaServer
                 // The NamespaceUri property holds the schema URI, which is what clients match
                 // against the namespace of the dictionary content.
                 SetVariableDefaultValue(output.NodeId, "NamespaceUri", (Variant)settings.NamespaceUriForSchema);
-                builder.BinaryDictionaryId = (NodeId)output.NodeId;
+                builder.BinaryDictionaryId = output.NodeId;
 
                 // The XML dictionary repeats the binary setup under the XML Schema type system,
                 // with the same browse name and schema URI.
@@ -150,7 +150,7 @@ namespace NormeTra.UaServer
                     ReferenceTypeId = ReferenceTypeIds.HasComponent,
                     RequestedNodeId = new NodeId(settings.XmlDictionaryNodeId.IdType, settings.XmlDictionaryNodeId.Identifier, (ushort)index),
                     BrowseName = settings.BrowseName,
-                    AccessLevel = 1,
+                    AccessLevel = AccessLevels.CurrentRead,
                     DataType = NormeTra.UaBase.DataTypeIds.ByteString,
                     ValueRank = ValueRanks.Scalar,
                     MinimumSamplingInterval = 0,
@@ -161,7 +161,7 @@ namespace NormeTra.UaServer
 
                 output = CreateVariable(context, variable);
                 SetVariableDefaultValue(output.NodeId, "NamespaceUri", (Variant)settings.NamespaceUriForSchema);
-                builder.XmlDictionaryId = (NodeId)output.NodeId;
+                builder.XmlDictionaryId = output.NodeId;
 
                 // The builder is stored only after both dictionary variables exist, so a failing
                 // CreateVariable leaves no entry and the call can be repeated for the same schema
@@ -313,7 +313,7 @@ namespace NormeTra.UaServer
                             ReferenceTypeId = ReferenceTypeIds.HasProperty,
                             RequestedNodeId = null,
                             BrowseName = "EnumValues",
-                            AccessLevel = 1,
+                            AccessLevel = AccessLevels.CurrentRead,
                             DataType = DataTypeIds.EnumValueType,
                             ValueRank = ValueRanks.OneDimension,
                             MinimumSamplingInterval = 0,
@@ -409,7 +409,7 @@ namespace NormeTra.UaServer
                     ReferenceTypeId = ReferenceTypeIds.HasComponent,
                     RequestedNodeId = descriptionId,
                     BrowseName = new QualifiedName(dataTypeName, dictionaryId.NamespaceIndex),
-                    AccessLevel = 1,
+                    AccessLevel = AccessLevels.CurrentRead,
                     DataType = DataTypeIds.String,
                     ValueRank = ValueRanks.Scalar,
                     MinimumSamplingInterval = 0,

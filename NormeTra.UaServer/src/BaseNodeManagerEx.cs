@@ -501,9 +501,9 @@ namespace NormeTra.UaServer
 
         #region Private Fields
         /// <summary>
-        /// Node class value compared with the handle type to pick out variables.
+        /// Handle type of pushed external nodes, which get a data source.
         /// </summary>
-        private const uint VariableNodeType = 3;
+        private const uint VariableNodeType = NodeHandleType.ExternalPush;
         private Dictionary<NodeAttributeId, ExternalDataSource> m_datasources;
         #endregion
     }

@@ -6,7 +6,7 @@ using NormeTra.UaBase;
 namespace NormeTra.UaServer
 {
     /// <summary>
-    /// Manages a hierachy of notifiers (e.g. the CA model).
+    /// Manages a hierarchy of notifiers (e.g. the CA model).
     /// </summary>
 	public partial class NotifierManager
 	{

@@ -9,7 +9,7 @@ namespace NormeTra.UaServer
     /// Binds this model to the standard ServerDiagnosticsType so that its properties map onto that
     /// type's instance declarations.
     /// </summary>
-    [UaTypeDefinition(NodeId = (uint)ObjectTypes.ServerDiagnosticsType, NamespaceUri = Namespaces.OpcUa)]
+    [UaTypeDefinition(NodeId = ObjectTypes.ServerDiagnosticsType, NamespaceUri = Namespaces.OpcUa)]
     public class ServerDiagnosticsModel : BaseObjectModel
     {
         /// <summary>

@@ -286,7 +286,7 @@ namespace NormeTra.UaServer
                 }
 
                 // don't trust client to provide a valid operation mask.
-                if (error && (((int)data.Context.DiagnosticsMasks & 0x3E0) != 0))
+                if (error && ((data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0))
                 {
                     // This list has one entry per result, with null for Good results, so its
                     // indexes match Results.
@@ -612,7 +612,7 @@ namespace NormeTra.UaServer
                 }
 
                 // don't trust client to provide a valid operation mask.
-                if (error && (((int)data.Context.DiagnosticsMasks & 0x3E0) != 0))
+                if (error && ((data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0))
                 {
                     data.DiagnosticInfos = new DiagnosticInfoCollection(data.Results.Count);
 

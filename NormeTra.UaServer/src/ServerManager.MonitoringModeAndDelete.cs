@@ -203,7 +203,7 @@ namespace NormeTra.UaServer
                     results.Add(StatusCodes.BadTimeout);
                 }
 
-                #region Step 3 - Perform Source Specific Validation
+                #region Perform Source Specific Validation
                 // Items are handed to the subscription only after the loop, so every result slot
                 // already exists before any callback can write to it by Index.
                 if (operations.Count > 0)
@@ -356,7 +356,7 @@ namespace NormeTra.UaServer
                 }
                 #endregion
 
-                #region Check for errorsr.
+                #region Check for errors.
                 bool errorFound = false;
 
                 for (int ii = 0; ii < data.Results.Count; ii++)
@@ -599,7 +599,7 @@ namespace NormeTra.UaServer
                     results.Add(StatusCodes.BadTimeout);
                 }
 
-                #region Step 3 - Perform Source Specific Validation
+                #region Perform Source Specific Validation
                 // Deletion starts only after all result slots are reserved, so callbacks can write
                 // by Index safely.
                 if (operations.Count > 0)
@@ -746,7 +746,7 @@ namespace NormeTra.UaServer
                 }
                 #endregion
 
-                #region Check for errorsr.
+                #region Check for errors.
                 bool errorFound = false;
 
                 for (int ii = 0; ii < data.Results.Count; ii++)

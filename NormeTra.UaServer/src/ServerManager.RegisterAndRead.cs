@@ -39,7 +39,7 @@ namespace NormeTra.UaServer
                     return;
                 }
 
-                bool errorOccured = false;
+                bool errorOccurred = false;
 
                 for (int ii = 0; ii < data.Results.Count; ii++)
                 {
@@ -53,14 +53,14 @@ namespace NormeTra.UaServer
 
                     if (data.Results[ii].StatusCode != StatusCodes.Good)
                     {
-                        errorOccured = true;
+                        errorOccurred = true;
                     }
                 }
 
                 // Diagnostics are built only when some result is bad and the client asked for
                 // operation-level diagnostics. The list parallels Results with null for good
                 // entries: results Good, Bad, Good give [null, info, null].
-                if (errorOccured && (data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0)
+                if (errorOccurred && (data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0)
                 {
                     data.DiagnosticInfos = new DiagnosticInfoCollection();
 
@@ -551,7 +551,7 @@ namespace NormeTra.UaServer
                     return;
                 }
 
-                bool errorOccured = false;
+                bool errorOccurred = false;
 
                 for (int ii = 0; ii < data.Results.Count; ii++)
                 {
@@ -582,13 +582,13 @@ namespace NormeTra.UaServer
                     
                     if (data.Results[ii].StatusCode != StatusCodes.Good)
                     {
-                        errorOccured = true;
+                        errorOccurred = true;
                     }
                 }
 
                 // Same rule as for results: one entry per result, null where the status is Good,
                 // and built only when an error occurred and diagnostics were requested.
-                if (errorOccured && (data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0)
+                if (errorOccurred && (data.Context.DiagnosticsMasks & DiagnosticsMasks.OperationAll) != 0)
                 {
                     data.DiagnosticInfos = new DiagnosticInfoCollection();
 

@@ -448,7 +448,7 @@ namespace NormeTra.UaServer
 				SessionOpened(session);
 				
 				// allow setting the diagnostics configuration nodes to read only state for anonymous user
-				session.SetDisgnosticNodesPermissions();
+				session.SetDiagnosticNodesPermissions();
 
 				// return complete response.
 				return OnRequestComplete(context);

@@ -342,8 +342,8 @@ namespace NormeTra.UaServer
                 m_rootNodeManager.DeleteNode(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_SamplingIntervalDiagnosticsArray, true);
 
                 // update server diagnostics.
-                InternalClient.WriteAttribute(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_EnabledFlag, (uint)AttributeId.AccessLevel, new Variant((byte)1));
-                InternalClient.WriteAttribute(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_EnabledFlag, (uint)AttributeId.UserAccessLevel, new Variant((byte)1));
+                InternalClient.WriteAttribute(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_EnabledFlag, (uint)AttributeId.AccessLevel, new Variant(AccessLevels.CurrentRead));
+                InternalClient.WriteAttribute(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_EnabledFlag, (uint)AttributeId.UserAccessLevel, new Variant(AccessLevels.CurrentRead));
                 InternalClient.WriteAttribute(DefaultRequestContext, VariableIds.Server_ServerDiagnostics_EnabledFlag, (uint)AttributeId.Value, true);
 
                 // update array dimensions

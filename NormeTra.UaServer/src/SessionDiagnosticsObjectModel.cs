@@ -10,7 +10,7 @@ namespace NormeTra.UaServer
     /// Binds this model to the standard SessionDiagnosticsObjectType; one instance represents a
     /// single session.
     /// </summary>
-    [UaTypeDefinition(NodeId = (uint)ObjectTypes.SessionDiagnosticsObjectType, NamespaceUri = Namespaces.OpcUa)]
+    [UaTypeDefinition(NodeId = ObjectTypes.SessionDiagnosticsObjectType, NamespaceUri = Namespaces.OpcUa)]
     public class SessionDiagnosticsObjectModel : BaseObjectModel
     {
         /// <summary>

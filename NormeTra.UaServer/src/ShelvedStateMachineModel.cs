@@ -106,7 +106,7 @@ namespace NormeTra.UaServer
 				StatusCode result =	methods.TimedShelve(
 					context,
 					this,
-					(Double)inputArguments[0].ToDouble());
+					inputArguments[0].ToDouble());
 
 				return result;
 			}

@@ -228,7 +228,7 @@ namespace NormeTra.UaServer
             revisedMaxKeepAliveCount = requestedMaxKeepAliveCount;
             ReviseParameters(ref revisedPublishingInterval, ref revisedLifetimeCount, ref revisedMaxKeepAliveCount, ref maxNotificationsPerPublish);
 
-            subscriptionId = (uint)Utils.IncrementIdentifier(ref m_nextId);
+            subscriptionId = Utils.IncrementIdentifier(ref m_nextId);
 
             Subscription subscription = new Subscription(
                 m_server,

@@ -940,12 +940,12 @@ namespace NormeTra.UaServer
 					return Attributes.ValueRank;
 				}
 
-				return -2;
+				return NormeTra.UaBase.ValueRanks.Any;
 			}
 
 			set
 			{
-				if (value != (int)NormeTra.UaBase.ValueRanks.Any)
+				if (value != NormeTra.UaBase.ValueRanks.Any)
 				{
 					Attributes.SpecifiedAttributes |= (uint)NormeTra.UaBase.NodeAttributesMask.ValueRank;
 				}

@@ -621,7 +621,7 @@ namespace NormeTra.UaServer
         /// Grants read and browse on the SessionSecurityDiagnostics child to this session's scope
         /// only. It also requires signing and encryption to read it.
         /// </summary>
-        internal void SetDisgnosticNodesPermissions()
+        internal void SetDiagnosticNodesPermissions()
         {
             NodeAccessInfo nodePermissions = new NodeAccessInfo(
                 PermissionType.Read | PermissionType.Browse,

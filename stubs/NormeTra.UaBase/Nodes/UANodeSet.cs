@@ -155,7 +155,7 @@ namespace NormeTra.UaBase
                         {
                             VariableNode variable = new VariableNode();
                             variable.DataType = GetNodeId(element, "DataType", DataTypeIds.BaseDataType);
-                            variable.ValueRank = (int)GetInt(element, "ValueRank", ValueRanks.Scalar);
+                            variable.ValueRank = GetInt(element, "ValueRank", ValueRanks.Scalar);
                             variable.ArrayDimensions = GetArrayDimensions(element);
                             variable.AccessLevel = (byte)GetUInt(element, "AccessLevel", AccessLevels.CurrentRead);
                             variable.UserAccessLevel = (byte)GetUInt(element, "UserAccessLevel", AccessLevels.CurrentRead);
@@ -197,7 +197,7 @@ namespace NormeTra.UaBase
                         {
                             VariableTypeNode variableType = new VariableTypeNode();
                             variableType.DataType = GetNodeId(element, "DataType", DataTypeIds.BaseDataType);
-                            variableType.ValueRank = (int)GetInt(element, "ValueRank", ValueRanks.Scalar);
+                            variableType.ValueRank = GetInt(element, "ValueRank", ValueRanks.Scalar);
                             variableType.ArrayDimensions = GetArrayDimensions(element);
                             variableType.Value = GetValue(element);
                             node = variableType;
