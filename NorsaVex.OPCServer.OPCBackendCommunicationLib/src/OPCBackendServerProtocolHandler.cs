@@ -16,7 +16,7 @@ namespace NorsaVex.OPCServer.OPCBackendCommunicationLib
         public event EventHandler<byte[]> OnAddressSpaceReceived;
         public event EventHandler<byte[]> OnDynamicDataReceived;
 
-        public void ackAdressSpaceReceived(OPCCodec.ACKFLAG ackFlag)
+        public void ackAddressSpaceReceived(OPCCodec.ACKFLAG ackFlag)
         {
             send(OPCCodec.encode(OPCCodec.MESSAGETYPE.ACK_ADDRESSSPACE, new byte[] { (byte)ackFlag }));
         }

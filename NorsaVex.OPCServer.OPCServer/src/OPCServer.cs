@@ -271,20 +271,20 @@ namespace NorsaVex.OPCServer.OPCServer
         private void OnClientConnected(object sender, TCPBaseProtocolHandler protocolHandler)
         {
             // The cast is assumed to succeed because of the handler type set in the constructor.
-            OPCBackendServerProtocolHandler opcProtcolHandler = protocolHandler as OPCBackendServerProtocolHandler;
+            OPCBackendServerProtocolHandler opcProtocolHandler = protocolHandler as OPCBackendServerProtocolHandler;
             NorsaVex.OPCServer.UAInterface.Logger.Log.Info(string.Format("new backend connection from remote endpoint: {0}, local endpoint: {1}, sender: {2}, instance id: {3}", protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint != null ? protocolHandler.LocalEndPoint.ToString() : "not available", sender.GetType(), protocolHandler.InstanceId));
 
-            opcProtcolHandler.OnAddressSpaceReceived +=  OnAddressSpaceReceived;          
-            opcProtcolHandler.OnDynamicDataReceived += OnDynamicDataReceived;
+            opcProtocolHandler.OnAddressSpaceReceived +=  OnAddressSpaceReceived;          
+            opcProtocolHandler.OnDynamicDataReceived += OnDynamicDataReceived;
 
             // Handlers are attached before start(), so the first address space or value message is
             // not lost.
-            opcProtcolHandler.start();
+            opcProtocolHandler.start();
         }
 
         private void OnClientDisconnected(object sender, TCPBaseProtocolHandler protocolHandler)
         {
-            OPCBackendServerProtocolHandler opcProtcolHandler = protocolHandler as OPCBackendServerProtocolHandler;
+            OPCBackendServerProtocolHandler opcProtocolHandler = protocolHandler as OPCBackendServerProtocolHandler;
             NorsaVex.OPCServer.UAInterface.Logger.Log.Info(string.Format("disconnected from backend with remote endpoint: {0}, local endpoint: {1}, sender: {2}, instance id: {3}", protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint != null ? protocolHandler.LocalEndPoint.ToString() : "not available", sender.GetType(), protocolHandler.InstanceId));
 
             // Takes the same lock as the workers, so the connection-lost signal cannot interleave
@@ -293,8 +293,8 @@ namespace NorsaVex.OPCServer.OPCServer
             { 
                 try
                 {
-                    opcProtcolHandler.OnAddressSpaceReceived -= OnAddressSpaceReceived;
-                    opcProtcolHandler.OnDynamicDataReceived -= OnDynamicDataReceived;
+                    opcProtocolHandler.OnAddressSpaceReceived -= OnAddressSpaceReceived;
+                    opcProtocolHandler.OnDynamicDataReceived -= OnDynamicDataReceived;
 
                     if (ClientInterface != null)
                     {
@@ -324,7 +324,7 @@ namespace NorsaVex.OPCServer.OPCServer
 
                     if (ClientInterface != null)
                     {
-                        protocolHandler.ackAdressSpaceReceived(ClientInterface.parseAddressSpace(addressSpace, protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint) ? OPCCodec.ACKFLAG.ACK_NEGATIVE : OPCCodec.ACKFLAG.ACK_POSITIVE);
+                        protocolHandler.ackAddressSpaceReceived(ClientInterface.parseAddressSpace(addressSpace, protocolHandler.RemoteEndPoint, protocolHandler.LocalEndPoint) ? OPCCodec.ACKFLAG.ACK_NEGATIVE : OPCCodec.ACKFLAG.ACK_POSITIVE);
                     }
 
                     // The elapsed time includes the wait for the lock, so a long run elsewhere can

@@ -111,8 +111,8 @@ namespace NorsaVex.OPCServer.OPCServer
         }
 
         /// <summary>
-        /// Stops the server thread first, then the broadcast thread; each gets
-        /// SERVERTHREAD_STOP_TIME before Thread.Abort is used.
+        /// Stops the server thread first, then the broadcast thread; each gets its stop time
+        /// (SERVERTHREAD_STOP_TIME, BROADCASTTHREAD_STOP_TIME) before Thread.Abort is used.
         /// </summary>
         public void stop()
         {
@@ -135,7 +135,7 @@ namespace NorsaVex.OPCServer.OPCServer
                         // The broadcast loop sees Exit and leaves; the handle stays set, which is
                         // why start replaces the handles.
                         broadcastThreadEvents[(int)eBroadcastThreadEventPos.Exit].Set();
-                        if (!trayCommBroadcastThread.Join(SERVERTHREAD_STOP_TIME))
+                        if (!trayCommBroadcastThread.Join(BROADCASTTHREAD_STOP_TIME))
                         {
                             trayCommBroadcastThread.Abort();
                         }

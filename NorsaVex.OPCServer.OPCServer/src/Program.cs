@@ -33,7 +33,7 @@ namespace NorsaVex.OPCServer.OPCServer
             // The assembly Guid names the mutex, so every copy of this build shares it; the Global
             // prefix makes it span all sessions.
             string guid = (((GuidAttribute)(Assembly.GetExecutingAssembly()
-                        .GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)))).Value.ToString();
+                        .GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)))).Value;
             // Creating with initiallyOwned true and then calling WaitOne(0) lets only the first
             // process get ownership; any other sees false and quits.
             using (Mutex mutex = new Mutex(true, @"Global\" + guid))
@@ -143,7 +143,7 @@ namespace NorsaVex.OPCServer.OPCServer
         {
             OPCServerConfiguration.Logger.SetConfigFile("OPCServer.log.config");
             // Keeps the newest 2000 log events; getLogEvents reads these for the tray tool.
-            recorder = new OPCUtils.FlightRecorder(2000u);
+            recorder = new OPCUtils.FlightRecorder(OPCSERVER_DEFINITIONS.BLACKBOX_NUM_QUEUED_LOGENTRIES);
             if(showMessages)
                 recorder.OnAppendedToLog += OnAppendedToLog;
         }

@@ -122,9 +122,9 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
         /// Leading backslash: joined onto a log folder path.
         /// </summary>
         public const String DEFAULT_UATRACESETTINGS_LOGFILE = @"\OPCServerUA.log";
-        public const Boolean DEFAULT_UATRACESETTTING_STACKTRACE_ENABLED = true;
+        public const Boolean DEFAULT_UATRACESETTING_STACKTRACE_ENABLED = true;
         public const TraceLevel DEFAULT_UATRACESETTINGS_STACKTRACE_LEVEL = TraceLevel.None;
-        public const Boolean DEFAULT_UATRACESETTTING_SERVERTRACE_ENABLED = true;
+        public const Boolean DEFAULT_UATRACESETTING_SERVERTRACE_ENABLED = true;
         public const TraceLevel DEFAULT_UATRACESETTINGS_SERVERTRACE_LEVEL = TraceLevel.None;
 
         public const String REG_KEY_UATRACESETTINGS = @"Software\B&K Vibro\OPC Export\UATraceSettings";

@@ -415,7 +415,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
             settings.ServiceStartMode = ServiceStartMode.Automatic;
             settings.GenerateCertificateIfNone = true;
             settings.DeleteCertificateOnUninstall = true;
-            settings.CertificateKeyLength = (ushort)2048;
+            settings.CertificateKeyLength = OPCSERVER_DEFINITIONS.DEFAULT_INSTALLATIONSETTINGS_CERTIFICATE_KEY_LENGTH;
             // The registry stores this value with ToString, and restoreInstallationSettings reads
             // it back as a string.
             settings.CertificateHashAlgorithm = OPCSERVER_DEFINITIONS.DEFAULT_INSTALLATIONSETTINGS_CERTIFICATE_HASH_ALGORITHM;
@@ -584,7 +584,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
                     AdapterId = adapterProperties.Id,
                     InterfaceName = adapterProperties.Name,
                     IPAddress = adapterProperties.IPAddress,
-                    Port = 50070,
+                    Port = OPCSERVER_DEFINITIONS.DEFAULT_CVMINTERFACE_PORT,
                     IsUsed = false,
                     Status = adapterProperties.Status.ToString()
                 });
@@ -787,7 +787,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
                     AdapterId = adapterProperties.Id,
                     InterfaceName = adapterProperties.Name,
                     IPAddress = adapterProperties.IPAddress,
-                    Port = 50050,
+                    Port = OPCSERVER_DEFINITIONS.DEFAULT_UAINTERFACE_PORT,
                     EnableNoSecurity = false,
                     EnableSignOnly = false,
                     EnableSignAndEncrypt = false,

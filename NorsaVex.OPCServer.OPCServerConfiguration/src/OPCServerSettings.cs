@@ -122,7 +122,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
         }
         private bool compareSecurityProfiles(ListOfSecurityProfiles toCompare)
         {
-            if ((object)this.UASecurityProfiles == null || (object)toCompare == null)
+            if (this.UASecurityProfiles == null || toCompare == null)
             {
                 return System.Object.ReferenceEquals(this.UASecurityProfiles, toCompare);
             }
@@ -152,7 +152,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
 
         private bool compareUATraceSettings(TraceSettings toCompare)
         {
-            if ((object)this.UATraceSettings == null || (object)toCompare == null)
+            if (this.UATraceSettings == null || toCompare == null)
             {
                 return System.Object.ReferenceEquals(this.UATraceSettings, toCompare);
             }
@@ -202,7 +202,7 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
         }
         private bool compareInstallationSettings(InstallationSettings toCompare)
         {
-            if ((object)this.InstallationSettings == null || (object)toCompare == null)
+            if (this.InstallationSettings == null || toCompare == null)
             {
                 return System.Object.ReferenceEquals(this.InstallationSettings, toCompare);
             }

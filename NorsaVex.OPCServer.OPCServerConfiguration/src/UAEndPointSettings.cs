@@ -72,14 +72,14 @@ namespace NorsaVex.OPCServer.OPCServerConfiguration
                 {
                     return false;
                 }
-                UAEndPointSettings objAsUAInterfaceSettings = obj as UAEndPointSettings;
-                if ((object)objAsUAInterfaceSettings == null)
+                UAEndPointSettings objAsUAEndPointSettings = obj as UAEndPointSettings;
+                if ((object)objAsUAEndPointSettings == null)
                 {
                     return false;
                 }
                 // Calls the typed overload below because the argument is statically an
                 // UAEndPointSettings.
-                return Equals(objAsUAInterfaceSettings);
+                return Equals(objAsUAEndPointSettings);
             }
             catch
             {

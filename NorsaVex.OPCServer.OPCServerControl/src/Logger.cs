@@ -165,27 +165,27 @@ namespace NorsaVex.OPCServer.OPCServerControl
                 OSsettings.Add("FreeSpaceInPagingFiles");
                 OSsettings.Add("FreeVirtualMemory");
 
-                string[] XPredefinedFields = { "Win32_Processor", "Win32_PhysicalMemory", "Win32_OperatingSystem" };
+                string[] wmiClasses = { "Win32_Processor", "Win32_PhysicalMemory", "Win32_OperatingSystem" };
 
                 // Headers and filters are chosen by class name, so a class added to this array
                 // also needs a branch in both places.
-                foreach (var index in XPredefinedFields)
+                foreach (var wmiClass in wmiClasses)
                 {
-                    if (index == "Win32_Processor")
+                    if (wmiClass == "Win32_Processor")
                     {
                         Logger.Log.Info("------ CPU ------");
                     }
-                    else if (index == "Win32_OperatingSystem")
+                    else if (wmiClass == "Win32_OperatingSystem")
                     {
                         Logger.Log.Info("------ Operating System ------");
                     }
-                    else if (index == "Win32_PhysicalMemory")
+                    else if (wmiClass == "Win32_PhysicalMemory")
                     {
                         Logger.Log.Info("------ Physical Memory ------");
                     }
 
                     // LOOK UP INFO
-                    ManagementClass mc = new ManagementClass(index);
+                    ManagementClass mc = new ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
                     foreach (ManagementObject mo in moc)
                     {
@@ -194,7 +194,7 @@ namespace NorsaVex.OPCServer.OPCServerControl
                             try
                             {
                                 // IF FIELD IS RELEVANT, PRINT IT!
-                                if ((index == "Win32_Processor" && CPUsettings.Contains(property.Name)) || (index == "Win32_PhysicalMemory" && RAMsettings.Contains(property.Name)) || (index == "Win32_OperatingSystem" && OSsettings.Contains(property.Name)))
+                                if ((wmiClass == "Win32_Processor" && CPUsettings.Contains(property.Name)) || (wmiClass == "Win32_PhysicalMemory" && RAMsettings.Contains(property.Name)) || (wmiClass == "Win32_OperatingSystem" && OSsettings.Contains(property.Name)))
                                 {
                                     // Properties whose value is null throw here and are skipped by
                                     // the handler below, so they never appear in the log.

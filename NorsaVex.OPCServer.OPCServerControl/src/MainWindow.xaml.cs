@@ -62,7 +62,7 @@ namespace NorsaVex.OPCServer.OPCServerControl
 
             // Loads the settings needed for the WCF binding URL. Without them the tray cannot
             // supervise anything, so the application shuts down.
-            OPCServerSettings settings = opcServerConfigurationManager.restoreConfigurationSettings((OPCServerConfigurationManager.SETTINGS_GROUP)17, true);
+            OPCServerSettings settings = opcServerConfigurationManager.restoreConfigurationSettings(OPCServerConfigurationManager.SETTINGS_GROUP.ALL, true);
             if (settings != null)
             {
                 // The client exists only when settings were found. Handlers below check

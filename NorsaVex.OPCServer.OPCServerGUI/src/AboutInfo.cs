@@ -56,7 +56,7 @@ namespace NorsaVex.OPCServer.OPCServerGUI
         /// </summary>
         private static bool IsInDebugMode(Assembly Assembly)
         {
-            bool info = false;
+            bool isDebug = false;
 
             object[] customAttributes = Assembly.GetCustomAttributes(typeof(DebuggableAttribute), false);
 
@@ -67,11 +67,11 @@ namespace NorsaVex.OPCServer.OPCServerGUI
                 {
                     // This is a bit test, so Default combined with other flags still counts as
                     // debug.
-                    info = (attribute.DebuggingFlags & DebuggableAttribute.DebuggingModes.Default) == DebuggableAttribute.DebuggingModes.Default;
+                    isDebug = (attribute.DebuggingFlags & DebuggableAttribute.DebuggingModes.Default) == DebuggableAttribute.DebuggingModes.Default;
                 }
             }
 
-            return info;
+            return isDebug;
         }
     }
 }

@@ -88,11 +88,11 @@ namespace NorsaVex.OPCServer.OPCServerGUI
 
         private void OnTopMost_Click(object sender, RoutedEventArgs e)
         {
-            MenuItem window = sender as MenuItem;
+            MenuItem menuItem = sender as MenuItem;
             // The menu item's check mark is the only record of the Top Most state, and the window
             // follows it.
-            window.IsChecked = !window.IsChecked;
-            Topmost = window.IsChecked;
+            menuItem.IsChecked = !menuItem.IsChecked;
+            Topmost = menuItem.IsChecked;
         }
 
         private void OnSaveToFile_Click(object sender, RoutedEventArgs e)

@@ -94,8 +94,7 @@ namespace NorsaVex.OPCServer.OPCServerGUI
                 OPCServerSettings opcServerSettings = opcServerConfigurationManager.restoreConfigurationSettings(OPCServerConfigurationManager.SETTINGS_GROUP.PERSISTED_SETTINGS, false);
                 if (opcServerSettings == null)
                 {
-                    OPCServerSettings opcServerDefaultSettings = opcServerConfigurationManager.initDefaultConfigurationSettings(true);
-                    opcServerConfigurationManager.storeConfigurationSettings(opcServerDefaultSettings, OPCServerConfigurationManager.SETTINGS_GROUP.PERSISTED_SETTINGS);
+                    opcServerConfigurationManager.storeConfigurationSettings(opcServerConfigurationManager.initDefaultConfigurationSettings(true), OPCServerConfigurationManager.SETTINGS_GROUP.PERSISTED_SETTINGS);
                 }
 
                 configurationCheck = true;
@@ -237,7 +236,7 @@ namespace NorsaVex.OPCServer.OPCServerGUI
             if (CurrentOPCServerSettings != null)
             {
                 refreshedSettings = opcServerConfigurationManager.RefreshConfigurationSettings(CurrentOPCServerSettings);
-                // Reference comparison unless OPCServerSettings overloads ==; an unchanged result
+                // Compares values via the == that OPCServerSettings overloads; an unchanged result
                 // means no adapter change was detected, and only then is the edit compared with
                 // what is stored.
                 if (refreshedSettings == CurrentOPCServerSettings)
@@ -247,9 +246,9 @@ namespace NorsaVex.OPCServer.OPCServerGUI
                     OPCServerSettings opcServerCurrentSettings = opcServerConfigurationManager.restoreConfigurationSettings(OPCServerConfigurationManager.SETTINGS_GROUP.CURRENT_SETTINGS, false);
                     if (opcServerCurrentSettings != null && CurrentOPCServerSettings != null)
                     {
-                        // Unless OPCServerSettings overloads ==, this compares references, and a
-                        // freshly restored object is then never the same reference as the edited
-                        // one, so the prompt appears on every close after any load.
+                        // Compares values via the != that OPCServerSettings overloads, so the
+                        // prompt appears only when the stored settings differ from the edited
+                        // ones.
                         if (opcServerCurrentSettings != CurrentOPCServerSettings)
                         {
                             // Writing needs registry access, which usually means administrator
@@ -610,8 +609,8 @@ namespace NorsaVex.OPCServer.OPCServerGUI
                 OPCServerSettings opcServerSettings = opcServerConfigurationManager.restoreConfigurationSettings(OPCServerConfigurationManager.SETTINGS_GROUP.CURRENT_SETTINGS, false);
                 if (opcServerSettings != null && CurrentOPCServerSettings != null)
                 {
-                    // Unless OPCServerSettings overloads ==, a freshly restored object never
-                    // equals the edited reference, so "No changes" would not be reachable.
+                    // Compares values via the != that OPCServerSettings overloads, so a freshly
+                    // restored object equal to the edited one reaches "No changes".
                     if (opcServerSettings != CurrentOPCServerSettings)
                     {
                         askAndStoreConfiguration(CurrentOPCServerSettings);

@@ -190,15 +190,14 @@ namespace NorsaVex.OPCServer.OPCServerGUI
         /// </summary>
         private void checkTopMostItems(DependencyObject root, string listViewName, string menuItemName)
         {
-            DependencyObject o = LogicalTreeHelper.FindLogicalNode(root, listViewName);
-            DependencyObject test = o;
+            DependencyObject node = LogicalTreeHelper.FindLogicalNode(root, listViewName);
 
             // Each of the four calls toggles its own menu item and sets Topmost from it, so all
             // four items flip together and stay in step; the window ends with the state of the
             // last item found.
-            if (o != null && test is ListView)
+            if (node != null && node is ListView)
             {
-                foreach (var item in (test as ListView).ContextMenu.Items)
+                foreach (var item in (node as ListView).ContextMenu.Items)
                 {
                     // Assumes every context-menu entry is a MenuItem; any other entry would throw
                     // here.
@@ -220,18 +219,18 @@ namespace NorsaVex.OPCServer.OPCServerGUI
         {
             try
             { 
-                MenuItem m = sender as MenuItem;
+                MenuItem menuItem = sender as MenuItem;
                 // Only MenuItem senders are handled; any other sender is ignored.
-                if (m != null)
+                if (menuItem != null)
                 {
                 // Get TabControl
-                TabControl t = (((((m.Parent as ContextMenu).PlacementTarget as ListView).Parent as DockPanel).Parent as TabItem).Parent as TabControl);
+                TabControl tabControl = (((((menuItem.Parent as ContextMenu).PlacementTarget as ListView).Parent as DockPanel).Parent as TabItem).Parent as TabControl);
 
                     // Changing a Menu.IsChecked changes IsChecked for all items within the complete tab
-                    this.checkTopMostItems(t, "listViewSessionStatus", "TopMostMenuItem1");
-                    this.checkTopMostItems(t, "listViewBackendEndPointStatus", "TopMostMenuItem2");
-                    this.checkTopMostItems(t, "listViewClientEndPointStatus", "TopMostMenuItem3");
-                    this.checkTopMostItems(t, "listViewConfiguredBackendEndPoints", "TopMostMenuItem4");
+                    this.checkTopMostItems(tabControl, "listViewSessionStatus", "TopMostMenuItem1");
+                    this.checkTopMostItems(tabControl, "listViewBackendEndPointStatus", "TopMostMenuItem2");
+                    this.checkTopMostItems(tabControl, "listViewClientEndPointStatus", "TopMostMenuItem3");
+                    this.checkTopMostItems(tabControl, "listViewConfiguredBackendEndPoints", "TopMostMenuItem4");
                 }
             }
             catch (Exception ex)

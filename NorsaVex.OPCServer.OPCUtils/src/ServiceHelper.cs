@@ -29,7 +29,7 @@ namespace NorsaVex.OPCServer.OPCUtils
         private static Thread stopperThread = new Thread(() => stopperThreadWorker(null, true));
 
         private static readonly object checkRunningLock = new object();
-        private static readonly object isRunningLock = new object();
+        private static readonly object workerThreadsLock = new object();
 
         private static ManualResetEvent threadAlive = new ManualResetEvent(false);
 
@@ -69,7 +69,7 @@ namespace NorsaVex.OPCServer.OPCUtils
 
         public static void Start(string serviceName)
         {
-            lock (isRunningLock)
+            lock (workerThreadsLock)
             {
                 // Check if the stopper is still working
                 if (stopperThread.IsAlive)
@@ -94,7 +94,7 @@ namespace NorsaVex.OPCServer.OPCUtils
 
         public static void Stop(string serviceName)
         {
-            lock (isRunningLock)
+            lock (workerThreadsLock)
             {
                 // Check if the starter is still working
                 if (starterThread.IsAlive)
@@ -117,7 +117,7 @@ namespace NorsaVex.OPCServer.OPCUtils
 
         public static void Restart(string serviceName)
         {
-            lock (isRunningLock)
+            lock (workerThreadsLock)
             {
                 // Check if the starter is still working
                 if (starterThread.IsAlive)

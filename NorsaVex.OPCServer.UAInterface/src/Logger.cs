@@ -176,37 +176,37 @@ namespace NorsaVex.OPCServer.UAInterface
 
                 // Only these WMI classes are queried, and only the properties in the matching list
                 // are logged for each one.
-                string[] Whitelist = new string[] { "Win32_Processor", "Win32_PhysicalMemory", "Win32_OperatingSystem" };
+                string[] wmiClasses = new string[] { "Win32_Processor", "Win32_PhysicalMemory", "Win32_OperatingSystem" };
 
-                foreach (string info in Whitelist)
+                foreach (string wmiClass in wmiClasses)
                 {
-                    if (info == "Win32_Processor")
+                    if (wmiClass == "Win32_Processor")
                     {
                         Log.Info("------ " + "CPU" + " ------");
                     }
-                    if (info == "Win32_OperatingSystem")
+                    if (wmiClass == "Win32_OperatingSystem")
                     {
                         Log.Info("------ " + "Operating System" + " ------");
                     }
-                    if (info == "Win32_PhysicalMemory")
+                    if (wmiClass == "Win32_PhysicalMemory")
                     {
                         Log.Info("------ " + "Physical Memory" + " ------");
                     }
-                    ManagementClass mgmtClass = new ManagementClass(info);
+                    ManagementClass mgmtClass = new ManagementClass(wmiClass);
                     foreach (ManagementObject mo in mgmtClass.GetInstances())
                     {
-                        foreach (PropertyData pc in mo.Properties)
+                        foreach (PropertyData property in mo.Properties)
                         {
                             try
                             {
-                                if (((info == "Win32_Processor") && processor.Contains(pc.Name)) ||
-                                    ((info == "Win32_PhysicalMemory") && physicalmemory.Contains(pc.Name)) ||
-                                    ((info == "Win32_OperatingSystem") && operatingsystem.Contains(pc.Name))
+                                if (((wmiClass == "Win32_Processor") && processor.Contains(property.Name)) ||
+                                    ((wmiClass == "Win32_PhysicalMemory") && physicalmemory.Contains(property.Name)) ||
+                                    ((wmiClass == "Win32_OperatingSystem") && operatingsystem.Contains(property.Name))
                                     )
                                 {
                                     // Properties with no value make ToString throw; those are
                                     // skipped one at a time so the rest are still logged.
-                                    Log.Info(pc.Name + ": " + mo[pc.Name].ToString());
+                                    Log.Info(property.Name + ": " + mo[property.Name].ToString());
                                 }
                             }
                             catch (NullReferenceException) { }

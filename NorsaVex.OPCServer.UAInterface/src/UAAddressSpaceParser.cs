@@ -39,12 +39,13 @@ namespace NorsaVex.OPCServer.UAInterface
                 fullName = parentNodeName + "." + treeNode.Caption;
             else
                 fullName = treeNode.Caption;
-            // Type ids 1003, 1005, 1007, 1010 and 1011 are object types from the type namespace.
+            // The ObjectTypes ids used below (plant, channel, machine, machine state and machine
+            // group node types) are object types from the type namespace.
             // Each branch creates an instance of its type so the type's child variables exist
             // before values are written into them.
             if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportPlantNode)
             {
-                node = createNode(fullName, treeNode.Caption, String.Empty, 1003u, parentNode.NodeId);
+                node = createNode(fullName, treeNode.Caption, String.Empty, ObjectTypes.OPCExportPlantNodeType, parentNode.NodeId);
                 if (node != null)
                 {
                     // Starts a fresh list of system alarm ids for this plant; ids collected for an
@@ -71,7 +72,7 @@ namespace NorsaVex.OPCServer.UAInterface
             }
             else if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportChannelNode)
             {
-                node = createNode(fullName, treeNode.Caption, String.Empty, 1007u, parentNode.NodeId);
+                node = createNode(fullName, treeNode.Caption, String.Empty, ObjectTypes.OPCExportChannelNodeType, parentNode.NodeId);
                 if (node != null)
                 {
                     newNodeId = node.NodeId;
@@ -80,12 +81,12 @@ namespace NorsaVex.OPCServer.UAInterface
             }
             else if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode)
             {
-                // The measurement is a variable of type 2004 rather than an object. It is looked
-                // up again by its full name because createVariable returns nothing, and the later
-                // steps need the created node.
+                // The measurement is a variable of type OPCExportMeasurementNodeType rather than an
+                // object. It is looked up again by its full name because createVariable returns
+                // nothing, and the later steps need the created node.
                 createVariable(fullName, treeNode.Caption, parentNode.NodeId,
                 DataTypeIds.Double,
-                new NodeId(2004u, nodeMng.TypeNamespaceIndex),
+                new NodeId(VariableTypes.OPCExportMeasurementNodeType, nodeMng.TypeNamespaceIndex),
                 2,
                 ((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode)treeNode).Description,
                 new Variant(0.0));
@@ -97,13 +98,13 @@ namespace NorsaVex.OPCServer.UAInterface
                     setMeasurementNodeStatics(variableNode, measurementNode);
                     // Statics must run before the dynamics: the dynamics bind the limit variables
                     // to cache keys, and the statics fill their configured limit values.
-                    setMeasuremenNodeDynamics(variableNode, measurementNode, structureId);
+                    setMeasurementNodeDynamics(variableNode, measurementNode, structureId);
                     setSystemAlarmsDynamics(newNodeId, treeNode, structureId);
                 }
             }
             else if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineNode)
             {
-                node = createNode(fullName, treeNode.Caption, String.Empty, 1005u, parentNode.NodeId);
+                node = createNode(fullName, treeNode.Caption, String.Empty, ObjectTypes.OPCExportMachineNodeType, parentNode.NodeId);
                 if (node != null)
                 {
                     newNodeId = node.NodeId;
@@ -113,7 +114,7 @@ namespace NorsaVex.OPCServer.UAInterface
             }
             else if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineStateNode)
             {
-                node = createNode(fullName, treeNode.Caption, String.Empty, 1010u, parentNode.NodeId);
+                node = createNode(fullName, treeNode.Caption, String.Empty, ObjectTypes.OPCExportMachineStateNodeType, parentNode.NodeId);
                 if (node != null)
                 {
                     newNodeId = node.NodeId;
@@ -121,7 +122,7 @@ namespace NorsaVex.OPCServer.UAInterface
             }
             else if (treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineGroupNode)
             {
-                node = createNode(fullName, treeNode.Caption, String.Empty, 1011u, parentNode.NodeId);
+                node = createNode(fullName, treeNode.Caption, String.Empty, ObjectTypes.OPCExportMachineGroupNodeType, parentNode.NodeId);
                 if (node != null)
                 {
                     newNodeId = node.NodeId;
@@ -138,7 +139,7 @@ namespace NorsaVex.OPCServer.UAInterface
             // system alarms inside their own branch. When node creation returns null this step is
             // skipped.
             if (!(treeNode is NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode) && node != null)
-                setConsolidatedAlarmsDynamics(node, treeNode as NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode, structureId);
+                setConsolidatedAlarmsDynamics(node, treeNode, structureId);
 
             // Children are added after the parent is fully set up, because each child is created
             // under the parent's node and its full name is built from the parent's dotted full
@@ -268,7 +269,7 @@ namespace NorsaVex.OPCServer.UAInterface
             setVariableValue(node.NodeId, "ReferenceValue", new Variant(measurementNode.ReferenceValue));
             setVariableValue(node.NodeId, "UpperScale", new Variant(measurementNode.UpperScale));
             setVariableValue(node.NodeId, "LowerScale", new Variant(measurementNode.LowerScale));
-            setVariableValue(node.NodeId, "Name", new Variant(((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode)measurementNode).Caption));
+            setVariableValue(node.NodeId, "Name", new Variant(measurementNode.Caption));
             setVariableValue(node.NodeId.Identifier + ".DangerHigh","Limit", new Variant(measurementNode.DangerHigh));
             setVariableValue(node.NodeId.Identifier + ".DangerLow", "Limit",new Variant(measurementNode.DangerLow));
             setVariableValue(node.NodeId.Identifier + ".AlertHigh", "Limit", new Variant(measurementNode.AlertHigh));
@@ -277,12 +278,12 @@ namespace NorsaVex.OPCServer.UAInterface
 
         private void setMachineNodeStatics(Node node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineNode machineNode)
         {
-            setVariableValue(node.NodeId, "Name", new Variant(((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode)machineNode).Caption));
+            setVariableValue(node.NodeId, "Name", new Variant(machineNode.Caption));
         }
 
         private void setMachineGroupNodeStatics(Node node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMachineGroupNode machineGroupNode)
         {
-            setVariableValue(node.NodeId, "Name", new Variant(((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode)machineGroupNode).Caption));
+            setVariableValue(node.NodeId, "Name", new Variant(machineGroupNode.Caption));
         }
 
         /// <summary>
@@ -290,7 +291,7 @@ namespace NorsaVex.OPCServer.UAInterface
         /// alarms to the banded alarm keys. With the extended address space, the debug AlarmId
         /// property is added to the measurement itself.
         /// </summary>
-        private void setMeasuremenNodeDynamics(Node node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode measurementNode, ulong structureId)
+        private void setMeasurementNodeDynamics(Node node, NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportMeasurementNode measurementNode, ulong structureId)
         {
             ConcurrentDictionary<uint, DataValue> valueCache;
             lock (nodeMng.valueCachesLock) valueCache = nodeMng.ValueCaches[structureId];
@@ -305,7 +306,7 @@ namespace NorsaVex.OPCServer.UAInterface
             {
                 // As with machine states, TryAdd keeps an existing cached value. Simulation starts
                 // at 0.0; live mode starts with BadWaitingForInitialData.
-                valueCache.TryAdd(measurementNode.Id, new DataValue(new Variant((double)0.0)));
+                valueCache.TryAdd(measurementNode.Id, new DataValue(new Variant(0.0)));
             }
             else
             {
@@ -399,7 +400,7 @@ namespace NorsaVex.OPCServer.UAInterface
             else
             {
                 throw new Exception(String.Format("range violation of alarm id: tree node caption: \"{0}\", structure id: {1}, treeNode id: {2}, type: {3}, alarm id: {4}",
-                        ((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode)measurementNode).Caption, structureId, ((NorsaVex.CVM.Services.Background.OPCExport.DataTransfer.OPCExportNodes.OPCExportBaseNode)measurementNode).Id, measurementNode.GetType(), measurementNode.AlarmNode.Id));
+                        measurementNode.Caption, structureId, measurementNode.Id, measurementNode.GetType(), measurementNode.AlarmNode.Id));
             }
         }
 

@@ -52,7 +52,7 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         public bool start()
         {
-            bool bOk = true;
+            bool failed = true;
             try
             {
                 Logger.Log.Info("trying to start UA client interface");
@@ -69,7 +69,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     // The manager is passed again as state so OnServerStarted can cast it back and
                     // attach its handlers.
                     serverApplication.Start(this.serverManager, OnServerStarted, this.serverManager);
-                    bOk = false;
+                    failed = false;
                 }
             }
 
@@ -77,7 +77,7 @@ namespace NorsaVex.OPCServer.UAInterface
             {
                 Logger.Log.Error(new System.Diagnostics.StackFrame().GetMethod().Name + " Exception: " + ex.GetType()?.ToString() + " from " + ex.Source + ": " + ex.Message);
             }
-            return bOk;
+            return failed;
         }
 
         public void stop()
@@ -252,7 +252,7 @@ namespace NorsaVex.OPCServer.UAInterface
         {
             // Null here means the bytes gave no root plant node.
             OPCExportPlantNode plant = addressSpace.ToObj<OPCExportPlantNode>();
-            bool bOk = true;
+            bool failed = true;
 
             if (plant != null)
             {
@@ -263,7 +263,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 // failed parse.
                 if (this.serverManager.NodeMng != null)
                 {
-                    bOk = this.serverManager.NodeMng.processPlant(plant, remoteEndPoint, localEndPoint);
+                    failed = this.serverManager.NodeMng.processPlant(plant, remoteEndPoint, localEndPoint);
                 }
                 else
                 {
@@ -275,7 +275,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 Logger.Log.Error(string.Format("no root node in address space"));
             }
 
-            return bOk;
+            return failed;
         }
 
         /// <summary>
@@ -284,13 +284,13 @@ namespace NorsaVex.OPCServer.UAInterface
         /// </summary>
         public bool updateValueCache(byte[] values)
         {
-            bool bOk = true;
+            bool failed = true;
             if (values != null)
             {
                 if (this.serverManager.NodeMng != null)
                 {
                     this.serverManager.NodeMng.updateValueCache(values);
-                    bOk = false;
+                    failed = false;
                 }
                 else
                 {
@@ -302,7 +302,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 Logger.Log.Error(string.Format("no values received"));
             }
 
-            return bOk;
+            return failed;
         }
 
         /// <summary>
@@ -345,7 +345,7 @@ namespace NorsaVex.OPCServer.UAInterface
         /// <param name="serverApplication">instance of ua application</param>
         private bool configure(ApplicationInstance serverApplication)
         {
-            bool bOk = true;
+            bool failed = true;
 
             try
             {
@@ -423,10 +423,10 @@ namespace NorsaVex.OPCServer.UAInterface
                     securedApplication.Set(this.OPCServerSettings.UATraceSettings);
                     securedApplication.Set(this.OPCServerSettings.InstallationSettings);
 
-                    // Only when this call returns are the settings applied, so bOk turns false
+                    // Only when this call returns are the settings applied, so failed turns false
                     // only after it.
                     serverApplication.SetApplicationSettings(securedApplication);
-                    bOk = false;
+                    failed = false;
                 }
                 else
                 {
@@ -439,7 +439,7 @@ namespace NorsaVex.OPCServer.UAInterface
                 Logger.Log.Error("error in UA client interface settings");
             }
 
-            return bOk;
+            return failed;
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     ParentAsOwner = true,
                 };
 
-                RootNode = (ObjectNode)CreateObject(Server.DefaultRequestContext, settings);
+                RootNode = CreateObject(Server.DefaultRequestContext, settings);
                 Logger.Log.Debug("node manager has been started");
             }
             catch (Exception e)
@@ -321,7 +321,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     // keeps a good status while disconnected: true on loss, false on reconnect.
                     foreach (uint id in PlantCache[structureId].SystemAlarmIds)
                     {
-                        valueCache[(uint)Math.Pow(2, 24) + id] = new DataValue(!connectionState) { SourceTimestamp = DateTime.Now, StatusCode = 0 };
+                        valueCache[(uint)Math.Pow(2, 24) + id] = new DataValue(!connectionState) { SourceTimestamp = DateTime.Now, StatusCode = StatusCodes.Good };
                     }
 
                     break;
@@ -356,7 +356,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     ParentAsOwner = true,
                 };
 
-                node = (ObjectNode)CreateObject(Server.DefaultRequestContext, settings);
+                node = CreateObject(Server.DefaultRequestContext, settings);
             }
             catch (Exception e)
             {
@@ -428,7 +428,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // other quality becomes plain Bad, each keeping the sender's
                             // timestamp.
                             case OPCQuality.Good:
-                                valueCache[sampleValue.Id] = new DataValue(sampleValue.Value) { SourceTimestamp = sampleValue.Timestamp, StatusCode = 0 };
+                                valueCache[sampleValue.Id] = new DataValue(sampleValue.Value) { SourceTimestamp = sampleValue.Timestamp, StatusCode = StatusCodes.Good };
                                 break;
                             case OPCQuality.Bad:
                                 valueCache[sampleValue.Id] = new DataValue(StatusCodes.BadNoData) { SourceTimestamp = sampleValue.Timestamp };
@@ -459,7 +459,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (sysAlarm.DataConnectionLost.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(sysAlarm.DataConnectionLost.State) { SourceTimestamp = sysAlarm.DataConnectionLost.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(sysAlarm.DataConnectionLost.State) { SourceTimestamp = sysAlarm.DataConnectionLost.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -476,7 +476,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (sysAlarm.CVMSystemAlarm.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(sysAlarm.CVMSystemAlarm.State) { SourceTimestamp = sysAlarm.CVMSystemAlarm.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(sysAlarm.CVMSystemAlarm.State) { SourceTimestamp = sysAlarm.CVMSystemAlarm.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -493,7 +493,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (sysAlarm.SensorFailureDetected.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(sysAlarm.SensorFailureDetected.State) { SourceTimestamp = sysAlarm.SensorFailureDetected.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(sysAlarm.SensorFailureDetected.State) { SourceTimestamp = sysAlarm.SensorFailureDetected.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -510,7 +510,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (sysAlarm.ChanellDataQualityIsBad.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(sysAlarm.ChanellDataQualityIsBad.State) { SourceTimestamp = sysAlarm.ChanellDataQualityIsBad.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(sysAlarm.ChanellDataQualityIsBad.State) { SourceTimestamp = sysAlarm.ChanellDataQualityIsBad.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -561,7 +561,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (alarm.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(alarm.DangerHigh.State) { SourceTimestamp = alarm.DangerHigh.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(alarm.DangerHigh.State) { SourceTimestamp = alarm.DangerHigh.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -578,7 +578,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (alarm.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(alarm.DangerLow.State) { SourceTimestamp = alarm.DangerLow.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(alarm.DangerLow.State) { SourceTimestamp = alarm.DangerLow.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -595,7 +595,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (alarm.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(alarm.AlertHigh.State) { SourceTimestamp = alarm.AlertHigh.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(alarm.AlertHigh.State) { SourceTimestamp = alarm.AlertHigh.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -612,7 +612,7 @@ namespace NorsaVex.OPCServer.UAInterface
                             // part of address space
                             if (alarm.Quality == OPCQuality.Good)
                             {
-                                valueCache[valueId] = new DataValue(alarm.AlertLow.State) { SourceTimestamp = alarm.AlertLow.LastChange, StatusCode = 0 };
+                                valueCache[valueId] = new DataValue(alarm.AlertLow.State) { SourceTimestamp = alarm.AlertLow.LastChange, StatusCode = StatusCodes.Good };
                             }
                             else
                             {
@@ -632,7 +632,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     {
                         if (machineStateValue.Quality == OPCQuality.Good)
                         {
-                            valueCache[machineStateValue.Id] = new DataValue(machineStateValue.MachineState) { SourceTimestamp = machineStateValue.Timestamp, StatusCode = 0 };
+                            valueCache[machineStateValue.Id] = new DataValue(machineStateValue.MachineState) { SourceTimestamp = machineStateValue.Timestamp, StatusCode = StatusCodes.Good };
                         }
                         else
                         {
@@ -915,7 +915,7 @@ namespace NorsaVex.OPCServer.UAInterface
                     {
                         if ((bool)sysAlarm.Value) { alarmState = true; }
                         if (sysAlarm.SourceTimestamp > maxTimestamp) { maxTimestamp = sysAlarm.SourceTimestamp; }
-                        if (sysAlarm.StatusCode != 0)
+                        if (sysAlarm.StatusCode != StatusCodes.Good)
                         {
                             return new DataValue(StatusCodes.Bad) { SourceTimestamp = DateTime.Now };
                         }
@@ -925,7 +925,7 @@ namespace NorsaVex.OPCServer.UAInterface
                         return new DataValue(StatusCodes.BadWaitingForInitialData) { SourceTimestamp = DateTime.Now };
                     }
                 }
-                consolidatedAlarmDataValue = new DataValue(alarmState) { SourceTimestamp = maxTimestamp, StatusCode = 0 };
+                consolidatedAlarmDataValue = new DataValue(alarmState) { SourceTimestamp = maxTimestamp, StatusCode = StatusCodes.Good };
             }
             catch (Exception e)
             {
