@@ -420,6 +420,97 @@ namespace NorsaVex.OPCServer.Tests
             server.CloseSession(new RequestHeader { AuthenticationToken = token }, true);
         }
 
+        [Fact]
+        public void NodesAreCreatedWithTheirMasksAndTheReferencesOfTheirType()
+        {
+            var context = server.DefaultRequestContext;
+            var manager = server.CoreNodeManager;
+            NodeId maskedId;
+            var added = manager.AddNode(context, new AddNodeSettings
+            {
+                ParentNodeId = ObjectIds.ObjectsFolder,
+                ReferenceTypeId = ReferenceTypeIds.Organizes,
+                RequestedNodeId = new NodeId("UaServerTests.Masked", 1),
+                BrowseName = new QualifiedName("Masked", 1),
+                TypeDefinitionId = ObjectTypeIds.BaseObjectType,
+                Attributes = new ObjectAttributes { SpecifiedAttributes = (uint)(NodeAttributesMask.WriteMask | NodeAttributesMask.UserWriteMask), WriteMask = 4, UserWriteMask = 64 }
+            }, out maskedId);
+
+            // A type whose two declarations reference each other: each instance's children do the same.
+            var typeId = new NodeId("UaServerTests.LinkedType", 1);
+            manager.CreateObjectTypeNode(context, new CreateObjectTypeSettings { SuperTypeId = ObjectTypeIds.BaseObjectType, RequestedNodeId = typeId, BrowseName = new QualifiedName("LinkedType", 1) });
+            foreach (var name in new[] { "Source", "Target" })
+            {
+                manager.CreateObject(context, new CreateObjectSettings
+                {
+                    ParentNodeId = typeId, ReferenceTypeId = ReferenceTypeIds.HasComponent, RequestedNodeId = new NodeId("UaServerTests.LinkedType." + name, 1),
+                    BrowseName = new QualifiedName(name, 1), TypeDefinitionId = ObjectTypeIds.BaseObjectType, ModellingRuleId = ObjectIds.ModellingRule_Mandatory
+                });
+            }
+            manager.AddReference(context, new NodeId("UaServerTests.LinkedType.Source", 1), ReferenceTypeIds.HasDescription, false, new NodeId("UaServerTests.LinkedType.Target", 1));
+            var instance = manager.CreateObject(context, new CreateObjectSettings
+            {
+                ParentNodeId = ObjectIds.ObjectsFolder, ReferenceTypeId = ReferenceTypeIds.Organizes, RequestedNodeId = new NodeId("UaServerTests.Linked", 1),
+                BrowseName = new QualifiedName("Linked", 1), TypeDefinitionId = typeId
+            });
+            var source = manager.FindInMemoryNode(instance.NodeId, ReferenceTypeIds.HasComponent, false, new QualifiedName("Source", 1));
+            var target = manager.FindInMemoryNode(instance.NodeId, ReferenceTypeIds.HasComponent, false, new QualifiedName("Target", 1));
+
+            Assert.True(StatusCode.IsGood(added));
+            Assert.Equal(4u, server.InternalClient.ReadAttribute<uint>(context, maskedId, Attributes.WriteMask));
+            Assert.Equal(64u, server.InternalClient.ReadAttribute<uint>(context, maskedId, Attributes.UserWriteMask));
+            var described = server.InternalClient.Browse(context, null, new BrowseDescription
+            {
+                NodeId = source.NodeId, BrowseDirection = BrowseDirection.Forward, ReferenceTypeId = ReferenceTypeIds.HasDescription, IncludeSubtypes = true, ResultMask = 63
+            });
+            Assert.Equal(new[] { (ExpandedNodeId)target.NodeId }, described.Select(r => r.NodeId));
+        }
+
+        [Fact]
+        public void InternalClientItemsAfterAFailedOneAreCreatedModifiedAndSwitched()
+        {
+            var context = server.DefaultRequestContext;
+            var delivered = new ManualResetEvent(false);
+            InternalClientDataChangeEventHandler ignore = (ctx, handle, change, data) => { };
+
+            // An item on a missing node comes first; the calls must not wait for it.
+            var created = Completed(() => server.InternalClient.CreateDataMonitoredItems(context, new List<InternalClientFullDataMonitoredItem>
+            {
+                new InternalClientFullDataMonitoredItem { NodeId = new NodeId("UaServerTests.Missing", 1), AttributeId = Attributes.Value, QueueSize = 1, Callback = ignore },
+                new InternalClientFullDataMonitoredItem
+                {
+                    NodeId = fixture.WrittenValueId, AttributeId = Attributes.Value, QueueSize = 1,
+                    Callback = (ctx, handle, change, data) => { if (Equals(change.Value.Value, 7.5)) delivered.Set(); }
+                }
+            }));
+            var fast = server.InternalClient.CreateDataMonitoredItems(context, new List<InternalClientFastDataMonitoredItem>
+            {
+                new InternalClientFastDataMonitoredItem { NodeId = fixture.WrittenValueId, AttributeId = Attributes.Value, Callback = (ctx, handle, value, doNotBlock) => { } }
+            });
+            server.InternalClient.WriteAttribute(context, fixture.WrittenValueId, Attributes.Value, 7.5);
+            var modified = Completed(() => server.InternalClient.ModifyDataMonitoredItems(context, new List<MonitoredItemModifyRequest>
+            {
+                new MonitoredItemModifyRequest { MonitoredItemId = uint.MaxValue, RequestedParameters = new MonitoringParameters { QueueSize = 2 } },
+                new MonitoredItemModifyRequest { MonitoredItemId = created[1].MonitoredItemId, RequestedParameters = new MonitoringParameters { QueueSize = 2 } }
+            }));
+            var switched = Completed(() => server.InternalClient.SetMonitoringMode(context, MonitoringMode.Disabled, new List<uint> { uint.MaxValue, fast[0].MonitoredItemId, created[1].MonitoredItemId }));
+
+            Assert.True(StatusCode.IsBad(created[0].StatusCode));
+            Assert.True(StatusCode.IsGood(created[1].StatusCode));
+            Assert.True(delivered.WaitOne(5000), "no change delivered to the second item");
+            Assert.Equal(StatusCodes.BadMonitoredItemIdInvalid, modified[0].StatusCode.Code);
+            Assert.Equal(2u, modified[1].RevisedQueueSize);
+            Assert.Equal(new[] { StatusCodes.BadMonitoredItemIdInvalid, StatusCodes.Good, StatusCodes.Good }, switched.Select(x => x.Code));
+            server.InternalClient.DeleteDataMonitoredItems(context, new List<uint> { fast[0].MonitoredItemId, created[1].MonitoredItemId });
+        }
+
+        private static T Completed<T>(Func<T> call)
+        {
+            var task = System.Threading.Tasks.Task.Run(call);
+            Assert.True(task.Wait(10000), "call did not complete");
+            return task.Result;
+        }
+
         /// <summary>
         /// A new session's subscription (publishing interval 100 ms) with one item on the written value.
         /// </summary>

@@ -536,14 +536,24 @@ namespace NormeTra.UaServer
                 // queued.
                 if (transaction.HistoryEventHandles.Count > 0)
                 {
-                    // Deletes that are queued on this transaction are also passed to
-                    // HistoryUpdateEvents, whose list type is UpdateEventDetails, not to
-                    // HistoryDeleteEvents.
-                    HistoryUpdateEvents(
-                        transaction.Context,
-                        transaction,
-                        transaction.HistoryEventHandles,
-                        transaction.GetList<UpdateEventDetails>());
+                    // Each transaction holds one kind of operation, so deletes go to
+                    // HistoryDeleteEvents with their DeleteEventDetails.
+                    if (transaction.TransactionType == TransactionType.HistoryDeleteEvents)
+                    {
+                        HistoryDeleteEvents(
+                            transaction.Context,
+                            transaction,
+                            transaction.HistoryEventHandles,
+                            transaction.GetList<DeleteEventDetails>());
+                    }
+                    else
+                    {
+                        HistoryUpdateEvents(
+                            transaction.Context,
+                            transaction,
+                            transaction.HistoryEventHandles,
+                            transaction.GetList<UpdateEventDetails>());
+                    }
                 }
             }
             finally
@@ -731,7 +741,7 @@ namespace NormeTra.UaServer
                 // check if there is more processing to do.
                 if (result == null)
                 {
-                    // DeleteEventDetails are queued on the same list used for update details.
+                    // DeleteEventDetails are queued the same way as update details.
                     transaction.HistoryEventHandles.Add(operationHandle);
                     transaction.Add(details);
                     return StatusCodes.Good;

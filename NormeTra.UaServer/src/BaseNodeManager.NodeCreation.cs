@@ -68,9 +68,9 @@ namespace NormeTra.UaServer
 
                     string targetPath = null;
                     FullyInstantiatedInstance target;
-                    if (!type.Instances.TryGetValue((NodeId)reference.NodeId, out target))
+                    if (type.Instances.TryGetValue((NodeId)reference.NodeId, out target))
                     {
-                        targetPath = null;
+                        targetPath = target.BrowsePath;
                     }
 
                     // The browse runs in both directions, so IsInverse is the negation of
@@ -1111,7 +1111,7 @@ namespace NormeTra.UaServer
 
             if ((attributes.SpecifiedAttributes & (uint)NodeAttributesMask.UserWriteMask) != 0)
             {
-                node.WriteMask = attributes.UserWriteMask;
+                node.UserWriteMask = attributes.UserWriteMask;
             }
         }
 

@@ -2132,6 +2132,7 @@ namespace NormeTra.UaServer
                     if (StatusCode.IsBad(error))
                     {
                         results.Add(new MonitoredItemCreateResult() { StatusCode = error });
+                        requestData.MonitoredItems.Add(null);
                         mustWait |= requestData.OperationComplete();
                         continue;
                     }
@@ -2155,6 +2156,7 @@ namespace NormeTra.UaServer
                         if (StatusCode.IsBad(error))
                         {
                             results.Add(new MonitoredItemCreateResult() { StatusCode = error });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -2175,13 +2177,13 @@ namespace NormeTra.UaServer
                     {
                         NodeAttributeOperationHandle operationHandle = operationHandles[ii];
 
-                        MonitoredItemCreateRequest request = requestData.Requests[ii];
+                        MonitoredItemCreateRequest request = requestData.Requests[operationHandle.Index];
 
-                        InternalClientFastDataMonitoredItem fastItem = requestData.Requests[ii].UserData as InternalClientFastDataMonitoredItem;
-                        InternalClientFullDataMonitoredItem fullItem = requestData.Requests[ii].UserData as InternalClientFullDataMonitoredItem;
+                        InternalClientFastDataMonitoredItem fastItem = requestData.Requests[operationHandle.Index].UserData as InternalClientFastDataMonitoredItem;
+                        InternalClientFullDataMonitoredItem fullItem = requestData.Requests[operationHandle.Index].UserData as InternalClientFullDataMonitoredItem;
 
                         // initialize monitoring data object.
-                        MonitoringData monitoringData = requestData.MonitoredItems[ii] = new MonitoringData();
+                        MonitoringData monitoringData = requestData.MonitoredItems[operationHandle.Index] = new MonitoringData();
                         DataChangeEventHandler callback = null;
 
                         if (fullItem != null)
@@ -2232,7 +2234,7 @@ namespace NormeTra.UaServer
 
                         if (StatusCode.IsBad(error))
                         {
-                            results[ii] = new MonitoredItemCreateResult() { StatusCode = error };
+                            results[operationHandle.Index] = new MonitoredItemCreateResult() { StatusCode = error };
                             mustWait |= requestData.OperationComplete();
                         }
 
@@ -2488,6 +2490,7 @@ namespace NormeTra.UaServer
                         if (!m_monitoredItems.TryGetValue(itemsToModify[ii].MonitoredItemId, out monitoringData))
                         {
                             results.Add(new MonitoredItemModifyResult() { StatusCode = StatusCodes.BadMonitoredItemIdInvalid });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -2515,6 +2518,7 @@ namespace NormeTra.UaServer
                         if (StatusCode.IsBad(error))
                         {
                             results.Add(new MonitoredItemModifyResult() { StatusCode = error });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -2947,6 +2951,7 @@ namespace NormeTra.UaServer
                     if (StatusCode.IsBad(error))
                     {
                         results.Add(new MonitoredItemCreateResult() { StatusCode = error });
+                        requestData.MonitoredItems.Add(null);
                         mustWait |= requestData.OperationComplete();
                         continue;
                     }
@@ -2968,6 +2973,7 @@ namespace NormeTra.UaServer
                         if (StatusCode.IsBad(error))
                         {
                             results.Add(new MonitoredItemCreateResult() { StatusCode = error });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -2988,13 +2994,13 @@ namespace NormeTra.UaServer
                     {
                         NotifierOperationHandle operationHandle = operationHandles[ii];
 
-                        MonitoredItemCreateRequest request = requestData.Requests[ii];
+                        MonitoredItemCreateRequest request = requestData.Requests[operationHandle.Index];
 
-                        InternalClientFastEventMonitoredItem fastItem = requestData.Requests[ii].UserData as InternalClientFastEventMonitoredItem;
-                        InternalClientFullEventMonitoredItem fullItem = requestData.Requests[ii].UserData as InternalClientFullEventMonitoredItem;
+                        InternalClientFastEventMonitoredItem fastItem = requestData.Requests[operationHandle.Index].UserData as InternalClientFastEventMonitoredItem;
+                        InternalClientFullEventMonitoredItem fullItem = requestData.Requests[operationHandle.Index].UserData as InternalClientFullEventMonitoredItem;
 
                         // initialize monitoring data object.
-                        MonitoringData monitoringData = requestData.MonitoredItems[ii] = new MonitoringData();
+                        MonitoringData monitoringData = requestData.MonitoredItems[operationHandle.Index] = new MonitoringData();
                         EventNotificationEventHandler callback = null;
 
                         if (fullItem != null)
@@ -3040,7 +3046,7 @@ namespace NormeTra.UaServer
 
                         if (StatusCode.IsBad(error))
                         {
-                            results[ii] = new MonitoredItemCreateResult() { StatusCode = error };
+                            results[operationHandle.Index] = new MonitoredItemCreateResult() { StatusCode = error };
                             mustWait |= requestData.OperationComplete();
                         }
 
@@ -3261,6 +3267,7 @@ namespace NormeTra.UaServer
                         if (!m_monitoredItems.TryGetValue(itemsToModify[ii].MonitoredItemId, out monitoringData))
                         {
                             results.Add(new MonitoredItemModifyResult() { StatusCode = StatusCodes.BadMonitoredItemIdInvalid });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -3286,6 +3293,7 @@ namespace NormeTra.UaServer
                         if (StatusCode.IsBad(error))
                         {
                             results.Add(new MonitoredItemModifyResult() { StatusCode = error });
+                            requestData.MonitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -3633,6 +3641,7 @@ namespace NormeTra.UaServer
                         if (!m_monitoredItems.TryGetValue(itemsToModify[ii], out monitoringData))
                         {
                             results.Add(StatusCodes.BadMonitoredItemIdInvalid);
+                            monitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -3660,6 +3669,7 @@ namespace NormeTra.UaServer
                         if (StatusCode.IsBad(error))
                         {
                             results.Add(error);
+                            monitoredItems.Add(null);
                             mustWait |= requestData.OperationComplete();
                             continue;
                         }
@@ -3681,8 +3691,9 @@ namespace NormeTra.UaServer
                     for (int ii = 0; ii < operationHandles.Count; ii++)
                     {
                         // The current parameters of the local item are sent along with the new
-                        // mode.
-                        MonitoringParameters parameters = monitoredItems[ii].GetMonitoringParameters();
+                        // mode; a fast item has no local item and sends none.
+                        MonitoredItem monitoredItem = monitoredItems[operationHandles[ii].Index];
+                        MonitoringParameters parameters = (monitoredItem != null) ? monitoredItem.GetMonitoringParameters() : null;
 
                         StatusCode error = operationHandles[ii].IOManager.BeginSetDataMonitoringMode(operationHandles[ii], monitoringMode, parameters);
 
@@ -3751,7 +3762,7 @@ namespace NormeTra.UaServer
                     // The local copy of the mode changes only when the IO manager accepted the
                     // change. This keeps GetMonitoringParameters consistent with the manager's
                     // state.
-                    if (result.IsGood())
+                    if (result.IsGood() && requestData.MonitoredItems[operationHandle.Index] != null)
                     {
                         requestData.MonitoredItems[operationHandle.Index].SetMonitoringMode(requestData.MonitoringMode);
                     }

@@ -298,8 +298,9 @@ namespace NormeTra.UaServer
                     trustList.WriteTrustListRequested += new EventHandler<WriteTrustListEventArgs>(OnTrustListWrite);
                     trustList.UserData = group;
                         
+                    // The trust list of this group, created with the group from its type.
                     trustList.ModelHandle = RootNodeManager.LinkModelToNode(
-                        ObjectIds.ServerConfiguration_CertificateGroups_DefaultApplicationGroup_TrustList, 
+                        CoreNodeManager.FindInMemoryNode(settings.RequestedNodeId, ReferenceTypeIds.HasComponent, false, new QualifiedName(UaBase.BrowseNames.TrustList)).NodeId, 
                         trustList, null, null, 1000);
 
                     // Additional groups are keyed by their requested node id, next to the default

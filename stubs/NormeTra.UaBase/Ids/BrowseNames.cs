@@ -8,5 +8,6 @@ namespace NormeTra.UaBase
     {
         public const string InputArguments = "InputArguments";
         public const string OutputArguments = "OutputArguments";
+        public const string TrustList = "TrustList";
     }
 }
